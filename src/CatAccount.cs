@@ -104,20 +104,20 @@ namespace PeakCats
         }
 
         // ---------- wire up (anyone) ----------
-        public static int TierOf(Player p)
+        public static int TierOf(Photon.Realtime.Player p)
         {
             if (p != null && p.CustomProperties != null && p.CustomProperties.TryGetValue(PropTier, out var o) && o is int t)
                 return Mathf.Clamp(t, 0, 3);
             return 0;
         }
 
-        public static object PrefixProp(Player p)
+        public static object PrefixProp(Photon.Realtime.Player p)
         {
             if (p == null || p.CustomProperties == null || !p.CustomProperties.TryGetValue(PropPrefix, out var o)) return null;
             return o;
         }
 
-        public static bool WarriorOf(Player p, out Color c)
+        public static bool WarriorOf(Photon.Realtime.Player p, out Color c)
         {
             c = DefaultPrefix;
             if (TierOf(p) < 3) return false;

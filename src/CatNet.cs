@@ -191,7 +191,7 @@ namespace PeakCats
             foreach (ItemSlot s in player.itemSlots) if (Mine(s)) return true;
             if (Mine(player.tempFullSlot)) return true;
             BackpackSlot back = player.backpackSlot;
-            if (back != null && !back.IsEmpty() && back.data != null && back.data.TryGetDataEntry(DataEntryKey.Backpack, out BackpackData bd) && bd.itemSlots != null)
+            if (back != null && !back.IsEmpty() && back.data != null && back.data.TryGetDataEntry(DataEntryKey.BackpackItems, out BackpackData bd) && bd.itemSlots != null)
                 foreach (ItemSlot s in bd.itemSlots) if (Mine(s)) return true;
             return false;
         }

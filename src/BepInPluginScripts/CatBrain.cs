@@ -26,7 +26,7 @@ namespace PeakCats
         // --- owner asks for a different job ---
         public void RequestRole(int r)
         {
-            Player to = photonView.Controller ?? PhotonNetwork.MasterClient;
+            Photon.Realtime.Player to = photonView.Controller ?? PhotonNetwork.MasterClient;
             if (!PhotonNetwork.InRoom || to == null) return;
             if (!to.IsLocal && CatNet.FeatureOf(to) < 180)
             {
@@ -285,7 +285,7 @@ namespace PeakCats
         public bool Staying => command == CatCommand.Stay || command == CatCommand.Sit || command == CatCommand.GoTo;
         public void RequestCommand(CatCommand c, Vector3 point)
         {
-            Player to = photonView.Controller ?? PhotonNetwork.MasterClient;
+            Photon.Realtime.Player to = photonView.Controller ?? PhotonNetwork.MasterClient;
             if (!PhotonNetwork.InRoom || to == null) return;
             if (!to.IsLocal && CatNet.FeatureOf(to) < 160)
             { CatNet.Notice(to.NickName + " needs PeakCats 1.6.0 or newer for cat commands."); return; }

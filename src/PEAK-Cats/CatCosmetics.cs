@@ -24,7 +24,7 @@ internal static class CatCosmetics
         c != null && (c.Spooky ? CatHalloween.Has(c.Id) : c.Tier <= best);
 
     // Same check for a given player.
-    public static bool UnlockedBy(Cosmetic c, Player p) =>
+    public static bool UnlockedBy(Cosmetic c, Photon.Realtime.Player p) =>
         c != null && (c.Spooky ? CatHalloween.PeerHas(p, c.Id) : c.Tier <= CatAccount.TierOf(p));
 
     public static string Requirement(Cosmetic c) => !c.Spooky ? c.Tier == 1 ? "Take a cat to the Peak"

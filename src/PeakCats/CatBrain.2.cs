@@ -223,7 +223,7 @@ namespace PeakCats
         }
 
         /// <summary>The stray becomes the rescuer's cat, unless they already have as many as allowed.</summary>
-        void RescueStray(Player by)
+        void RescueStray(Photon.Realtime.Player by)
         {
             Biome.BiomeType biome = CatData.StrayBiome(item.data);
             if (CatNet.OwnedBy(by.ActorNumber) >= Plugin.MaxCatsPerPlayer.Value)

@@ -374,7 +374,7 @@ namespace PeakCats
         // --- RPCs ------------------------------------------------------------------
 
         [PunRPC]
-        void RPC_Fed(int itemId, int feederView, PhotonMessageInfo info)
+        internal void RPC_Fed(int itemId, int feederView, PhotonMessageInfo info)
         {
             PhotonView feeder = PhotonView.Find(feederView);
             if (feeder == null || (info.Sender != null && feeder.Owner != info.Sender)) return;
@@ -423,7 +423,7 @@ namespace PeakCats
         /// <summary>Host: a player hands the cat an item to carry. If it already carries one,
         /// the gift is dropped beside the cat instead.</summary>
         [PunRPC]
-        void RPC_GiveCarry(int itemId, ItemInstanceData data, int giverView, PhotonMessageInfo info)
+        internal void RPC_GiveCarry(int itemId, ItemInstanceData data, int giverView, PhotonMessageInfo info)
         {
             if (!PhotonNetwork.IsMasterClient || !ItemDatabase.TryGetItem((ushort)itemId, out Item given)) return;
             if (item.data != null && CatData.Stray(item.data)) return;

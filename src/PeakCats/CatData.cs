@@ -111,7 +111,7 @@ internal static class CatData
     /// <summary>The resting cat's remembered spot, set with the soul flag.</summary>
     public static Vector3 DeathPos(ItemInstanceData d)
         => new(GetF(d, KeyDeathX, 0f), GetF(d, KeyDeathY, 0f), GetF(d, KeyDeathZ, 0f));
-    public static void SetSoul(ItemInstanceData d, bool on, Vector3 deathPos)
+    public static void SetSoul(ItemInstanceData d, bool on, Vector3 deathPos = default)
     {
         int f = GetInt(d, KeyFlags, 0);
         SetInt(d, KeyFlags, on ? f | FlagSoul : f & ~FlagSoul);

@@ -119,7 +119,7 @@ internal static class CatHalloween
 		}
 	}
 
-	public static bool PeerHas(Player p, int id)
+	public static bool PeerHas(Photon.Realtime.Player p, int id)
 	{
 		if (p == null)
 		{
@@ -140,7 +140,7 @@ internal static class CatHalloween
 	{
 		if (PhotonNetwork.InRoom && PhotonNetwork.LocalPlayer != null)
 		{
-			Player localPlayer = PhotonNetwork.LocalPlayer;
+			Photon.Realtime.Player localPlayer = PhotonNetwork.LocalPlayer;
 			Hashtable hashtable = new Hashtable();
 			hashtable.Add("PeakCatsSpooky", Mask);
 			localPlayer.SetCustomProperties(hashtable, null, null);

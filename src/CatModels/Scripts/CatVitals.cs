@@ -480,7 +480,7 @@ namespace PeakCats
 
         // ------------------------------------------------------------------ network
 
-        private void Sync(Player to, bool force)
+        private void Sync(Photon.Realtime.Player to, bool force)
         {
             if (!PhotonNetwork.InRoom) return;                                  // nothing to sync to when solo
             var b = new byte[Shown.Length + 4];
@@ -499,7 +499,7 @@ namespace PeakCats
         }
 
         /// <summary>Sends the current vitals to one player.</summary>
-        public void SendTo(Player p) => Sync(p, true);
+        public void SendTo(Photon.Realtime.Player p) => Sync(p, true);
 
         [PunRPC]
         private void RPC_Vitals(byte[] b)

@@ -38,7 +38,7 @@ internal class CatLuggage : MonoBehaviourPunCallbacks, IInteractibleConstant
     public override void OnEnable() { base.OnEnable(); All.Add(this); }
     public override void OnDisable() { base.OnDisable(); All.Remove(this); }
 
-    public override void OnPlayerEnteredRoom(Player p)
+    public override void OnPlayerEnteredRoom(Photon.Realtime.Player p)
     {
         if (_opened && PhotonNetwork.IsMasterClient)
         {
@@ -121,7 +121,7 @@ internal class CatLuggage : MonoBehaviourPunCallbacks, IInteractibleConstant
     /// <summary>Two different toys</summary>
     private void SpawnLoot()
     {
-        var kinds = new List<ToyKind> { ToyKind.Bone, ToyKind.Fish, ToyKind.Feather, ToyKind.DropRig };
+        var kinds = new List<ToyKind> { ToyKind.Laser, ToyKind.Wand, ToyKind.Yarn, ToyKind.Treat };
         for (var i = 0; i < 2; i++)
         {
             var k = kinds[Random.Range(0, kinds.Count)];

@@ -207,7 +207,7 @@ internal partial class CatBrain : ItemComponent
             (CatMode.Peer,   0.5f, 2f, 3f),
             (CatMode.Follow, 0.5f + lazy * 1.5f, 6f, 14f),
             (CatMode.Playing, 0.2f + play * 1.2f, 1.6f, 2.6f),
-            (CatMode.Vigil,  0.3f + play * 0.8f, 5f, 10f)
+            (CatMode.Trot,   0.3f + play * 0.8f, 5f, 10f)
         };
         var total = 0f;
         foreach (var o in opts) total += o.Item2;

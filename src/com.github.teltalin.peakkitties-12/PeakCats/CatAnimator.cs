@@ -116,7 +116,8 @@ internal class CatAnimator : MonoBehaviour
             ball = e.Find("Ball"),
             pupil = e.Find("Ball/Pupil"),
             lidUpper = e.Find("LidUpper"),
-            lidLower = e.Find("LidLower")
+            lidLower = e.Find("LidLower"),
+            renderers = e.GetComponentsInChildren<Renderer>(true)
         };
     }
 

@@ -135,7 +135,7 @@ internal static class CatPortraits
         sizes[i] = Mathf.Lerp(1f, 1.3f, Mathf.Clamp01(m.age)) * CatTypes.Get(i).Scale;
         if (catRig != null)
         {
-            CatCosmetics.ApplyTo(root, i, m.cos, m.marks);
+            CatCosmetics.ApplyTo(root, i, m.cos, m.marks, null);
             CatCollars.Apply(catRig, m.collar);
             catRig.localScale = Vector3.one * sizes[i];
             CatPreview.Pose(catRig, m.age);

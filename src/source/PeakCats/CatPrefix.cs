@@ -42,7 +42,7 @@ internal static class CatPrefix
     private static readonly Dictionary<int, (string name, object coat, string decorated)>
         s_cache = new();
 
-    public static string Decorate(Player p, string name)
+    public static string Decorate(Photon.Realtime.Player p, string name)
     {
         if (p == null || CatAccount.TierOf(p) < 3) return name;
         object coat = CatAccount.PrefixProp(p);

@@ -1,0 +1,38 @@
+// Stand-in for UnityEngine's small pieces: HideFlags, FindObjectsSortMode, PrimitiveType, Resources (what the host
+// put there with UnityHost.SetResource) and Debug (printed to the console; exceptions go to UnityHost.Exceptions).
+using System;
+
+namespace UnityEngine
+{
+    [Flags]
+    public enum HideFlags
+    {
+        None = 0,
+        HideInHierarchy = 1,
+        HideInInspector = 2,
+        DontSaveInEditor = 4,
+        NotEditable = 8,
+        DontSaveInBuild = 16,
+        DontUnloadUnusedAsset = 32,
+        DontSave = 52,
+        HideAndDontSave = 61,
+    }
+
+    public enum FindObjectsSortMode { None, InstanceID }
+
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+
+    public static class Resources
+    {
+        public static T Load<T>(string path) where T : Object =>
+            UnityHost.s_Resources.TryGetValue(path, out Object o) ? o as T : null;
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
+        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
+        public static void LogException(Exception exception) => UnityHost.LogException(exception);
+    }
+}
