@@ -75,6 +75,7 @@ namespace PeakCats
             CatPrefab = CatPrefabBuilder.Build();
             new ItemContent(CatPrefab).Register(mod);
             CatPrefabName = CatPrefab.gameObject.name;
+            Log.LogInfo($"Registered cat '{CatPrefabName}'.");
             CatToys.BuildAll(mod);
             GameObject luggage = CatLuggage.BuildPrefab();
             NetworkPrefabManager.RegisterNetworkPrefab(luggage.name, luggage);

@@ -90,7 +90,7 @@ namespace Photon.Pun
             // The clone is made inactive, so its behaviours wake with their view ids already set.
             bool wasActive = prefab.activeSelf;
             if (wasActive) prefab.SetActive(false);
-            GameObject go = UnityEngine.Object.Instantiate(prefab, position, rotation) as GameObject;
+            GameObject go = UnityEngine.Object.Instantiate(prefab, position, rotation);
             if (wasActive) prefab.SetActive(true);
             foreach (PhotonView view in go.GetComponentsInChildren<PhotonView>(true))
                 AllocateView(view, localPlayer);

@@ -1,0 +1,215 @@
+// The host's part: what PEAK and BepInEx do for the plug-in. Builds the level, joins the room, loads the
+// [BepInPlugin] class as BepInEx does, runs frames at 60 a second and turns the player's actions into calls
+// on the stand-ins. The tests start the plug-in through this same class.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using ExitGames.Client.Photon;
+using Peak.Afflictions;
+using Photon.Pun;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Zorro.Core;
+
+public static class Game
+{
+    public static Character Me => Character.localCharacter;
+    public static Component Plugin { get; private set; }
+    public static TextWriter Out = Console.Out;
+
+    /// <summary>A new world in workDir: config under BepInEx/config, the level Level_0, the room, the local
+    /// character, and the plug-in loaded.</summary>
+    public static void Start(string workDir)
+    {
+        UnityHost.Reset();
+        PhotonHost.Reset();
+        PeakHost.Reset();
+        Paths.ConfigPath = Path.Combine(workDir, "BepInEx", "config");
+        Directory.CreateDirectory(Paths.ConfigPath);
+
+        BuildLevel("Level_0");
+        PhotonHost.JoinRoom("PeakCats", "Player");
+        PeakHost.SpawnCharacter("Player", Vector3.zero);
+
+        // BepInEx: its manager object lives for the whole game; each plug-in is a component on it.
+        var manager = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(manager);
+        Assembly asm = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "PeakCats.dll"));
+        foreach (Type t in asm.GetTypes())
+            if (t.GetCustomAttribute<BepInPlugin>() != null) Plugin = manager.AddComponent(t);
+        UnityHost.Step();
+    }
+
+    /// <summary>A level scene: ground, PEAK's systems and HUD, one map segment with its campfire and a luggage
+    /// spot beside it, two spawn points, and a few of PEAK's items in the item database.</summary>
+    static void BuildLevel(string scene)
+    {
+        UnityHost.LoadScene(scene);
+        var ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("Terrain") };
+        ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
+        ground.transform.position = new Vector3(0f, -0.5f, 0f);
+        PeakHost.BuildGameSystems();
+        MapHandler.MapSegment seg = PeakHost.AddMapSegment(Biome.BiomeType.Shore, new Vector3(8f, 0f, 8f));
+        var spot = new GameObject("Luggage");
+        spot.transform.SetParent(seg.segmentCampfire.transform, false);
+        spot.transform.localPosition = new Vector3(2f, 0.3f, 0f);
+        spot.AddComponent<BoxCollider>().size = new Vector3(0.8f, 0.6f, 0.5f);
+        spot.AddComponent<Luggage>();
+        foreach (float x in new[] { -1f, 1f }) new GameObject("SpawnPoint").AddComponent<SpawnPoint>().transform.position = new Vector3(x, 0f, -3f);
+
+        if (SingletonAsset<ItemDatabase>.Instance.itemLookup.Count > 0) return;
+        Food(MakeItem(0, "Apple"), 0.15f).gameObject.AddComponent<Action_Consume>().OnConsumed = true;
+        Food(MakeItem(1, "Berry"), 0.08f).gameObject.AddComponent<Action_Consume>().OnConsumed = true;
+        Item mushroom = Food(MakeItem(2, "Mushroom"), 0.1f);
+        mushroom.gameObject.AddComponent<Action_Consume>().OnConsumed = true;
+        var poison = mushroom.gameObject.AddComponent<Action_ModifyStatus>();
+        poison.statusType = CharacterAfflictions.STATUSTYPE.Poison; poison.changeAmount = 0.1f; poison.OnConsumed = true;
+        Item trail = Food(MakeItem(3, "Trail Mix"), 0.1f);
+        trail.totalUses = 3;
+        trail.gameObject.AddComponent<Action_ReduceUses>().OnCastFinished = true;
+        Food(MakeItem(4, "Marshmallow"), 0.1f).gameObject.AddComponent<Action_Consume>().OnConsumed = true;
+        MakeItem(5, "Compass");
+        MakeItem(6, "Flare");
+        MakeItem(7, "Coconut");
+    }
+
+    static Item MakeItem(ushort id, string name)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(go);
+        go.AddComponent<PhotonView>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<BoxCollider>().size = Vector3.one * 0.2f;
+        Item item = go.AddComponent<Item>();
+        item.itemID = id;
+        item.UIData.itemName = name;
+        PeakHost.RegisterItem(item);
+        return item;
+    }
+
+    static Item Food(Item item, float hunger)
+    {
+        var eat = item.gameObject.AddComponent<Action_RestoreHunger>();
+        eat.restorationAmount = hunger;
+        eat.OnConsumed = true;
+        return item;
+    }
+
+    /// <summary>Lets that many seconds pass, 60 frames a second.</summary>
+    public static void Wait(float seconds) => UnityHost.Run(seconds);
+
+    /// <summary>One of the player's actions; false for quit.</summary>
+    public static bool Do(string line)
+    {
+        string[] w = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (w.Length == 0) return true;
+        string rest = line.Trim().Substring(w[0].Length).Trim();
+        float F(int i) => float.Parse(w[i], CultureInfo.InvariantCulture);
+        switch (w[0])
+        {
+            case "quit": return false;
+            case "wait": Wait(F(1)); break;
+            case "key": { Key k = Enum.Parse<Key>(w[1], true); UnityHost.Press(k); UnityHost.Step(); UnityHost.Release(k); UnityHost.Step(); break; }
+            case "hold": { Key k = Enum.Parse<Key>(w[1], true); UnityHost.Press(k); Wait(F(2)); UnityHost.Release(k); UnityHost.Step(); break; }
+            case "pad": UnityHost.PressPad(w[1]); Wait(F(2)); UnityHost.ReleasePad(w[1]); UnityHost.Step(); break;
+            case "aim": PeakHost.Aim(Me, new Vector3(F(1), F(2), F(3))); UnityHost.Step(); break;
+            case "walk": Walk(new Vector3(F(1), Me.transform.position.y, F(2))); break;
+            case "click": UnityHost.Click(rest); UnityHost.Step(); break;
+            case "type": UnityHost.Type(rest); UnityHost.Step(); break;
+            case "take": Take(rest); break;
+            case "use": PeakHost.HoldUse(Me, w[1] == "primary", true); Wait(F(2)); PeakHost.HoldUse(Me, w[1] == "primary", false); UnityHost.Step(); break;
+            case "interact": PeakHost.Interact(Me, F(1)); Wait(F(1)); break;
+            case "emote": PeakHost.Emote(Me, rest); UnityHost.Step(); break;
+            case "light": PeakHost.LightNearestCampfire(Me.transform.position); UnityHost.Step(); break;
+            case "summit": PeakHost.ReachSummit(Me); UnityHost.Step(); break;
+            case "join": Join(w[1], w.Length > 2 && w[2] == "nomod"); break;
+            case "leave": Leave(w[1]); break;
+            case "pass-out": PeakHost.PassOut(Me); UnityHost.Step(); break;
+            case "die": PeakHost.Die(Me); UnityHost.Step(); break;
+            case "revive": PeakHost.Revive(Me); UnityHost.Step(); break;
+            case "night": PeakHost.SetNight(true); UnityHost.Step(); break;
+            case "day": PeakHost.SetNight(false); UnityHost.Step(); break;
+            case "scene": Scene(rest); break;
+            case "screen": Screen(); break;
+            default: Out.WriteLine("? unknown action: " + w[0]); break;
+        }
+        return true;
+    }
+
+    // Walks at 4 m/s, frame by frame.
+    static void Walk(Vector3 to)
+    {
+        while ((to - Me.transform.position).magnitude > 0.05f)
+        {
+            Vector3 d = to - Me.transform.position;
+            Me.transform.position += d.normalized * Mathf.Min(d.magnitude, 4f * UnityHost.FrameTime);
+            UnityHost.Step();
+        }
+    }
+
+    static void Take(string name)
+    {
+        Item prefab = SingletonAsset<ItemDatabase>.Instance.itemLookup.Values
+            .FirstOrDefault(i => i != null && (i.UIData.itemName ?? i.name).Equals(name, StringComparison.OrdinalIgnoreCase))
+            ?? SingletonAsset<ItemDatabase>.Instance.itemLookup.Values
+            .FirstOrDefault(i => i != null && (i.UIData.itemName ?? i.name).IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0);
+        if (prefab == null) { Out.WriteLine("? no item called " + name); return; }
+        if (PeakHost.GiveItem(Me, prefab.itemID) == null) Out.WriteLine("? no room in your pockets for " + name);
+        UnityHost.Step();
+    }
+
+    // A remote player joins beside you: with PeakCats they advertise what we advertise.
+    static void Join(string nick, bool nomod)
+    {
+        Hashtable props = null;
+        if (!nomod)
+        {
+            props = new Hashtable();
+            foreach (var kv in PhotonNetwork.LocalPlayer.CustomProperties) props[kv.Key] = kv.Value;
+        }
+        var p = PhotonHost.AddRemotePlayer(nick, props);
+        PeakHost.SpawnCharacter(nick, Me.transform.position + new Vector3(2f, 0f, 0f), p);
+        UnityHost.Step();
+    }
+
+    static void Leave(string nick)
+    {
+        var p = PhotonNetwork.PlayerList.FirstOrDefault(x => x.NickName == nick && !x.IsLocal);
+        if (p == null) { Out.WriteLine("? nobody called " + nick); return; }
+        foreach (Character c in Character.AllCharacters.ToList())
+            if (c != null && c.photonView.Owner == p) UnityEngine.Object.Destroy(c.gameObject);
+        PhotonHost.RemovePlayer(p);
+        UnityHost.Step();
+    }
+
+    // A new scene; a level gets its world and your scout again.
+    static void Scene(string name)
+    {
+        if (name.StartsWith("Level_"))
+        {
+            BuildLevel(name);
+            PeakHost.SpawnCharacter("Player", Vector3.zero);
+        }
+        else UnityHost.LoadScene(name);
+        UnityHost.Step();
+    }
+
+    /// <summary>The last frame's on-screen controls, and the HUD's cat bars.</summary>
+    public static void Screen()
+    {
+        foreach (var c in UnityHost.Controls)
+            if (!string.IsNullOrEmpty(c.Text) || c.Kind == "TextField")
+                Out.WriteLine($"  [{c.Kind}] {c.Text?.Replace("\n", " | ")}");
+        Transform bars = GUIManager.instance != null ? GUIManager.instance.hudCanvas.transform.Find("PeakCatsBars") : null;
+        if (bars == null) return;
+        foreach (Transform bar in bars)
+            if (bar.gameObject.activeInHierarchy)
+                Out.WriteLine("  [Bar] " + string.Join(" ", bar.GetComponentsInChildren<TMP_Text>().Select(t => t.text)));
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using PeakCats;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Starts the plug-in as the example does, in a fresh folder, and keeps what it logs and says.</summary>
+internal sealed class Play : IDisposable
+{
+    public readonly string Dir = Path.Combine(Path.GetTempPath(), "peakcats-" + Guid.NewGuid().ToString("N"));
+    public readonly List<string> Log = new List<string>();
+    public readonly StringWriter Out = new StringWriter();
+
+    public Play()
+    {
+        Directory.CreateDirectory(Dir);
+        ManualLogSource.LineLogged += Log.Add;
+        Game.Out = Out;
+        Game.Start(Dir);
+    }
+
+    public void Do(params string[] lines) { foreach (string l in lines) Game.Do(l); }
+
+    /// <summary>The notices the player saw, oldest first.</summary>
+    public IEnumerable<string> Notices => Log.Where(l => l.Contains("[notice] ")).Select(l => l.Substring(l.IndexOf("[notice] ") + 9));
+
+    public CatBrain[] Cats => CatBrain.All.Where(b => b != null).ToArray();
+
+    public void Dispose()
+    {
+        ManualLogSource.LineLogged -= Log.Add;
+        Game.Out = Console.Out;
+    }
+}
