@@ -41,12 +41,16 @@ public static class Game
         UnityEngine.Object.DontDestroyOnLoad(manager);
         Assembly asm = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "PeakCats.dll"));
         foreach (Type t in asm.GetTypes())
-            if (t.GetCustomAttribute<BepInPlugin>() != null) Plugin = manager.AddComponent(t);
+            if (t.GetCustomAttribute<BepInPlugin>() is BepInPlugin info)
+            {
+                new HarmonyLib.Harmony(info.GUID).UnpatchAll(info.GUID);   // a new game: an earlier start's patches go
+                Plugin = manager.AddComponent(t);
+            }
         UnityHost.Step();
     }
 
-    /// <summary>A level scene: ground, PEAK's systems and HUD, one map segment with its campfire and a luggage
-    /// spot beside it, two spawn points, and a few of PEAK's items in the item database.</summary>
+    /// <summary>A level scene: ground, PEAK's systems and HUD, one map segment (of the level's biome) with its campfire and a luggage
+    /// spot beside it, two spawn points, the scout statue, and a few of PEAK's items in the item database.</summary>
     static void BuildLevel(string scene)
     {
         UnityHost.LoadScene(scene);
@@ -54,13 +58,16 @@ public static class Game
         ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
         ground.transform.position = new Vector3(0f, -0.5f, 0f);
         PeakHost.BuildGameSystems();
-        MapHandler.MapSegment seg = PeakHost.AddMapSegment(Biome.BiomeType.Shore, new Vector3(8f, 0f, 8f));
+        // Level_N's segment is the Nth biome (Level_0 the Shore, Level_1 the Tropics, Level_2 the Alpine...).
+        int.TryParse(scene.Substring("Level_".Length), out int n);
+        MapHandler.MapSegment seg = PeakHost.AddMapSegment((Biome.BiomeType)(n % 7), new Vector3(8f, 0f, 8f));
         var spot = new GameObject("Luggage");
         spot.transform.SetParent(seg.segmentCampfire.transform, false);
         spot.transform.localPosition = new Vector3(2f, 0.3f, 0f);
         spot.AddComponent<BoxCollider>().size = new Vector3(0.8f, 0.6f, 0.5f);
         spot.AddComponent<Luggage>();
         foreach (float x in new[] { -1f, 1f }) new GameObject("SpawnPoint").AddComponent<SpawnPoint>().transform.position = new Vector3(x, 0f, -3f);
+        new GameObject("ScoutStatue").AddComponent<RespawnChest>().transform.position = new Vector3(-6f, 0f, 6f);
 
         if (SingletonAsset<ItemDatabase>.Instance.itemLookup.Count > 0) return;
         Food(MakeItem(0, "Apple"), 0.15f).gameObject.AddComponent<Action_Consume>().OnConsumed = true;
@@ -71,7 +78,8 @@ public static class Game
         poison.statusType = CharacterAfflictions.STATUSTYPE.Poison; poison.changeAmount = 0.1f; poison.OnConsumed = true;
         Item trail = Food(MakeItem(3, "Trail Mix"), 0.1f);
         trail.totalUses = 3;
-        trail.gameObject.AddComponent<Action_ReduceUses>().OnCastFinished = true;
+        var bites = trail.gameObject.AddComponent<Action_ReduceUses>();
+        bites.OnCastFinished = true; bites.consumeOnFullyUsed = true;   // eaten up with the last bite, as in PEAK
         Food(MakeItem(4, "Marshmallow"), 0.1f).gameObject.AddComponent<Action_Consume>().OnConsumed = true;
         MakeItem(5, "Compass");
         MakeItem(6, "Flare");
@@ -200,16 +208,22 @@ public static class Game
         UnityHost.Step();
     }
 
-    /// <summary>The last frame's on-screen controls, and the HUD's cat bars.</summary>
+    /// <summary>The last frame's on-screen controls, the name plates, the end screen's scout windows, and the HUD's cat bars.</summary>
     public static void Screen()
     {
         foreach (var c in UnityHost.Controls)
             if (!string.IsNullOrEmpty(c.Text) || c.Kind == "TextField")
                 Out.WriteLine($"  [{c.Kind}] {c.Text?.Replace("\n", " | ")}");
+        foreach (UIPlayerNames names in UnityEngine.Object.FindObjectsByType<UIPlayerNames>(FindObjectsSortMode.None))
+            foreach (PlayerName plate in names.playerNameText)
+                if (plate != null && plate.text != null) Out.WriteLine("  [Name] " + plate.text.text);
+        foreach (EndScreenScoutWindow w in UnityEngine.Object.FindObjectsByType<EndScreenScoutWindow>(FindObjectsSortMode.None))
+            if (w.scoutName != null) Out.WriteLine("  [Results] " + w.scoutName.text.Replace("\n", " | "));
         Transform bars = GUIManager.instance != null ? GUIManager.instance.hudCanvas.transform.Find("PeakCatsBars") : null;
         if (bars == null) return;
         foreach (Transform bar in bars)
             if (bar.gameObject.activeInHierarchy)
-                Out.WriteLine("  [Bar] " + string.Join(" ", bar.GetComponentsInChildren<TMP_Text>().Select(t => t.text)));
+                Out.WriteLine($"  [Bar] at ({bar.position.x:F0}, {bar.position.y:F0}): " + string.Join(" ", bar.GetComponentsInChildren<RectTransform>()
+                    .Where(r => r.GetComponent<UnityEngine.UI.Image>() != null && r.sizeDelta.x > 0.5f).Select(r => $"{r.name} {r.sizeDelta.x:F0}px")));
     }
 }

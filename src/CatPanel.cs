@@ -27,6 +27,8 @@ internal class CatPanel : MonoBehaviour
     private string clanName;
     private GUIStyle label;
 
+    private void OnDestroy() => IsOpen = false;
+
     private void Update()
     {
         Keyboard kb = Keyboard.current;

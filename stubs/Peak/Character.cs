@@ -188,12 +188,13 @@ public class CharacterItems : MonoBehaviourPun
         StepCast(ref secondaryHeld, secondary, SecondaryCastTime, item.OnSecondaryFinishedCast, null);
     }
 
-    // A use casts while pressed: finished once it has been held castTime seconds, cancelled if let go before.
+    // A use casts while pressed: finished once it has been held castTime seconds; letting go ends the use (cancelled),
+    // before or after the finish.
     private static void StepCast(ref float held, bool pressed, float castTime, Action finished, Action cancelled)
     {
         if (!pressed)
         {
-            if (held >= 0f && held < castTime) cancelled?.Invoke();
+            if (held >= 0f) cancelled?.Invoke();
             held = -1f;
             return;
         }

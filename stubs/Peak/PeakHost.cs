@@ -113,7 +113,7 @@ public static class PeakHost
 
     /// <summary>A scout standing at position, its view owned by owner (this client when null). The first scout of
     /// this client becomes Character.localCharacter. It gets a body of kinematic parts, a name plate when there are
-    /// UIPlayerNames, and (for the local one) CharacterInput.action_unselectSlot.</summary>
+    /// UIPlayerNames, and (for the local one) CharacterInput.action_unselectSlot, bound to Tab and D-pad down.</summary>
     public static Character SpawnCharacter(string name, Vector3 position, Photon.Realtime.Player owner = null)
     {
         GameObject go = new GameObject(name);
@@ -152,7 +152,8 @@ public static class PeakHost
         if (local && Character.localCharacter == null)
         {
             Character.localCharacter = c;
-            if (CharacterInput.action_unselectSlot == null) CharacterInput.action_unselectSlot = new InputAction(UnselectSlotAction);
+            if (CharacterInput.action_unselectSlot == null)   // the game binds it to Tab and D-pad down
+                CharacterInput.action_unselectSlot = new InputAction(UnselectSlotAction).AddBinding("<Keyboard>/tab").AddBinding("<Gamepad>/dpad/down");
         }
 
         UIPlayerNames names = UnityEngine.Object.FindAnyObjectByType<UIPlayerNames>();
@@ -212,14 +213,15 @@ public static class PeakHost
 
     /// <summary>Presses (held = true) or lets go of the primary or secondary use. While it is pressed, the held
     /// item's use casts frame by frame: its OnPrimaryFinishedCast / OnSecondaryFinishedCast after the cast time,
-    /// OnPrimaryCancelled when let go before.</summary>
+    /// OnPrimaryCancelled when let go (before or after the finish).</summary>
     public static void HoldUse(Character c, bool primary, bool held)
     {
         if (primary) c.input.usePrimaryIsPressed = held;
         else c.input.useSecondaryIsPressed = held;
     }
 
-    /// <summary>Interacts for that many seconds with what the character looks at within 3 m: picks up an item,
+    /// <summary>Interacts for that many seconds with what the character looks at within 3 m (past the item in its own
+    /// hands): picks up an item,
     /// opens a Luggage, or runs an IInteractibleConstant (Interact, then Interact_CastFinished when seconds reach its
     /// interact time, else CancelCast, then ReleaseInteract). Returns what it interacted with, or null.</summary>
     public static Component Interact(Character c, float seconds)
@@ -234,6 +236,7 @@ public static class PeakHost
 
             if (Item.TryGetItemFromCollider(collider, out Item item))
             {
+                if (item.itemState == ItemState.Held && item.holderCharacter == c) continue;   // the item in your own hands
                 if (!item.IsInteractible(c)) return null;
                 item.RequestPickup(c.photonView);
                 return item;

@@ -70,16 +70,21 @@ namespace Photon.Pun
             }
         }
 
-        /// <summary>PEAK's way to create an item owned by the room; here the same as Instantiate.
-        /// (src/ passes true once as the fourth argument; the stand-in does not use it.)</summary>
+        /// <summary>PEAK's way to create an item owned by the room: as Instantiate, but its views have no owner,
+        /// so the master controls it. (src/ passes true once as the fourth argument; the stand-in does not use it.)</summary>
         public static GameObject InstantiateItemRoom(string prefabName, Vector3 position, Quaternion rotation, bool extra = false)
         {
-            return Instantiate(prefabName, position, rotation);
+            return Spawn(prefabName, position, rotation, null);
         }
 
         /// <summary>Clones the prefab registered under that name, gives each of its PhotonViews a new view id
         /// owned by this client, and activates it. Null when no prefab has that name.</summary>
         public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
+        {
+            return Spawn(prefabName, position, rotation, localPlayer);
+        }
+
+        private static GameObject Spawn(string prefabName, Vector3 position, Quaternion rotation, Player owner)
         {
             GameObject prefab;
             if (!prefabPool.TryGetValue(prefabName ?? "", out prefab) || prefab == null)
@@ -93,7 +98,7 @@ namespace Photon.Pun
             GameObject go = UnityEngine.Object.Instantiate(prefab, position, rotation);
             if (wasActive) prefab.SetActive(true);
             foreach (PhotonView view in go.GetComponentsInChildren<PhotonView>(true))
-                AllocateView(view, localPlayer);
+                AllocateView(view, owner);
             go.SetActive(true);
             return go;
         }

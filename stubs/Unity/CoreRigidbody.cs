@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's Rigidbody, ForceMode, Collision, ContactPoint, Joint and FixedJoint, with a plain physics
 // step: a body that is not kinematic falls, moves by its velocity and rests on the top of the collider under it
-// (OnCollisionEnter on landing, OnCollisionStay while resting); no rotation physics.
+// (OnCollisionEnter on landing, OnCollisionStay while resting) and turns by its angular velocity; no collision torques.
 using System;
 using System.Collections.Generic;
 
@@ -123,6 +123,8 @@ namespace UnityEngine
             }
             if (ground == null) m_Ground = null;
             transform.position = pos + m_Velocity * dt;
+            if (angularVelocity != Vector3.zero)
+                transform.rotation = Quaternion.AngleAxis(angularVelocity.magnitude * dt * Mathf.Rad2Deg, angularVelocity.normalized) * transform.rotation;
             m_Sleeping = ground != null && m_Velocity.sqrMagnitude < 0.0025f && m_Acceleration == Vector3.zero;
             if (ground != null) Tell("OnCollisionStay", ground, Vector3.zero, hit);
         }

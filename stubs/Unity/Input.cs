@@ -171,11 +171,12 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    // A game action the host holds by name (UnityHost.PressAction).
+    // A game action the host holds by name (UnityHost.PressAction), or through a key or gamepad button bound to it.
     public class InputAction
     {
         internal static readonly List<InputAction> All = new List<InputAction>();
         internal readonly ButtonControl control;
+        private readonly List<string> bindings = new List<string>();
 
         public string name { get; }
 
@@ -186,6 +187,22 @@ namespace UnityEngine.InputSystem
             All.Add(this);
         }
 
-        public bool IsPressed() => control.isPressed;
+        // A control path: "<Keyboard>/tab" or "<Gamepad>/dpad/down".
+        public InputAction AddBinding(string path)
+        {
+            bindings.Add(path);
+            return this;
+        }
+
+        public bool IsPressed() => control.isPressed || bindings.Exists(BoundIsPressed);
+
+        private static bool BoundIsPressed(string path)
+        {
+            int slash = path.IndexOf('/');
+            string device = slash > 0 ? path.Substring(0, slash) : "", control = path.Substring(slash + 1);
+            if (device == "<Keyboard>") return System.Enum.TryParse(control, true, out Key k) && k != Key.None && Keyboard.current[k].isPressed;
+            if (device == "<Gamepad>") return Gamepad.current != null && Gamepad.current.Button(control)?.isPressed == true;
+            return false;
+        }
     }
 }

@@ -31,11 +31,10 @@ namespace UnityEngine
             s_Time += s_DeltaTime;
         }
 
+        // The clock keeps running from one world to the next, as Unity's does for the whole game.
         internal static void CoreReset()
         {
-            s_Time = s_UnscaledTime = s_FixedTime = 0;
             s_DeltaTime = s_UnscaledDeltaTime = 0f;
-            s_FrameCount = 0;
             s_InFixedStep = false;
             fixedDeltaTime = 0.02f;
             timeScale = 1f;

@@ -70,7 +70,7 @@ namespace UnityEngine
         public static void SetResource(string path, Object obj) => s_Resources[path] = obj;
 
         // A fresh world: every object destroyed (DontDestroyOnLoad ones too, with OnDisable/OnDestroy), a new
-        // "Untitled" scene without listeners, time at 0, Random seeded with 0, no colliders, bodies, coroutines,
+        // "Untitled" scene without listeners, the clock still running, Random seeded with 0, no colliders, bodies, coroutines,
         // resources or exceptions; then the other parts' resets.
         public static void Reset()
         {

@@ -22,6 +22,8 @@ internal sealed class Play : IDisposable
         ManualLogSource.LineLogged += Log.Add;
         Game.Out = Out;
         Game.Start(Dir);
+        // The host's 2 s spawn guard remembers the last world's spawns (the clock runs on): let it pass first.
+        Game.Wait(2f);
     }
 
     public void Do(params string[] lines) { foreach (string l in lines) Game.Do(l); }
