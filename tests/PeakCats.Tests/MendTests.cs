@@ -53,7 +53,6 @@ public class MendTests
     public void A_sleeping_cats_eyeballs_are_hidden_under_its_lids()
     {
         using var play = new Play();
-        Game.Wait(2f);   // past the host's 2 s guard of any earlier spawn
         CatNet.RequestSpawn(0, "Mochi", false);
         Game.Wait(1f);
         CatBrain cat = play.Cats.Single();
