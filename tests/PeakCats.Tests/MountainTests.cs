@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using PeakCats;
 using Photon.Pun;
 using UnityEngine;
@@ -12,20 +11,6 @@ using Xunit;
 // the Feline Luggage, played through the example's host.
 public class MountainTests
 {
-    // A new game, with the plug-in's once-a-process files (journal, Halloween treats, looks) read again from its folder.
-    static Play Start()
-    {
-        var play = new Play();
-        Forget(typeof(CatJournal), "s_entries", null);
-        Forget(typeof(CatHalloween), "s_mask", -1);
-        Forget(typeof(CatHalloween), "s_scene", null);   // the fires treated at, per scene
-        Forget(typeof(CatLooks), "s_looks", null);
-        return play;
-    }
-
-    static void Forget(Type t, string field, object value) =>
-        t.GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value);
-
     static CatBrain Adopt(int type, string name, bool inHand)
     {
         CatNet.RequestSpawn(type, name, inHand);
@@ -45,7 +30,7 @@ public class MountainTests
     [Fact]
     public void A_stray_is_placed_on_a_level_spotted_into_the_journal_comes_to_food_and_is_rescued_by_feeding()
     {
-        using var play = Start();
+        using var play = new Play();
         Plugin.StrayChance.Value = 2f;   // certain: the roll is StrayChance x 0.65
         play.Do("scene Level_1", "wait 18");
         Assert.Contains(play.Log, l => l.Contains("Wild cats: a Ocelot (wild) is hiding in the Tropics"));
@@ -75,7 +60,7 @@ public class MountainTests
     [Fact]
     public void A_stray_flees_people_and_one_fed_at_the_limit_stays_wild_but_its_breed_is_unlocked()
     {
-        using var play = Start();
+        using var play = new Play();
         Plugin.StrayChance.Value = 2f;
         Plugin.MaxCatsPerPlayer.Value = 1;
         play.Do("scene Level_2", "wait 18");
@@ -99,7 +84,7 @@ public class MountainTests
     [Fact]
     public void No_stray_on_the_Shore_at_StrayChance_0_with_an_older_PeakCats_in_the_room_or_with_WildStrays_off()
     {
-        using var play = Start();
+        using var play = new Play();
         play.Do("wait 16");
         Assert.DoesNotContain(play.Log, l => l.Contains("Wild cats"));
         Plugin.StrayChance.Value = 0f;
@@ -118,7 +103,7 @@ public class MountainTests
     [Fact]
     public void In_season_lighting_a_campfire_with_your_cat_gives_spooky_treats_and_the_Hex_cat_comes_at_night()
     {
-        using var play = Start();
+        using var play = new Play();
         Plugin.Halloween.Value = "On";
         Plugin.StrayChance.Value = 2f;
         Adopt(0, "Mochi", true);
@@ -136,7 +121,7 @@ public class MountainTests
     [Fact]
     public void No_treat_out_of_season_without_a_cat_near_or_twice_at_one_fire_and_no_Hex_out_of_season()
     {
-        using var play = Start();
+        using var play = new Play();
         Plugin.Halloween.Value = "Off";
         Plugin.StrayChance.Value = 2f;
         Adopt(0, "Mochi", true);
@@ -157,7 +142,7 @@ public class MountainTests
     [Fact]
     public void Reaching_the_Peak_with_cats_shows_the_banner_records_progress_marks_stars_and_lists_them_on_the_end_screen()
     {
-        using var play = Start();
+        using var play = new Play();
         Adopt(0, "Mochi", true);
         Adopt(1, "Pip", false);
         play.Do("summit", "wait 1");
@@ -178,7 +163,7 @@ public class MountainTests
     [Fact]
     public void A_cat_left_far_below_does_not_count_for_the_summit()
     {
-        using var play = Start();
+        using var play = new Play();
         Adopt(0, "Mochi", false);
         Plugin.FollowOwner.Value = Plugin.CatchUp.Value = false;
         play.Do("walk 0 30", "summit", "wait 1");
@@ -192,7 +177,7 @@ public class MountainTests
     [Fact]
     public void Your_cats_in_hand_at_your_feet_or_in_your_backpack_come_along_to_the_next_scene_and_a_failure_is_logged()
     {
-        using var play = Start();
+        using var play = new Play();
         Adopt(0, "Mochi", true);
         Adopt(1, "Pip", false);
         Adopt(2, "Sunny", false);
@@ -216,8 +201,7 @@ public class MountainTests
     [Fact]
     public void Cats_chase_the_laser_dot_bat_the_wand_and_a_treat_cures_and_fills_them()
     {
-        using var play = Start();
-        Forget(typeof(CatToys), "s_holdsDone", false);
+        using var play = new Play();
         play.Do("wait 3.1");
         Item flare = SingletonAsset<ItemDatabase>.Instance.itemLookup.Values.First(i => i.name == "Flare");
         Assert.Equal(flare.defaultPos, CatToys.Prefabs[ToyKind.Laser].defaultPos);
@@ -248,7 +232,7 @@ public class MountainTests
     [Fact]
     public void A_cat_chases_and_swats_a_thrown_yarn_ball()
     {
-        using var play = Start();
+        using var play = new Play();
         CatBrain cat = Adopt(0, "Mochi", false);
         play.Do("take Yarn Ball");
         // The game's throw: the ball leaves the hand rolling.
@@ -268,7 +252,7 @@ public class MountainTests
     [Fact]
     public void A_Feline_Luggage_at_each_camp_and_the_crash_site_opens_to_two_different_toys_and_a_new_level_places_them_again()
     {
-        using var play = Start();
+        using var play = new Play();
         int level1 = play.Log.Count;
         play.Do("scene Level_1", "wait 14");
         Assert.Contains(play.Log.Skip(level1), l => l.Contains("Feline Luggage placed at the campfire"));
@@ -296,7 +280,7 @@ public class MountainTests
     [Fact]
     public void No_Feline_Luggage_with_an_older_PeakCats_in_the_room_or_with_FelineLuggage_off()
     {
-        using var play = Start();
+        using var play = new Play();
         play.Do("join Old nomod", "scene Level_1", "wait 14");
         Assert.Contains(play.Log, l => l.Contains("No Feline Luggage: Old has an older PeakCats."));
         play.Do("leave Old");

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Logging;
 using PeakCats;
 using UnityEngine;
@@ -21,10 +22,21 @@ internal sealed class Play : IDisposable
         Directory.CreateDirectory(Dir);
         ManualLogSource.LineLogged += Log.Add;
         Game.Out = Out;
+        // A new game is a new process: what the plug-in reads or does once a process (journal, Clan, looks, Halloween
+        // treats, the toys' hold poses) is done again, from this game's folder.
+        Forget(typeof(CatJournal), "s_entries", null);
+        Forget(typeof(CatClan), "s_members", null);
+        Forget(typeof(CatLooks), "s_looks", null);
+        Forget(typeof(CatHalloween), "s_mask", -1);
+        Forget(typeof(CatHalloween), "s_scene", null);
+        Forget(typeof(CatToys), "s_holdsDone", false);
         Game.Start(Dir);
         // The host's 2 s spawn guard remembers the last world's spawns (the clock runs on): let it pass first.
         Game.Wait(2f);
     }
+
+    static void Forget(Type t, string field, object value) =>
+        t.GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value);
 
     public void Do(params string[] lines) { foreach (string l in lines) Game.Do(l); }
 
