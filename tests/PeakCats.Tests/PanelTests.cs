@@ -122,4 +122,19 @@ public class PanelTests
         play.Do("click Clan speak");
         Assert.False(CatWarrior.ClanSpeak.Value);
     }
+
+    [Fact]
+    public void Prompts_name_the_gamepad_button_once_the_pad_was_used_last()
+    {
+        using var play = new Play();
+        play.Do("aim 0 0 2", "key J", "type Mochi", "click In hand", "click Adopt Snowball", "key J", "wait 1", "take Apple");
+        Vector3 at = Assert.Single(play.Cats).transform.position + Vector3.up * 0.2f;
+        play.Do(FormattableString.Invariant($"aim {at.x} {at.y} {at.z}"), "wait 0.1");
+        Assert.True(Shows("[Right-click]"));
+        play.Do("pad buttonSouth 0.1", "wait 0.1");
+        Assert.True(CatPanel.UsingPad);
+        Assert.True(Shows("[LT]"));
+        play.Do("key K", "wait 0.1");
+        Assert.True(Shows("[Right-click]"));
+    }
 }
