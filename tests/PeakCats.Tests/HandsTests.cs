@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using PeakCats;
 using Photon.Pun;
 using UnityEngine;
@@ -13,13 +12,10 @@ using STATUS = CharacterAfflictions.STATUSTYPE;
 // Issue 9: a cat in your hands. Each job as a player runs it, then the rules it rests on.
 public class HandsTests
 {
-    // Each Play starts the clock again while the host's 2 s spawn guard and the 1.5 s lock after a gift keep their
-    // times: forget them.
+    // A new game with the debug lines on (some results show only there).
     static Play Start()
     {
         var play = new Play();
-        ((Dictionary<int, float>)typeof(CatNet).GetField("s_lastSpawn", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-        typeof(CatInteract).GetField("giveLockUntil", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
         Plugin.DebugLogging.Value = true;
         return play;
     }
