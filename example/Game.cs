@@ -106,6 +106,7 @@ public static class Game
         var eat = item.gameObject.AddComponent<Action_RestoreHunger>();
         eat.restorationAmount = hunger;
         eat.OnConsumed = true;
+        item.UIData.hasMainInteract = true;   // eaten with the primary use
         return item;
     }
 
@@ -125,13 +126,19 @@ public static class Game
             case "wait": Wait(F(1)); break;
             case "key": { Key k = Enum.Parse<Key>(w[1], true); UnityHost.Press(k); UnityHost.Step(); UnityHost.Release(k); UnityHost.Step(); break; }
             case "hold": { Key k = Enum.Parse<Key>(w[1], true); UnityHost.Press(k); Wait(F(2)); UnityHost.Release(k); UnityHost.Step(); break; }
+            case "press": UnityHost.Press(Enum.Parse<Key>(w[1], true)); UnityHost.Step(); break;
+            case "release": UnityHost.Release(Enum.Parse<Key>(w[1], true)); UnityHost.Step(); break;
             case "pad": UnityHost.PressPad(w[1]); Wait(F(2)); UnityHost.ReleasePad(w[1]); UnityHost.Step(); break;
+            case "mouse": UnityHost.MoveMouse(new Vector2(F(1), F(2))); UnityHost.Step(); break;
+            case "stick": UnityHost.SetStick(w[1], new Vector2(F(2), F(3))); UnityHost.Step(); break;
             case "aim": PeakHost.Aim(Me, new Vector3(F(1), F(2), F(3))); UnityHost.Step(); break;
             case "walk": Walk(new Vector3(F(1), Me.transform.position.y, F(2))); break;
             case "click": UnityHost.Click(rest); UnityHost.Step(); break;
             case "type": UnityHost.Type(rest); UnityHost.Step(); break;
             case "take": Take(rest); break;
             case "use": PeakHost.HoldUse(Me, w[1] == "primary", true); Wait(F(2)); PeakHost.HoldUse(Me, w[1] == "primary", false); UnityHost.Step(); break;
+            case "throw": if (!PeakHost.Throw(Me, F(1))) Out.WriteLine("? nothing to throw"); UnityHost.Step(); break;
+            case "stash": if (!PeakHost.Stash(Me)) Out.WriteLine("? nothing to stash, or your backpack is full"); UnityHost.Step(); break;
             case "interact": PeakHost.Interact(Me, F(1)); Wait(F(1)); break;
             case "emote": PeakHost.Emote(Me, rest); UnityHost.Step(); break;
             case "light": PeakHost.LightNearestCampfire(Me.transform.position); UnityHost.Step(); break;
@@ -144,6 +151,7 @@ public static class Game
             case "night": PeakHost.SetNight(true); UnityHost.Step(); break;
             case "day": PeakHost.SetNight(false); UnityHost.Step(); break;
             case "scene": Scene(rest); break;
+            case "set": Set(w[1], rest.Substring(w[1].Length).Trim()); break;
             case "screen": Screen(); break;
             default: Out.WriteLine("? unknown action: " + w[0]); break;
         }
@@ -172,14 +180,14 @@ public static class Game
         UnityHost.Step();
     }
 
-    // A remote player joins beside you: with PeakCats they advertise what we advertise.
+    // A remote player joins beside you: with PeakCats they advertise what a new install does, the mod and its version (as ours does).
     static void Join(string nick, bool nomod)
     {
         Hashtable props = null;
         if (!nomod)
         {
             props = new Hashtable();
-            foreach (var kv in PhotonNetwork.LocalPlayer.CustomProperties) props[kv.Key] = kv.Value;
+            foreach (string key in new[] { "PeakCats", "PeakCatsVer" }) props[key] = PhotonNetwork.LocalPlayer.CustomProperties[key];
         }
         var p = PhotonHost.AddRemotePlayer(nick, props);
         PeakHost.SpawnCharacter(nick, Me.transform.position + new Vector3(2f, 0f, 0f), p);
@@ -196,6 +204,16 @@ public static class Game
         UnityHost.Step();
     }
 
+    // A configuration manager's edit: the plug-in's config entry SECTION.KEY takes the value (its SettingChanged fires).
+    static void Set(string entry, string value)
+    {
+        int dot = entry.IndexOf('.');
+        var setting = dot > 0 ? ((BaseUnityPlugin)Plugin).Config[entry.Substring(0, dot), entry.Substring(dot + 1)] : null;
+        if (setting == null) { Out.WriteLine("? no setting " + entry); return; }
+        setting.SetSerializedValue(value);
+        UnityHost.Step();
+    }
+
     // A new scene; a level gets its world and your scout again.
     static void Scene(string name)
     {
@@ -208,22 +226,45 @@ public static class Game
         UnityHost.Step();
     }
 
-    /// <summary>The last frame's on-screen controls, the name plates, the end screen's scout windows, and the HUD's cat bars.</summary>
+    /// <summary>The last frame's on-screen controls, the name plates, the end screen's scout windows, the HUD's cat bars and your own
+    /// status; the things around you; the sounds played since the last look and the loops playing.</summary>
     public static void Screen()
     {
         foreach (var c in UnityHost.Controls)
             if (!string.IsNullOrEmpty(c.Text) || c.Kind == "TextField")
-                Out.WriteLine($"  [{c.Kind}] {c.Text?.Replace("\n", " | ")}");
+                Out.WriteLine($"  [{c.Kind}] {c.Text?.Replace("\n", " | ")} at ({c.Rect.center.x:F0}, {UnityEngine.Screen.height - c.Rect.center.y:F0})");
         foreach (UIPlayerNames names in UnityEngine.Object.FindObjectsByType<UIPlayerNames>(FindObjectsSortMode.None))
             foreach (PlayerName plate in names.playerNameText)
                 if (plate != null && plate.text != null) Out.WriteLine("  [Name] " + plate.text.text);
         foreach (EndScreenScoutWindow w in UnityEngine.Object.FindObjectsByType<EndScreenScoutWindow>(FindObjectsSortMode.None))
             if (w.scoutName != null) Out.WriteLine("  [Results] " + w.scoutName.text.Replace("\n", " | "));
         Transform bars = GUIManager.instance != null ? GUIManager.instance.hudCanvas.transform.Find("PeakCatsBars") : null;
-        if (bars == null) return;
-        foreach (Transform bar in bars)
-            if (bar.gameObject.activeInHierarchy)
-                Out.WriteLine($"  [Bar] at ({bar.position.x:F0}, {bar.position.y:F0}): " + string.Join(" ", bar.GetComponentsInChildren<RectTransform>()
-                    .Where(r => r.GetComponent<UnityEngine.UI.Image>() != null && r.sizeDelta.x > 0.5f).Select(r => $"{r.name} {r.sizeDelta.x:F0}px")));
+        if (bars != null)
+            foreach (Transform bar in bars)
+                if (bar.gameObject.activeInHierarchy)
+                    Out.WriteLine($"  [Bar] at ({bar.position.x:F0}, {bar.position.y:F0}): " + string.Join(" ", bar.GetComponentsInChildren<RectTransform>()
+                        .Where(r => r.GetComponent<UnityEngine.UI.Image>() != null && r.sizeDelta.x > 0.5f).Select(r => $"{r.name} {r.sizeDelta.x:F0}px")));
+        if (Me != null)
+        {
+            CharacterAfflictions you = Me.refs.afflictions;
+            Out.WriteLine($"  [You] stamina {Me.data.currentStamina:F3}" + string.Concat(Enum.GetValues<CharacterAfflictions.STATUSTYPE>()
+                .Where(t => you.GetCurrentStatus(t) != 0f).Select(t => $", {t} {you.GetCurrentStatus(t):F3}")));
+        }
+        foreach (Item item in Item.ALL_ITEMS.Where(i => i != null && i.gameObject.activeInHierarchy))
+            Out.WriteLine($"  [Item] {item.GetItemName()} at {At(item.transform.position)}"
+                + (item.itemState == ItemState.Held && item.holderCharacter != null ? ", held by " + item.holderCharacter.characterName : ""));
+        foreach (MonoBehaviour thing in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+            if (thing is IInteractibleConstant i)
+                Out.WriteLine($"  [Thing] {i.GetName()} at {At(i.Center())}" + (i.IsInteractible(Me) ? ": " + i.GetInteractionText() : ""));
+            else if (thing is Luggage)
+                Out.WriteLine($"  [Thing] {thing.name} at {At(thing.transform.position)}");
+        foreach (UnityHost.OneShot shot in UnityHost.OneShots)
+            Out.WriteLine($"  [Sound] {shot.Clip.name} at {At(shot.Source.transform.position)}, volume {shot.Volume:F2}, pitch {shot.Pitch:F2}");
+        UnityHost.OneShots.Clear();
+        foreach (AudioSource loop in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
+            if (loop.loop && loop.isPlaying)
+                Out.WriteLine($"  [Sound] {loop.clip.name} looping at {At(loop.transform.position)}, volume {loop.volume:F2}, pitch {loop.pitch:F2}");
     }
+
+    static string At(Vector3 p) => FormattableString.Invariant($"({p.x:F1}, {p.y:F1}, {p.z:F1})");
 }

@@ -68,8 +68,8 @@ namespace BepInEx.Configuration
         /// <summary>The value as written in the file (invariant culture; a Vector3 as "x, y, z").</summary>
         internal string GetSerializedValue() => ConfigFile.ToText(BoxedValue);
 
-        /// <summary>Sets the value from its text in the file.</summary>
-        internal void SetSerializedValue(string text) => BoxedValue = ConfigFile.FromText(text, SettingType);
+        /// <summary>Sets the value from its text in the file (as a configuration manager does).</summary>
+        public void SetSerializedValue(string text) => BoxedValue = ConfigFile.FromText(text, SettingType);
     }
 
     public class ConfigEntry<T> : ConfigEntryBase
@@ -121,7 +121,7 @@ namespace BepInEx.Configuration
         /// (the default when the file has none). Writes the file.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            ConfigEntryBase old = entries.FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key);
+            ConfigEntryBase old = this[section, key];
             if (old != null) return (ConfigEntry<T>)old;
 
             ConfigEntry<T> entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -138,6 +138,10 @@ namespace BepInEx.Configuration
             Save();
             return entry;
         }
+
+        /// <summary>The entry bound at section/key; null when none is.</summary>
+        public ConfigEntryBase this[string section, string key] =>
+            entries.FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key);
 
         private void Read()
         {
@@ -203,7 +207,7 @@ namespace BepInEx.Configuration
             if (type.IsEnum) return Enum.Parse(type, text, true);
             if (type == typeof(Vector3))
             {
-                string[] p = text.Split(',');
+                string[] p = text.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 return new Vector3((float)FromText(p[0].Trim(), typeof(float)), (float)FromText(p[1].Trim(), typeof(float)),
                     (float)FromText(p[2].Trim(), typeof(float)));
             }

@@ -86,6 +86,21 @@ public class Item : MonoBehaviourPun
         rig = GetComponent<Rigidbody>();
         if (rig == null) rig = gameObject.AddComponent<Rigidbody>();
         rig.mass = mass;
+        OnPrimaryFinishedCast += Eat;
+    }
+
+    // Eating: when the holder's primary use of an item with Action_Consume finishes, its hunger and status actions act
+    // on the holder, and the item is used up.
+    private void Eat()
+    {
+        Character eater = holderCharacter;
+        if (eater == null || GetComponent<Action_Consume>() == null) return;
+        CharacterAfflictions statuses = eater.refs.afflictions;
+        foreach (Action_RestoreHunger food in GetComponents<Action_RestoreHunger>())
+            statuses.SubtractStatus(CharacterAfflictions.STATUSTYPE.Hunger, food.restorationAmount);
+        foreach (Action_ModifyStatus change in GetComponents<Action_ModifyStatus>())
+            statuses.SetStatus(change.statusType, statuses.GetCurrentStatus(change.statusType) + change.changeAmount, true);
+        StartCoroutine(ConsumeDelayed(false));
     }
 
     protected virtual void OnDestroy()

@@ -220,6 +220,45 @@ public static class PeakHost
         else c.input.useSecondaryIsPressed = held;
     }
 
+    /// <summary>Metres a second of a fully charged throw.</summary>
+    public const float ThrowSpeed = 15f;
+
+    /// <summary>The game's throw of the held item (one that canThrow), charged to strength (0 to 1): it leaves the hand
+    /// along the character's look (DropItemRpc to everyone). Returns false when nothing can be thrown.</summary>
+    public static bool Throw(Character c, float strength)
+    {
+        Item held = c.data.currentItem;
+        if (held == null || !held.UIData.canThrow || c.refs.items.currentSelectedSlot.IsNone) return false;
+        c.refs.items.photonView.RPC("DropItemRpc", RpcTarget.All, strength, c.refs.items.currentSelectedSlot.Value, held.transform.position,
+            c.data.lookDirection * (strength * ThrowSpeed), held.transform.rotation, held.data, false);
+        return true;
+    }
+
+    /// <summary>The held item goes into the backpack the character wears (one is put on when there is none), as the game
+    /// keeps it there: only its slot's prefab and data, in the backpack's first free slot. False when nothing is held or it is full.</summary>
+    public static bool Stash(Character c)
+    {
+        Optionable<byte> selected = c.refs.items.currentSelectedSlot;
+        if (c.data.currentItem == null || selected.IsNone) return false;
+        BackpackSlot back = c.player.backpackSlot;
+        if (back.IsEmpty())
+        {
+            GameObject pack = new GameObject("Backpack");
+            pack.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(pack);
+            back.SetItem(pack.AddComponent<Backpack>(), new ItemInstanceData(Guid.NewGuid()));
+        }
+        if (!back.data.TryGetDataEntry(DataEntryKey.BackpackItems, out BackpackData contents))
+            contents = back.data.RegisterNewEntry<BackpackData>(DataEntryKey.BackpackItems);
+        ItemSlot free = Array.Find(contents.itemSlots, s => s.IsEmpty());
+        if (free == null) return false;
+        ItemSlot slot = c.player.GetItemSlot(selected.Value);
+        free.SetItem(slot.prefab, c.data.currentItem.data);
+        c.player.EmptySlot(selected, false);
+        c.refs.items.EquipSlot(Optionable<byte>.None);
+        return true;
+    }
+
     /// <summary>Interacts for that many seconds with what the character looks at within 3 m (past the item in its own
     /// hands): picks up an item,
     /// opens a Luggage, or runs an IInteractibleConstant (Interact, then Interact_CastFinished when seconds reach its

@@ -56,10 +56,6 @@ namespace UnityEngine
         public float time { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
-        // The last one-shot played through this source and its volume scale (read by the host).
-        internal AudioClip lastOneShot;
-        internal float lastOneShotVolume;
-
         // Playing from Play until Stop; a clip that does not loop also ends when it has run its length.
         public bool isPlaying => playing && (loop || Time.time < endTime);
 
@@ -68,7 +64,6 @@ namespace UnityEngine
             playing = clip != null;
             float speed = Mathf.Abs(pitch) > 0.0001f ? Mathf.Abs(pitch) : 0.0001f;
             endTime = clip != null ? Time.time + Mathf.Max(0f, clip.length - time) / speed : 0f;
-            if (clip != null) UnityHost.LastSound = clip;
         }
 
         public void Stop()
@@ -82,9 +77,7 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
-            lastOneShot = clip;
-            lastOneShotVolume = volumeScale;
-            UnityHost.LastSound = clip;
+            UnityHost.OneShots.Add(new UnityHost.OneShot { Source = this, Clip = clip, Volume = volume * volumeScale, Pitch = pitch });
         }
     }
 }

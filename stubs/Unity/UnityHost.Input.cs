@@ -27,12 +27,16 @@ namespace UnityEngine
         // The controls of the last completed frame, in drawing order.
         public static IReadOnlyList<GuiControl> Controls { get; private set; } = new List<GuiControl>();
 
-        // The last clip played (Play or PlayOneShot) through any AudioSource.
-        public static AudioClip LastSound { get; internal set; }
+        // One clip played once through an AudioSource (PlayOneShot), at the volume (the source's times the scale) and pitch it had.
+        public sealed class OneShot
+        {
+            public AudioSource Source;
+            public AudioClip Clip;
+            public float Volume, Pitch;
+        }
 
-        // The last one-shot played through this source, and its volume scale.
-        public static AudioClip LastOneShot(AudioSource source) => source.lastOneShot;
-        public static float LastOneShotVolume(AudioSource source) => source.lastOneShotVolume;
+        // The one-shots played since the host last cleared the list, oldest first. (Loops: the playing AudioSources.)
+        public static List<OneShot> OneShots { get; } = new List<OneShot>();
 
         public static void SetScreen(int width, int height)
         {
@@ -100,7 +104,7 @@ namespace UnityEngine
             pendingClick = activeClick = pendingType = activeType = null;
             drawing = new List<GuiControl>();
             Controls = new List<GuiControl>();
-            LastSound = null;
+            OneShots.Clear();
             SetScreen(1920, 1080);
             GUI.color = Color.white;
             GUI.matrix = Matrix4x4.identity;

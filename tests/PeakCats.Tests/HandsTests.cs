@@ -41,17 +41,14 @@ public class HandsTests
     static bool Carries(CatBrain c, string what = null) => CatData.TryGetCarried(c.item.data, out Item i, out _) && (what == null || i.GetItemName() == what);
     static Item Drop(string name, Vector3 at) => PhotonNetwork.InstantiateItemRoom(name, at, Quaternion.identity).GetComponent<Item>();
 
-    // Presses the command key, points the mouse at the order on the wheel, and lets go.
+    // Presses the command key, points the mouse at the order where the wheel shows it, and lets go.
     static void Wheel(string order, float holdSeconds = 0f)
     {
-        UnityHost.Press(Plugin.CommandKey.Value);
-        UnityHost.Step();
+        Game.Do("press " + Plugin.CommandKey.Value);
         Game.Wait(holdSeconds);
         UnityHost.GuiControl b = UnityHost.Controls.FirstOrDefault(c => c.Text != null && c.Text.Contains(order));
-        if (b != null) UnityHost.MoveMouse(new Vector2(b.Rect.center.x, Screen.height - b.Rect.center.y));
-        UnityHost.Step();
-        UnityHost.Release(Plugin.CommandKey.Value);
-        UnityHost.Step();
+        if (b != null) Game.Do(FormattableString.Invariant($"mouse {b.Rect.center.x} {Screen.height - b.Rect.center.y}"));
+        Game.Do("release " + Plugin.CommandKey.Value);
     }
 
     // ---- 1.3 feeding
@@ -220,6 +217,13 @@ public class HandsTests
         Plugin.SleepyCatCalms.Value = false;
         Game.Wait(5f);
         Assert.InRange(Game.Me.data.currentStamina, 0.53f, 0.55f);
+
+        UnityHost.OneShots.Clear();
+        play.Do("aim 0 2 6", "throw 0.6", "wait 3");   // thrown asleep: it wakes with a yelp, lands and goes on
+        CatBrain mochi = play.Cats.Single();
+        Assert.Equal("meow_0", UnityHost.OneShots.First().Clip.name);
+        Assert.True(mochi.item.itemState == ItemState.Ground && !mochi.sleeping && mochi.mode != CatMode.Air);
+        Assert.True(mochi.transform.position.z > 3f);
     }
 
     [Fact]
@@ -236,8 +240,7 @@ public class HandsTests
         Assert.True(mochi.vitals.Get(STATUS.Hunger) > hunger + 0.02f);
 
         Vector3 hand = mochi.transform.Find("Hand_R").localPosition;
-        Plugin.HoldPos.Value = new Vector3(0.1f, -0.3f, 0.6f);
-        Plugin.HoldYaw.Value = 90f;
+        play.Do("set Holding.HoldPos 0.1 -0.3 0.6", "set Holding.HoldYaw 90");
         Assert.Equal(new Vector3(0.1f, -0.3f, 0.6f), mochi.item.defaultPos);
         Assert.Equal(new Vector3(0.1f, -0.3f, 0.6f), Plugin.CatPrefab.defaultPos);
         Assert.NotEqual(hand, mochi.transform.Find("Hand_R").localPosition);
@@ -301,31 +304,19 @@ public class HandsTests
         Assert.Contains("Look at some ground to send your cat there.", play.Notices);
         Assert.Equal(CatCommand.None, tiger.command);
 
-        UnityHost.Press(Key.G);
-        play.Do("wait 0.1", "key Escape");
+        play.Do("press G", "wait 0.1", "key Escape");
         Assert.False(CatCommandWheel.IsOpen);
-        UnityHost.Release(Key.G);
-        UnityHost.Step();
+        play.Do("release G");
         Assert.Equal(CatCommand.None, tiger.command);
 
-        UnityHost.PressPad("dpadLeft");
-        Game.Wait(0.1f);
-        Assert.False(CatCommandWheel.IsOpen);
-        Game.Wait(0.2f);
-        Assert.True(CatCommandWheel.IsOpen);
-        UnityHost.SetStick("right", new Vector2(0f, -1f));   // down: Sit
-        UnityHost.Step();
-        UnityHost.ReleasePad("dpadLeft");
-        UnityHost.SetStick("right", Vector2.zero);
-        UnityHost.Step();
+        play.Do("stick right 0 -1", "pad dpadLeft 0.2");   // down: Sit, but D-pad left opens the wheel only after 0.25 s
+        Assert.Equal(CatCommand.None, tiger.command);
+        play.Do("pad dpadLeft 0.3", "stick right 0 0");
         Assert.Equal(CatCommand.Sit, tiger.command);
 
-        Plugin.CommandKey.Value = Key.None;
-        UnityHost.Press(Key.G);
-        UnityHost.Step();
+        play.Do("set Controls.CommandKey None", "press G");
         Assert.False(CatCommandWheel.IsOpen);
-        UnityHost.Release(Key.G);
-        Plugin.CommandKey.Value = Key.K;
+        play.Do("release G", "set Controls.CommandKey K");
         Wheel("Stay");
         Assert.Equal(CatCommand.Stay, tiger.command);
     }
@@ -398,8 +389,7 @@ public class HandsTests
         Game.Wait(4f);
         play.Do("emote A_Scout_Emote_Moonwalk");
         Assert.False(InHand.Emoting);
-        Plugin.CopyEmotes.Value = false;
-        play.Do("emote A_Scout_Emote_Wave");
+        play.Do("set Cats.CopyEmotes false", "emote A_Scout_Emote_Wave");
         Assert.False(InHand.Emoting);
     }
 }

@@ -178,15 +178,11 @@ public class MountainTests
     public void Your_cats_in_hand_at_your_feet_or_in_your_backpack_come_along_to_the_next_scene_and_a_failure_is_logged()
     {
         using var play = new Play();
+        Adopt(2, "Sunny", true);
+        play.Do("stash");   // into the backpack you wear
+        Assert.DoesNotContain(play.Cats, c => c.catName == "Sunny");
         Adopt(0, "Mochi", true);
         Adopt(1, "Pip", false);
-        Adopt(2, "Sunny", false);
-        // Sunny goes into the backpack you wear (the game keeps only its data there).
-        var pack = new ItemInstanceData(Guid.NewGuid());
-        CatBrain sunny = play.Cats.Single(c => c.catName == "Sunny");
-        pack.RegisterNewEntry<BackpackData>(DataEntryKey.BackpackItems).itemSlots[0].SetItem(Plugin.CatPrefab, sunny.item.data);
-        Game.Me.player.backpackSlot.SetItem(new GameObject("Backpack").AddComponent<Backpack>(), pack);
-        UnityEngine.Object.Destroy(sunny.gameObject);
 
         play.Do("scene Level_1", "wait 10");
         Assert.Contains("Your 3 cats came along with you!", play.Notices);
@@ -234,11 +230,7 @@ public class MountainTests
     {
         using var play = new Play();
         CatBrain cat = Adopt(0, "Mochi", false);
-        play.Do("take Yarn Ball");
-        // The game's throw: the ball leaves the hand rolling.
-        CharacterItems hands = Game.Me.refs.items;
-        hands.DropItemRpc(1f, hands.currentSelectedSlot.Value, new Vector3(0f, 0.2f, 2f), new Vector3(0f, 0f, 4f), Quaternion.identity,
-            Game.Me.data.currentItem.data, false);
+        play.Do("take Yarn Ball", "aim 0 1 4", "throw 0.3");
         Item yarn = Item.ALL_ITEMS.Single(i => i is CatToyItem t && t.kind == ToyKind.Yarn && i.itemState == ItemState.Ground);
         for (int i = 0; i < 8 && cat.mode != CatMode.Bat; i++) Game.Wait(0.5f);
         Vector3 landed = yarn.transform.position;

@@ -300,7 +300,6 @@ public class WorldTests
         Game.Wait(0.1f);
         Plugin.Volume.Value = 1f;
         AudioSource voice = cat.GetComponents<AudioSource>().Single(s => !s.loop);
-        Assert.NotNull(UnityHost.LastOneShot(voice));
-        Assert.Equal(0.4f, UnityHost.LastOneShotVolume(voice), 3);
+        Assert.Equal(0.4f, UnityHost.OneShots.Last(s => s.Source == voice).Volume, 3);
     }
 }
