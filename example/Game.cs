@@ -29,6 +29,7 @@ public static class Game
         UnityHost.Reset();
         PhotonHost.Reset();
         PeakHost.Reset();
+        Ascents.isNightCold = true;   // an ascent with cold nights, as PEAK's harder ones
         Paths.ConfigPath = Path.Combine(workDir, "BepInEx", "config");
         Directory.CreateDirectory(Paths.ConfigPath);
 
@@ -68,6 +69,32 @@ public static class Game
         spot.AddComponent<Luggage>();
         foreach (float x in new[] { -1f, 1f }) new GameObject("SpawnPoint").AddComponent<SpawnPoint>().transform.position = new Vector3(x, 0f, -3f);
         new GameObject("ScoutStatue").AddComponent<RespawnChest>().transform.position = new Vector3(-6f, 0f, 6f);
+        // The biome's danger, off to the side: the Shore's water, the Alpine's wind, the Mesa's sun, the Caldera's lava.
+        var at = new Vector3(12f, 0f, -10f);
+        var area = new Bounds(at, new Vector3(8f, 4f, 8f));
+        var danger = new GameObject("Danger_" + seg.biome);
+        danger.transform.SetParent(seg.segmentParent.transform, false);
+        danger.transform.position = at;
+        switch (seg.biome)
+        {
+            case Biome.BiomeType.Shore: danger.AddComponent<WaterZone>().zoneBounds = area; break;
+            case Biome.BiomeType.Alpine:
+                var wind = danger.AddComponent<WindChillZone>();
+                wind.windZoneBounds = area; wind.windActive = true; wind.hasBeenActiveFor = 10f; wind.statusApplicationPerSecond = 0.015f;
+                break;
+            case Biome.BiomeType.Mesa: var sun = danger.AddComponent<HotSun>(); sun.bounds = area; sun.amount = 0.02f; break;
+            case Biome.BiomeType.Volcano:
+                var lake = danger.AddComponent<Lava>();   // the lake: once risen, 0.6 m under the ground
+                lake.bounds = area; lake.heat = 0.01f; lake.height = 2f;
+                danger.transform.position = at + Vector3.down * 100f;
+                var rising = danger.AddComponent<LavaRising>();
+                rising.lava = danger.transform; rising.started = true; rising.speed = 1f; rising.top = -0.6f;
+                var pool = new GameObject("LavaPool").AddComponent<Lava>();   // in its middle, lava up to the ground
+                pool.transform.SetParent(seg.segmentParent.transform, false);
+                pool.transform.position = at;
+                pool.bounds = new Bounds(at, new Vector3(2.5f, 4f, 2.5f)); pool.heat = 0.02f; pool.height = 1f;
+                break;
+        }
 
         if (SingletonAsset<ItemDatabase>.Instance.itemLookup.Count > 0) return;
         Food(MakeItem(0, "Apple"), 0.15f).gameObject.AddComponent<Action_Consume>().OnConsumed = true;

@@ -1,5 +1,5 @@
 // Stand-in for PEAK's level pieces: map segments and biomes, campfires, day and night, luggage, spawn points,
-// the hazards (fog, sun, lava, water, wind), the ascent's settings and HelperFunctions.
+// the hazards (fog, sun, lava, water, wind; rising lava climbs once started), the ascent's settings and HelperFunctions.
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
@@ -157,6 +157,7 @@ public class Lava : MonoBehaviour
     public bool OutsideBounds(Vector3 pos) => !bounds.Contains(pos);
 }
 
+/// <summary>Rising lava: once started, its lava climbs speed metres a second up to top, where the rise has ended.</summary>
 public class LavaRising : MonoBehaviour
 {
     public static List<LavaRising> ALL_LAVA = new List<LavaRising>();
@@ -164,10 +165,20 @@ public class LavaRising : MonoBehaviour
     public Transform lava;
     public bool started;
     public bool ended;
+    public float speed;
+    public float top;
 
     private void Awake()
     {
         ALL_LAVA.Add(this);
+    }
+
+    private void Update()
+    {
+        if (!started || ended || lava == null) return;
+        Vector3 p = lava.position;
+        lava.position = new Vector3(p.x, Mathf.Min(top, p.y + speed * Time.deltaTime), p.z);
+        ended = lava.position.y >= top;
     }
 
     private void OnDestroy()

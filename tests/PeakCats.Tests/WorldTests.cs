@@ -111,15 +111,16 @@ public class WorldTests
     // ---- 1.11 needs, vitals, hazards
 
     [Fact]
-    public void A_cat_gets_hungry_cold_at_night_hurt_by_a_hard_landing_and_passes_out_at_a_full_bar()
+    public void A_cat_gets_hungry_cold_at_night_until_by_a_lit_fire_hurt_by_a_hard_landing_and_passes_out_at_a_full_bar()
     {
         using var play = new Play();
-        Ascents.isNightCold = true;   // an ascent with cold nights
         CatBrain cat = Spawn(play, 0, "Mochi");
         float hunger = cat.vitals.Get(STATUS.Hunger);
-        play.Do("night", "wait 30");
+        play.Do("night", "wait 20");   // the game's ascent has cold nights
         Assert.True(cat.vitals.Get(STATUS.Hunger) > hunger);
         Assert.True(cat.vitals.Get(STATUS.Cold) > 0f);
+        play.Do("walk 7 6", "light", "wait 10");
+        Assert.Equal(0f, cat.vitals.Get(STATUS.Cold));
 
         play.Do("day");
         cat.transform.position += Vector3.up * 12f;
@@ -136,7 +137,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void With_CatNeeds_off_a_cat_neither_hungers_nor_passes_out_and_its_vitals_reach_the_others()
+    public void With_CatNeeds_off_a_cat_neither_hungers_chills_nor_passes_out_but_feels_its_load_and_its_vitals_reach_the_others()
     {
         using var play = new Play();
         CatBrain cat = Spawn(play, 0, "Mochi");
@@ -144,10 +145,14 @@ public class WorldTests
         try
         {
             float hunger = cat.vitals.Get(STATUS.Hunger);
-            Game.Wait(30f);
+            Vector3 at = cat.transform.position + Vector3.up * 0.2f;
+            play.Do("take Compass", FormattableString.Invariant($"aim {at.x} {at.y} {at.z}"), "wait 0.1", "use secondary 1.5");
+            play.Do("night", "walk 12 -10", "wait 6", "walk 12 -3", "wait 20");   // a cold night, in and out of the water
             cat.vitals.Add(STATUS.Cold, 1f);
             Game.Wait(1f);
             Assert.Equal(hunger, cat.vitals.Get(STATUS.Hunger));
+            Assert.Equal(0f, cat.vitals.Get(STATUS.Cold));
+            Assert.Equal(0.025f, cat.vitals.Get(STATUS.Weight), 3);   // the Compass it carries (weight 1)
             Assert.False(cat.passedOut);
         }
         finally { Plugin.CatNeeds.Value = true; }
@@ -160,6 +165,59 @@ public class WorldTests
         PhotonHost.DeliverRpc(bob, cat.photonView, "RPC_Vitals", sent);
         Assert.Equal(1f, cat.vitals.Get(STATUS.Hunger));
         Assert.True(cat.passedOut);
+    }
+
+    // Waits a tenth of a second at a time, at most that long, until the condition holds.
+    static bool Until(Func<bool> holds, float seconds)
+    {
+        for (float t = 0f; t < seconds && !holds(); t += 0.1f) Game.Wait(0.1f);
+        return holds();
+    }
+
+    [Fact]
+    public void Each_levels_danger_reaches_a_cat_the_Shores_water_the_Alpine_wind_the_Mesa_sun_and_the_Calderas_lava()
+    {
+        using var play = new Play();
+        Plugin.DebugLogging.Value = true;
+        CatBrain cat = Spawn(play, 0, "Mochi");
+        play.Do("walk 12 -10");   // into the Shore's water: the cat trots out of it, slowed
+        Assert.True(Until(() => cat.inWater && cat.mode == CatMode.Trot, 15f));
+        Game.Wait(0.5f);
+        Vector3 v = cat.GetComponent<Rigidbody>().linearVelocity;
+        Assert.InRange(new Vector3(v.x, 0f, v.z).magnitude, 0.8f, 1.2f);   // a 1.5 m/s trot, at 0.7
+        play.Do("walk 12 -3", "wait 4");
+        Assert.Contains(play.Log, l => l.Contains("'Mochi' -> Groom for 3.5s"));
+        Assert.True(cat.vitals.Get(STATUS.Cold) > 0.02f, "no Cold hit on leaving the water");
+
+        play.Do("scene Level_2", "wait 8");   // the cat comes along
+        cat = play.Cats.Single(c => c.catName == "Mochi");
+        float cold = cat.vitals.Get(STATUS.Cold);
+        play.Do("walk 12 -10", "wait 10");   // into the Alpine's wind
+        Assert.True(cat.vitals.Get(STATUS.Cold) > cold + 0.05f);
+
+        play.Do("scene Level_3", "wait 8");
+        cat = play.Cats.Single(c => c.catName == "Mochi");
+        play.Do("walk 12 -10", "wait 15");   // under the Mesa's sun
+        Assert.True(cat.vitals.Get(STATUS.Hot) > 0.1f);
+
+        play.Do("scene Level_4", "wait 8");   // the Caldera: its lava rises from far down
+        cat = play.Cats.Single(c => c.catName == "Mochi");
+        play.Do("walk 5 5", "light", "night", "wait 40");
+        Assert.True(cat.sleeping, "no nap by the fire");
+        Assert.True(Until(() => !cat.sleeping, 60f), "slept on as the lava rose");
+        Assert.True(cat.nearLava);
+
+        Vector3 lava = new Vector3(12f, 0f, -10f);
+        play.Do("day", "wait 25", "walk 10 -13");   // beside it, once risen
+        Assert.True(Until(() => cat.mode == CatMode.Trot, 8f));
+        float near = Dist(cat, lava);
+        Game.Wait(1f);
+        Assert.True(Dist(cat, lava) > near + 0.5f, "did not flee the lava");
+
+        play.Do("walk 14 -8", "wait 3");   // across its pool: the cat following is burnt and leaps out
+        Assert.Contains(play.Log, l => l.Contains("Cat 'Mochi' touched lava - leaps out"));
+        Assert.True(cat.vitals.Get(STATUS.Injury) > 0.2f && cat.vitals.Get(STATUS.Hot) > 0.2f);
+        Assert.True(Dist(cat, lava) > 2f);
     }
 
     // ---- 1.12 HUD bars
