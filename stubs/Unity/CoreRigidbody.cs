@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine's Rigidbody, ForceMode, Collision, ContactPoint, Joint and FixedJoint, with a plain physics
 // step: a body that is not kinematic falls, moves by its velocity and rests on the top of the collider under it
-// (OnCollisionEnter on landing, OnCollisionStay while resting) and turns by its angular velocity; no collision torques.
+// (OnCollisionEnter on landing, OnCollisionStay while resting), is stopped by the side of a collider it runs into (one on
+// no body or a kinematic one: pushed out of its box the shortest way sideways, the velocity into that face taken away;
+// OnCollisionEnter on first touch, OnCollisionStay while touching) and turns by its angular velocity; no collision torques.
 using System;
 using System.Collections.Generic;
 
@@ -48,6 +50,7 @@ namespace UnityEngine
         [NonSerialized] private Vector3 m_Acceleration;   // from Force/Acceleration, used up by the next step
         [NonSerialized] private Collider m_Ground;
         [NonSerialized] private bool m_Sleeping;
+        [NonSerialized] private List<Collider> m_Sides = new List<Collider>();   // touched from the side last step
 
         public Vector3 linearVelocity
         {
@@ -125,6 +128,7 @@ namespace UnityEngine
             transform.position = pos + m_Velocity * dt;
             if (angularVelocity != Vector3.zero)
                 transform.rotation = Quaternion.AngleAxis(angularVelocity.magnitude * dt * Mathf.Rad2Deg, angularVelocity.normalized) * transform.rotation;
+            Sides(ground);
             m_Sleeping = ground != null && m_Velocity.sqrMagnitude < 0.0025f && m_Acceleration == Vector3.zero;
             if (ground != null) Tell("OnCollisionStay", ground, Vector3.zero, hit);
         }
@@ -141,6 +145,36 @@ namespace UnityEngine
             m_Velocity = flat.magnitude <= slow ? Vector3.zero : flat - flat.normalized * slow;
             if (m_Ground != ground) Tell("OnCollisionEnter", ground, relative, hit);
             m_Ground = ground;
+        }
+
+        // Out of the box of every collider (on no body or a kinematic one) it runs into from the side, that is where the way out
+        // sideways is shorter than up onto its top; touching it within 1 cm of that face.
+        private void Sides(Collider ground)
+        {
+            var touching = new List<Collider>();
+            if (detectCollisions && Footprint(out Bounds body, out _))
+                foreach (Collider c in Collider.s_All.ToArray())
+                {
+                    Rigidbody other = c.attachedRigidbody;
+                    if (c == ground || !c.CoreActive || c.isTrigger || other == this || (other != null && (!other.isKinematic || !other.detectCollisions))
+                        || IgnoresAll(c)) continue;
+                    Bounds box = c.bounds;
+                    Vector3 plus = box.max - body.min, minus = body.max - box.min, depth = Vector3.Min(plus, minus);   // the way out either side
+                    float side = Mathf.Min(depth.x, depth.z);
+                    if (depth.y <= 0f || side < -0.01f || side >= plus.y) continue;   // apart, or its way out is up onto the top
+                    Vector3 n = depth.x < depth.z ? new Vector3(plus.x < minus.x ? 1f : -1f, 0f, 0f) : new Vector3(0f, 0f, plus.z < minus.z ? 1f : -1f);
+                    float into = Vector3.Dot(m_Velocity, n);
+                    if (side > 0f && into >= 0f) continue;
+                    Vector3 relative = -m_Velocity;
+                    transform.position += n * Mathf.Max(0f, side);
+                    body.center += n * Mathf.Max(0f, side);
+                    if (into < 0f) m_Velocity -= n * into;
+                    var hit = new RaycastHit { m_Collider = c, m_Point = c.CoreClosestPoint(body.center), m_Normal = n };
+                    if (!m_Sides.Contains(c)) Tell("OnCollisionEnter", c, relative, hit);
+                    Tell("OnCollisionStay", c, relative, hit);
+                    touching.Add(c);
+                }
+            m_Sides = touching;
         }
 
         private void Tell(string message, Collider with, Vector3 relative, RaycastHit hit)
