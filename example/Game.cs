@@ -49,7 +49,7 @@ public static class Game
         UnityHost.Step();
     }
 
-    /// <summary>A level scene: ground, PEAK's systems and HUD, one map segment (of the level's biome) with its campfire and a luggage
+    /// <summary>A level scene: ground, a rock beside the start, PEAK's systems and HUD, one map segment (of the level's biome) with its campfire and a luggage
     /// spot beside it, two spawn points, the scout statue, and a few of PEAK's items in the item database.</summary>
     static void BuildLevel(string scene)
     {
@@ -57,6 +57,9 @@ public static class Game
         var ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("Terrain") };
         ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
         ground.transform.position = new Vector3(0f, -0.5f, 0f);
+        var rock = new GameObject("Rock") { layer = LayerMask.NameToLayer("Terrain") };   // beside the start, 8 m high
+        rock.AddComponent<BoxCollider>().size = new Vector3(4f, 8f, 4f);
+        rock.transform.position = new Vector3(-6f, 4f, -6f);
         PeakHost.BuildGameSystems();
         // Level_N's segment is the Nth biome (Level_0 the Shore, Level_1 the Tropics, Level_2 the Alpine...).
         int.TryParse(scene.Substring("Level_".Length), out int n);
@@ -150,13 +153,16 @@ public static class Game
         return true;
     }
 
-    // Walks at 4 m/s, frame by frame.
+    // Walks at 4 m/s, frame by frame, standing on whatever ground is under you (on top of the rock once over it).
     static void Walk(Vector3 to)
     {
-        while ((to - Me.transform.position).magnitude > 0.05f)
+        Vector3 d;
+        while ((d = new Vector3(to.x - Me.transform.position.x, 0f, to.z - Me.transform.position.z)).magnitude > 0.05f)
         {
-            Vector3 d = to - Me.transform.position;
-            Me.transform.position += d.normalized * Mathf.Min(d.magnitude, 4f * UnityHost.FrameTime);
+            Vector3 at = Me.transform.position + d.normalized * Mathf.Min(d.magnitude, 4f * UnityHost.FrameTime);
+            if (Physics.Raycast(at + Vector3.up * 100f, Vector3.down, out RaycastHit ground, 200f, LayerMask.GetMask("Terrain"), QueryTriggerInteraction.Ignore))
+                at.y = ground.point.y;
+            Me.transform.position = at;
             UnityHost.Step();
         }
     }
