@@ -108,6 +108,25 @@ public class WorldTests
         Assert.True(Dist(cat, Game.Me.transform.position) > 60f);
     }
 
+    [Fact]
+    public void Cats_climb_the_rock_after_you_and_follow_on_top_and_one_whose_stamina_is_spent_lets_go()
+    {
+        using var play = new Play();
+        Plugin.DebugLogging.Value = true;
+        CatBrain mochi = Spawn(play, 0, "Mochi"), tiger = Spawn(play, 2, "Tiger");
+        play.Do("walk -3 -3", "wait 2", "walk -6 -6");
+        Assert.Equal(8f, Game.Me.transform.position.y, 3);   // up on the rock
+        for (int i = 0; i < 40 && !(tiger.climbing && tiger.transform.position.y > 1f); i++) Game.Wait(0.25f);
+        Assert.True(tiger.climbing, "Tiger did not climb");
+        tiger.vitals.Add(STATUS.Hunger, 0.97f);   // its bars fill: the stamina left is spent on the wall
+        play.Do("wait 8", "walk -7 -7", "wait 4");
+
+        Assert.Contains(play.Log, l => l.Contains($"Cat {mochi.photonView.ViewID} starts climbing"));
+        Assert.True(mochi.transform.position.y > 7.5f && Dist(mochi, Game.Me.transform.position) < 2.5f, "Mochi is not with you on top");
+        Assert.Contains(play.Log, l => l.Contains($"Cat {tiger.photonView.ViewID} completely out of stamina - lets go"));
+        Assert.True(tiger.transform.position.y < 0.5f, "Tiger did not fall");
+    }
+
     // ---- 1.11 needs, vitals, hazards
 
     [Fact]
@@ -121,10 +140,23 @@ public class WorldTests
         Assert.True(cat.vitals.Get(STATUS.Hunger) > hunger);
         Assert.True(cat.vitals.Get(STATUS.Cold) > 0f);
 
-        play.Do("day");
-        cat.transform.position += Vector3.up * 12f;
-        Game.Wait(3f);
-        Assert.True(cat.vitals.Get(STATUS.Injury) > 0f, "no fall damage");
+        // Let go of from your arms (the game's drop, where you hold it): a short drop does no harm; off the top of the rock
+        // it lands hurt, with an Injury part on its bar.
+        Plugin.DebugLogging.Value = true;
+        CharacterItems hands = Game.Me.refs.items;
+        foreach (bool offTheRock in new[] { false, true })
+        {
+            play.Do("day", FormattableString.Invariant($"aim {cat.transform.position.x} 0.2 {cat.transform.position.z}"), "interact 0.5",
+                offTheRock ? "walk -4.3 -6" : "wait 0", "aim -2 9 -6");   // on the rock's edge, looking out over it
+            Item held = Game.Me.data.currentItem;
+            hands.DropItemRpc(0f, hands.currentSelectedSlot.Value, held.transform.position, Vector3.zero, held.transform.rotation, held.data, false);
+            Game.Wait(3f);
+            cat = play.Cats.Single();
+            Assert.Equal(offTheRock, cat.vitals.Get(STATUS.Injury) > 0f);
+        }
+        play.Do("screen");
+        Assert.Contains(play.Log, l => l.Contains("Cat 'Mochi' fall damage"));
+        Assert.Contains("Cat_Injury", play.Out.ToString());
 
         cat.vitals.Add(STATUS.Hunger, 1f);
         Game.Wait(1f);
