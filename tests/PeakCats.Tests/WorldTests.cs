@@ -141,16 +141,13 @@ public class WorldTests
         play.Do("walk 7 6", "light", "wait 10");
         Assert.Equal(0f, cat.vitals.Get(STATUS.Cold));
 
-        // Let go of from your arms (the game's drop, where you hold it): a short drop does no harm; off the top of the rock
-        // it lands hurt, with an Injury part on its bar.
+        // Thrown lightly from your arms: a short drop does no harm; off the top of the rock it lands hurt, with an Injury
+        // part on its bar.
         Plugin.DebugLogging.Value = true;
-        CharacterItems hands = Game.Me.refs.items;
         foreach (bool offTheRock in new[] { false, true })
         {
             play.Do("day", FormattableString.Invariant($"aim {cat.transform.position.x} 0.2 {cat.transform.position.z}"), "interact 0.5",
-                offTheRock ? "walk -4.3 -6" : "wait 0", "aim -2 9 -6");   // on the rock's edge, looking out over it
-            Item held = Game.Me.data.currentItem;
-            hands.DropItemRpc(0f, hands.currentSelectedSlot.Value, held.transform.position, Vector3.zero, held.transform.rotation, held.data, false);
+                offTheRock ? "walk -4.3 -6" : "wait 0", "aim -2 9 -6", "throw 0.1");   // on the rock's edge, looking out over it
             Game.Wait(3f);
             cat = play.Cats.Single();
             Assert.Equal(offTheRock, cat.vitals.Get(STATUS.Injury) > 0f);
