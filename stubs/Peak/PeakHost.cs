@@ -221,7 +221,7 @@ public static class PeakHost
     }
 
     /// <summary>Interacts for that many seconds with what the character looks at within 3 m (past the item in its own
-    /// hands): picks up an item,
+    /// hands and anything it cannot interact with): picks up an item,
     /// opens a Luggage, or runs an IInteractibleConstant (Interact, then Interact_CastFinished when seconds reach its
     /// interact time, else CancelCast, then ReleaseInteract). Returns what it interacted with, or null.</summary>
     public static Component Interact(Character c, float seconds)
@@ -237,7 +237,7 @@ public static class PeakHost
             if (Item.TryGetItemFromCollider(collider, out Item item))
             {
                 if (item.itemState == ItemState.Held && item.holderCharacter == c) continue;   // the item in your own hands
-                if (!item.IsInteractible(c)) return null;
+                if (!item.IsInteractible(c)) continue;
                 item.RequestPickup(c.photonView);
                 return item;
             }
@@ -252,7 +252,7 @@ public static class PeakHost
                 foreach (MonoBehaviour behaviour in t.GetComponents<MonoBehaviour>())
                 {
                     if (!(behaviour is IInteractibleConstant target)) continue;
-                    if (!target.IsInteractible(c)) return null;
+                    if (!target.IsInteractible(c)) continue;
                     target.Interact(c);
                     if (seconds >= target.GetInteractTime(c)) target.Interact_CastFinished(c);
                     else target.CancelCast(c);
@@ -260,7 +260,6 @@ public static class PeakHost
                     return behaviour;
                 }
             }
-            return null;
         }
         return null;
     }

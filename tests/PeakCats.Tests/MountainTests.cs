@@ -250,7 +250,7 @@ public class MountainTests
     // ---- 1.23 Feline Luggage
 
     [Fact]
-    public void A_Feline_Luggage_at_each_camp_and_the_crash_site_opens_to_two_different_toys_and_a_new_level_places_them_again()
+    public void A_Feline_Luggage_at_each_camp_and_the_crash_site_opens_to_two_different_toys_to_take_out_and_use_and_a_new_level_places_them_again()
     {
         using var play = new Play();
         int level1 = play.Log.Count;
@@ -265,12 +265,23 @@ public class MountainTests
         Aim(play, crash.transform.position + Vector3.up * 0.15f);
         play.Do("interact 0.5");
         Assert.True(crash.IsInteractible(Game.Me));   // too short a hold: still shut
+        UnityEngine.Random.InitState(2);   // the loot's dice: a treat among it
         play.Do("interact 1.5", "wait 1");
         Assert.False(crash.IsInteractible(Game.Me));
         var loot = Item.ALL_ITEMS.OfType<CatToyItem>().Where(t => t.itemState == ItemState.Ground && Vector3.Distance(t.transform.position, crash.transform.position) < 0.6f).ToList();
         Assert.Equal(2, loot.Count);
         Assert.NotEqual(loot[0].kind, loot[1].kind);
         Assert.All(loot, t => Assert.True(t.rig.isKinematic));
+        // Taken out past the open box's walls, and fed to a cat (the toys' uses are 1.22's tests).
+        CatToyItem treat = loot.Single(t => t.kind == ToyKind.Treat);
+        Aim(play, treat.transform.position);
+        play.Do("interact 0.5");
+        Assert.Equal(ToyKind.Treat, Assert.IsType<CatToyItem>(Game.Me.data.currentItem).kind);
+        play.Do("aim 0 0 0");   // away from the box: the cat comes where you look
+        CatBrain cat = Adopt(0, "Mochi", false);
+        Aim(play, cat.transform.position + Vector3.up * 0.15f);
+        play.Do("use secondary 2");
+        Assert.Equal(CatMode.Eat, cat.mode);
 
         int level2 = play.Log.Count;
         play.Do("scene Level_2", "wait 14");
