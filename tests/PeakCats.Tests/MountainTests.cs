@@ -265,7 +265,7 @@ public class MountainTests
         Aim(play, crash.transform.position + Vector3.up * 0.15f);
         play.Do("interact 0.5");
         Assert.True(crash.IsInteractible(Game.Me));   // too short a hold: still shut
-        UnityEngine.Random.InitState(2);   // the loot's dice: a treat among it
+        UnityEngine.Random.InitState(0);   // the loot's dice: a treat and a yarn ball
         play.Do("interact 1.5", "wait 1");
         Assert.False(crash.IsInteractible(Game.Me));
         var loot = Item.ALL_ITEMS.OfType<CatToyItem>().Where(t => t.itemState == ItemState.Ground && Vector3.Distance(t.transform.position, crash.transform.position) < 0.6f).ToList();
@@ -273,11 +273,13 @@ public class MountainTests
         Assert.NotEqual(loot[0].kind, loot[1].kind);
         Assert.All(loot, t => Assert.True(t.rig.isKinematic));
         // Taken out past the open box's walls, and fed to a cat (the toys' uses are 1.22's tests).
-        CatToyItem treat = loot.Single(t => t.kind == ToyKind.Treat);
+        CatToyItem treat = loot.Single(t => t.kind == ToyKind.Treat), other = loot.Single(t => t != treat);
+        Vector3 side = (treat.transform.position - other.transform.position).normalized;
+        Walk(play, treat.transform.position + side * 0.5f);   // beside the treat, the other toy behind it
         Aim(play, treat.transform.position);
         play.Do("interact 0.5");
         Assert.Equal(ToyKind.Treat, Assert.IsType<CatToyItem>(Game.Me.data.currentItem).kind);
-        play.Do("aim 0 0 0");   // away from the box: the cat comes where you look
+        Aim(play, Game.Me.transform.position + side * 2f);   // away from the box: the cat comes where you look
         CatBrain cat = Adopt(0, "Mochi", false);
         Aim(play, cat.transform.position + Vector3.up * 0.15f);
         play.Do("use secondary 2");
