@@ -132,14 +132,17 @@ internal class CatPanel : MonoBehaviour
         clanName = GUI.TextField(new Rect(x, y, 260f * s, 30f * s), clanName ?? cur.name, CatData.MaxName);
         if (GUI.Button(new Rect(x + 270f * s, y, 140f * s, 30f * s), "Rename")) CatClan.Rename(clanType, clanName);
         y += 40f * s;
-        if (GUI.Button(new Rect(x, y, 260f * s, 30f * s), "Change age")) CatClan.CycleAge(clanType);
+        // A Clan cat out with you saves its own age, collar and markings over these.
+        bool home = CatNet.ClanCatOut(clanType) == null && !CatNet.ClanCatCarried(clanType);
+        if (!home) GUI.Label(new Rect(x, y, w, 30f * s), CatClan.ShownName(cur) + " is out with you.", label);
+        if (home && GUI.Button(new Rect(x, y, 260f * s, 30f * s), "Change age")) CatClan.CycleAge(clanType);
         y += 40f * s;
-        if (GUI.Button(new Rect(x, y, 260f * s, 30f * s), "Collar: " + CatCollars.Get(cur.collar).Name))
+        if (home && GUI.Button(new Rect(x, y, 260f * s, 30f * s), "Collar: " + CatCollars.Get(cur.collar).Name))
             CatClan.SetCollar(clanType, (cur.collar + 1) % CatCollars.All.Length);
         y += 40f * s;
-        if (GUI.Button(new Rect(x, y, 260f * s, 30f * s), "Reset markings")) CatClan.ResetMarkings(clanType);
+        if (home && GUI.Button(new Rect(x, y, 260f * s, 30f * s), "Reset markings")) CatClan.ResetMarkings(clanType);
         y += 40f * s;
-        if (GUI.Button(new Rect(x, y, 260f * s, 30f * s), "Reset to a new kit")) { CatClan.Reset(clanType); clanName = null; }
+        if (home && GUI.Button(new Rect(x, y, 260f * s, 30f * s), "Reset to a new kit")) { CatClan.Reset(clanType); clanName = null; }
         y += 50f * s;
         if (GUI.Button(new Rect(x, y, 260f * s, 36f * s), "Call " + CatClan.ShownName(cur))) CatNet.RequestClanSpawn(clanType);
     }

@@ -57,11 +57,16 @@ public class ClanTests
     }
 
     [Fact]
-    public void The_Clan_record_is_edited_from_the_panel_and_saved()
+    public void The_Clan_record_is_edited_from_the_panel_and_saved_while_the_cat_is_at_home()
     {
         using var play = new Play();
         CatClan.Reset(3);
-        play.Do("key J", "click Clan", "click Patch", "type", "click Rename");   // a blank name is ignored
+        play.Do("key J", "click Clan", "click Call Snow", "wait 1");   // out with you, Snow saves its own looks
+        string snow = Screen(play);
+        Assert.Contains("[Label] Snow is out with you.", snow);
+        Assert.All(new[] { "Change age", "Collar: ", "Reset markings", "Reset to a new kit" }, b => Assert.DoesNotContain(b, snow));
+
+        play.Do("click Patch", "type", "click Rename");   // a blank name is ignored
         Assert.StartsWith("3\tUGF0Y2g=\t0\t1\t", ClanLine(play, 3));
 
         play.Do("type Dapple", "click Rename", "click Change age", "click Collar: ");
@@ -74,6 +79,10 @@ public class ClanTests
         Assert.Contains("\t0,0,0,0\t", ClanLine(play, 3));
         play.Do("click Reset to a new kit");
         Assert.StartsWith("3\tUGF0Y2g=\t0\t1\t", ClanLine(play, 3));
+        play.Do("click Change age", "click Collar: ", "wait 1", "click Call Patch", "wait 1");   // past the host's 2 s spawn guard
+        CatBrain patch = play.Cats.Single(c => c.typeId == 3);
+        Assert.Equal(0.46f, patch.age, 2);
+        Assert.Equal(2, CatData.Collar(patch.item.data));
     }
 
     [Fact]
