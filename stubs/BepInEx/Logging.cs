@@ -19,7 +19,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
         public void LogDebug(object data) => Write("Debug", data);
-        public void LogMessage(object data) => Write("Message", data);
 
         private void Write(string level, object data)
         {

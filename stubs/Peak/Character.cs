@@ -280,16 +280,13 @@ public class CharacterAfflictions : MonoBehaviour
     }
 }
 
-/// <summary>The character's animations: records the emote it plays.</summary>
+/// <summary>The character's animations: the emote RPC (nothing is animated).</summary>
 public class CharacterAnimations : MonoBehaviour
 {
-    public string lastEmote;
-
     [PunRPC]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void RPCA_PlayRemove(string emoteName)
     {
-        lastEmote = emoteName;
     }
 }
 

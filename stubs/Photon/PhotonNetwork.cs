@@ -123,7 +123,7 @@ namespace Photon.Pun
         internal static void InvokeRpc(PhotonView view, string methodName, object[] parameters, Player sender)
         {
             object[] args = parameters ?? new object[0];
-            PhotonMessageInfo info = new PhotonMessageInfo(sender, Time.time, view);
+            PhotonMessageInfo info = new PhotonMessageInfo(sender, view);
             bool found = false;
             foreach (MonoBehaviour component in view.GetComponents<MonoBehaviour>())
             {

@@ -34,12 +34,10 @@ namespace Photon.Pun
     {
         public readonly Player Sender;
         public readonly PhotonView photonView;
-        public readonly double SentServerTime;
 
-        public PhotonMessageInfo(Player sender, double sentServerTime, PhotonView view)
+        public PhotonMessageInfo(Player sender, PhotonView view)
         {
             Sender = sender;
-            SentServerTime = sentServerTime;
             photonView = view;
         }
     }

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine's small pieces: HideFlags, FindObjectsSortMode, PrimitiveType, Resources (what the host
-// put there with UnityHost.SetResource) and Debug (printed to the console; exceptions go to UnityHost.Exceptions).
+// Stand-in for UnityEngine's small pieces: HideFlags, FindObjectsSortMode, PrimitiveType, Resources (none are there)
+// and Debug (printed to the console; exceptions go to UnityHost.Exceptions).
 using System;
 
 namespace UnityEngine
@@ -24,8 +24,7 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static T Load<T>(string path) where T : Object =>
-            UnityHost.s_Resources.TryGetValue(path, out Object o) ? o as T : null;
+        public static T Load<T>(string path) where T : Object => null;
     }
 
     public static class Debug

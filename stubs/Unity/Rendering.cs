@@ -153,10 +153,7 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => textures[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) => tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => tags.TryGetValue(tag, out var v) ? v : "";
     }
 
     public class MaterialPropertyBlock
@@ -164,7 +161,6 @@ namespace UnityEngine
         internal Dictionary<string, float> floats = new Dictionary<string, float>();
 
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -185,7 +181,6 @@ namespace UnityEngine
         private static Texture2D white;
         private Color[] pixels;
 
-        public TextureFormat format { get; private set; }
         // How many times Apply was called: the host can see that the pixels were uploaded.
         internal int applied;
 
@@ -195,7 +190,6 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
             pixels = new Color[width * height];
         }
 
@@ -225,7 +219,6 @@ namespace UnityEngine
         }
 
         public Color GetPixel(int x, int y) => pixels[Wrap(y, height) * width + Wrap(x, width)];
-        public void SetPixel(int x, int y, Color color) => pixels[Wrap(y, height) * width + Wrap(x, width)] = color;
 
         public void Apply() => applied++;
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) => applied++;
@@ -325,12 +318,6 @@ namespace UnityEngine
         {
             block = new MaterialPropertyBlock();
             foreach (var kv in properties.floats) block.floats[kv.Key] = kv.Value;
-        }
-
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            dest.floats.Clear();
-            if (block != null) foreach (var kv in block.floats) dest.floats[kv.Key] = kv.Value;
         }
 
         // World bounds: the local bounds (the mesh's, for most renderers) carried through the transform.

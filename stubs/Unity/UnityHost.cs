@@ -1,4 +1,4 @@
-// Host-only side of the Unity stand-in: the frame loop (Step, Run), loading a scene, Resources content, the exceptions
+// Host-only side of the Unity stand-in: the frame loop (Step, Run), loading a scene, the exceptions
 // that messages threw, and Reset for starting a fresh world. Input and IMGUI are in UnityHost.Input.cs.
 using System;
 using System.Collections.Generic;
@@ -14,8 +14,6 @@ namespace UnityEngine
         // Hooks for the other stand-in parts: at the start of a frame, before OnGUI, at the end of a frame
         // (before the destroys), and in Reset. (No initializers: another part may add to them while statics start.)
         internal static Action FrameStart, GuiStart, FrameEnd, OnReset;
-
-        internal static readonly Dictionary<string, Object> s_Resources = new Dictionary<string, Object>();
 
         // Exceptions thrown by messages, coroutines and callbacks; each is also printed to standard error.
         public static List<Exception> Exceptions { get; } = new List<Exception>();
@@ -66,12 +64,9 @@ namespace UnityEngine
         // sceneLoaded and activeSceneChanged.
         public static void LoadScene(string name) => SceneManager.LoadScene(name);
 
-        // What Resources.Load<T>(path) returns.
-        public static void SetResource(string path, Object obj) => s_Resources[path] = obj;
-
         // A fresh world: every object destroyed (DontDestroyOnLoad ones too, with OnDisable/OnDestroy), a new
-        // "Untitled" scene without listeners, the clock still running, Random seeded with 0, no colliders, bodies, coroutines,
-        // resources or exceptions; then the other parts' resets.
+        // "Untitled" scene without listeners, the clock still running, Random seeded with 0, no colliders, bodies, coroutines
+        // or exceptions; then the other parts' resets.
         public static void Reset()
         {
             foreach (GameObject go in GameObject.s_All.ToArray())
@@ -87,7 +82,6 @@ namespace UnityEngine
             SceneManager.CoreReset();
             Time.CoreReset();
             Random.InitState(0);
-            s_Resources.Clear();
             Exceptions.Clear();
             ResetInput();
             OnReset?.Invoke();

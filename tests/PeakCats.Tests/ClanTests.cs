@@ -131,7 +131,7 @@ public class ClanTests
         Assert.Equal("Twolegs reach Highstones", CatWarrior.Speak(CatWarrior.Speak("people reach the Peak")));
         Assert.Equal("Frostpaw", CatClan.ShownName(new CatClan.Member { type = 9, name = "Frost", age = 0.5f }));
 
-        CatWarrior.Names.Value = false;
+        play.Do("click Settings", "click Warrior names", "key J");
         Assert.Equal("Frost", CatClan.ShownName(CatClan.Get(9)));
     }
 
@@ -256,7 +256,10 @@ public class ClanTests
     {
         using var play = new Play();
         AdoptAtFeet(play, "Mochi Snowball", "Tig Shadow", "Ginny Marmalade");
-        play.Do("summit");
+        play.Do("key J", "click Settings");
+        Assert.Contains(UnityHost.Controls, c => c.Text == "Take 3 cats to the Peak together to earn the [Warrior] prefix.");
+        Assert.DoesNotContain(UnityHost.Controls, c => c.Text == "Sky");
+        play.Do("key J", "summit");
 
         Assert.Contains("You brought 3 cats to the Peak! All 30 cat customizations and the [Warrior] prefix are yours!", play.Notices);
         Assert.Contains("BestSummit = 3", Saved(play, "progress.cfg"));

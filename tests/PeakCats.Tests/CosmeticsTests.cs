@@ -33,7 +33,8 @@ public class CosmeticsTests
     {
         using var play = new Play();
         CatAccount.RecordSummit(2);
-        play.Do("key J");
+        play.Do("key J", "click Dress");
+        Assert.True(PanelTests.Shows("Hold one of your cats to dress it."));
         CatBrain cat = Adopt(play, "Wisp", "Smokey");
         play.Do("click Dress", "click Little Wings", "click Heart Trail");
         Game.Wait(0.5f);

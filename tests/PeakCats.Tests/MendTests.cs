@@ -4,28 +4,9 @@ using PeakCats;
 using UnityEngine;
 using Xunit;
 
-// Issue 7: the three mends in place (GAPS.md 2), each through the code that uses it.
+// Issue 7: the mends in place (GAPS.md 2), each through the code that uses it (the luggage loot is MountainTests').
 public class MendTests
 {
-    [Fact]
-    public void Feline_Luggage_opened_by_the_master_gives_two_different_cat_toys()
-    {
-        using var play = new Play();
-        Game.Wait(12f);   // the watcher places the luggage at the lit-up camp
-        CatLuggage box = UnityEngine.Object.FindObjectsByType<CatLuggage>(FindObjectsSortMode.None)
-            .OrderBy(l => l.transform.position.sqrMagnitude).First();
-        Vector3 at = box.transform.position;
-        play.Do(FormattableString.Invariant($"walk {at.x - 1.5f} {at.z}"));
-        PeakHost.Aim(Game.Me, at + Vector3.up * 0.15f);
-        play.Do("interact 1.2", "wait 1");
-
-        CatToy[] toys = UnityEngine.Object.FindObjectsByType<CatToy>(FindObjectsSortMode.None)
-            .Where(t => Vector3.Distance(t.transform.position, at) < 1f).ToArray();
-        Assert.Equal(2, toys.Length);
-        Assert.NotEqual(toys[0].kind, toys[1].kind);
-        Assert.All(toys, t => Assert.Contains(t.kind, new[] { ToyKind.Laser, ToyKind.Wand, ToyKind.Yarn, ToyKind.Treat }));
-    }
-
     [Fact]
     public void A_cat_whose_owner_never_went_down_never_heads_for_the_origin_from_the_mood_lottery()
     {

@@ -1,94 +1,13 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using PeakCats;
-using Photon.Pun;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The cat panel, as the plug-in adds it: opened with its key J, each page's job done with clicks and typing.</summary>
+/// <summary>The cat panel itself, opened with its key J (each page's job is tested with its job), and the Journal page.</summary>
 public class PanelTests
 {
     internal static bool Shows(string text) => UnityHost.Controls.Any(c => c.Text != null && c.Text.Contains(text));
-
-    [Fact]
-    public void Adopt_page_spawns_the_typed_name_in_hand_and_J_closes_the_panel()
-    {
-        using var play = new Play();
-        play.Do("key J");
-        Assert.True(CatPanel.IsOpen);
-        Assert.True(Shows("Adopt Snowball"));
-
-        play.Do("type Mochi", "click Adopt Marmalade");
-        Game.Wait(1f);
-        CatBrain cat = Assert.Single(play.Cats);
-        Assert.Equal(2, cat.typeId);
-        Assert.Equal("Mochi", cat.catName);
-        Assert.Equal(ItemState.Held, cat.item.itemState);
-        Assert.Contains(play.Log, l => l.Contains("Spawned cat 'Mochi' (Ginger. One brain cell.) for actor 1, inHand=True"));
-
-        play.Do("key J");
-        Assert.False(CatPanel.IsOpen);
-        Assert.False(Shows("Adopt Snowball"));
-    }
-
-    [Fact]
-    public void A_locked_wild_breed_says_why_on_its_card_and_does_not_spawn()
-    {
-        using var play = new Play();
-        CatType wild = CatTypes.All.First(t => t.Wild && !CatJournal.CanAdopt(t.Id));
-        string why = "Rescue a wild " + wild.Blurb + " on the mountain first!";
-        play.Do("key J");
-        Assert.Contains(UnityHost.Controls, c => c.Kind == "Label" && c.Text.Contains(wild.Name) && c.Text.Contains(why));
-
-        play.Do("type Rex", "click Adopt " + wild.Name);
-        Game.Wait(1f);
-        Assert.Empty(play.Cats);
-        Assert.Equal(why, play.Notices.Last());
-    }
-
-    [Fact]
-    public void Clan_page_edits_a_member_and_calls_it()
-    {
-        using var play = new Play();
-        play.Do("key J", "click Clan", "click Reset to a new kit");
-        play.Do("type Frost", "click Rename", "click Change age", "click Collar: Red");
-        CatClan.Member m = CatClan.Get(0);
-        Assert.Equal(("Frost", 0.46f, 2), (m.name, m.age, m.collar));
-        Assert.True(Shows("Apprentice - 6 moons"));
-
-        play.Do("click Call Frost");
-        Game.Wait(1f);
-        CatBrain cat = Assert.Single(play.Cats);
-        Assert.Equal(("Frost", 0, 2), (cat.catName, cat.typeId, CatData.Collar(cat.item.data)));
-        Assert.True(CatData.Clan(cat.item.data));
-        Assert.Equal(0.46f, cat.age, 2);
-
-        play.Do("click Call Frost");
-        Assert.Equal("Frost is already here!", play.Notices.Last());
-        Assert.Single(play.Cats);
-    }
-
-    [Fact]
-    public void Dress_page_sets_a_cosmetic_a_marking_and_a_job_on_the_held_cat()
-    {
-        using var play = new Play();
-        play.Do("key J", "click Dress");
-        Assert.True(Shows("Hold one of your cats to dress it."));
-
-        CatAccount.RecordSummit(1);
-        play.Do("click Adopt", "type Pip", "click Adopt Tux");
-        Game.Wait(1f);
-        CatBrain cat = play.Cats.Single();
-        play.Do("click Dress", "click Party Hat", "click Marking 1", "click Hunter");
-        Game.Wait(0.5f);
-        Assert.Equal(3, CatData.Cosmetics(cat.item.data)[(int)CosSlot.Head]);
-        Assert.Equal(CatMarkings.Make(1, 0), CatData.Markings(cat.item.data)[0]);
-        Assert.Equal(1, cat.role);
-        Assert.True(Shows("Marking 1: Stripes"));
-        Assert.True(Shows(CatBrain.RoleBlurbs[1]));
-    }
 
     [Fact]
     public void Journal_page_shows_found_of_total_and_each_wild_breed()
@@ -103,32 +22,21 @@ public class PanelTests
     }
 
     [Fact]
-    public void Settings_page_sets_a_warriors_prefix_colour_and_toggles_Warriors_Mode()
+    public void The_panel_opens_and_closes_on_its_key_keeps_the_wheel_and_perch_keys_while_open_and_prompts_name_the_device_used_last()
     {
         using var play = new Play();
-        play.Do("key J", "click Settings");
-        Assert.True(Shows("Take 3 cats to the Peak together"));
-        Assert.False(Shows("Violet"));
+        play.Do("aim 0 0 2", "key J", "type Mochi", "click In hand", "click Adopt Snowball", "wait 2.1", "click At your feet",
+            "type Tig", "click Adopt Shadow", "wait 1");   // Mochi at your feet, Tig in your hands
+        Assert.True(CatPanel.IsOpen);
+        play.Do("press G", "key H");
+        Assert.False(CatCommandWheel.IsOpen);
+        Assert.DoesNotContain(play.Cats, c => c.Perched);
+        play.Do("release G", "key J");
+        Assert.False(CatPanel.IsOpen);
+        Assert.False(Shows("Adopt Snowball"));
 
-        CatAccount.RecordSummit(3);
-        play.Do("click Violet");
-        string hex = ColorUtility.ToHtmlStringRGB(new Color(0.7f, 0.5f, 1f));
-        Assert.Equal(hex, PhotonNetwork.LocalPlayer.CustomProperties[CatAccount.PropPrefix]);
-        Assert.Contains("WarriorColour = #" + hex.ToLowerInvariant(), File.ReadAllText(Path.Combine(play.Dir, "BepInEx", "config", "com.solrabex.peakcats.progress.cfg")));
-
-        bool was = CatWarrior.Mode.Value;
-        play.Do("click Warriors Mode");
-        Assert.Equal(!was, CatWarrior.Mode.Value);
-        play.Do("click Clan speak");
-        Assert.False(CatWarrior.ClanSpeak.Value);
-    }
-
-    [Fact]
-    public void Prompts_name_the_gamepad_button_once_the_pad_was_used_last()
-    {
-        using var play = new Play();
-        play.Do("aim 0 0 2", "key J", "type Mochi", "click In hand", "click Adopt Snowball", "key J", "wait 1", "take Apple");
-        Vector3 at = Assert.Single(play.Cats).transform.position + Vector3.up * 0.2f;
+        play.Do("take Apple");
+        Vector3 at = play.Cats.Single(c => c.catName == "Mochi").transform.position + Vector3.up * 0.2f;
         play.Do(FormattableString.Invariant($"aim {at.x} {at.y} {at.z}"), "wait 0.1");
         Assert.True(Shows("[Right-click]"));
         play.Do("pad buttonSouth 0.1", "wait 0.1");

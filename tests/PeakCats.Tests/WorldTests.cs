@@ -60,6 +60,9 @@ public class WorldTests
         Assert.Equal(new[] { "Join a game first.", "Everyone needs PeakCats to spawn cats. Missing: Bob",
                              "You can't do that while dead.", "Rescue a wild Snow Leopard kitten (wild) on the mountain first!" },
                      play.Notices.ToArray());
+        play.Do("key J");   // the locked breed's card says why
+        Assert.Contains(UnityHost.Controls, c => c.Kind == "Label" && c.Text.Contains("<b>Yeti</b>") && c.Text.EndsWith(play.Notices.Last()));
+        play.Do("key J");
 
         Plugin.MaxCatsPerPlayer.Value = 2;
         Game.Wait(2f);   // past the guard of any earlier spawn
