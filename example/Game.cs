@@ -189,6 +189,7 @@ public static class Game
     }
 
     // Walks at 4 m/s, frame by frame, standing on whatever ground is under you (on top of the rock once over it).
+    // As in PEAK, climbing up costs stamina (0.05 a metre) and a drop of more than 2 m hurts (0.05 Injury a metre past that).
     static void Walk(Vector3 to)
     {
         Vector3 d;
@@ -197,6 +198,10 @@ public static class Game
             Vector3 at = Me.transform.position + d.normalized * Mathf.Min(d.magnitude, 4f * UnityHost.FrameTime);
             if (Physics.Raycast(at + Vector3.up * 100f, Vector3.down, out RaycastHit ground, 200f, LayerMask.GetMask("Terrain"), QueryTriggerInteraction.Ignore))
                 at.y = ground.point.y;
+            float rise = at.y - Me.transform.position.y;
+            CharacterAfflictions you = Me.refs.afflictions;
+            if (rise > 0.5f) Me.AddStamina(-rise * 0.05f);
+            else if (rise < -2f) you.SetStatus(CharacterAfflictions.STATUSTYPE.Injury, you.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury) + (-rise - 2f) * 0.05f, true);
             Me.transform.position = at;
             UnityHost.Step();
         }

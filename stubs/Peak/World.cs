@@ -213,6 +213,18 @@ public class WindChillZone : MonoBehaviour
     {
         instance = this;
     }
+
+    // Each character inside gets its status (cold), by statusApplicationPerSecond.
+    private void Update()
+    {
+        if (!windActive) return;
+        foreach (Character c in Character.AllCharacters)
+            if (c != null && c.refs.afflictions != null && windZoneBounds.Contains(c.Center))
+            {
+                CharacterAfflictions a = c.refs.afflictions;
+                a.SetStatus(statusType, a.GetCurrentStatus(statusType) + statusApplicationPerSecond * Time.deltaTime, true);
+            }
+    }
 }
 
 public static class HelperFunctions

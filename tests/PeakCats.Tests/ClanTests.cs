@@ -185,17 +185,17 @@ public class ClanTests
     public void A_job_chosen_in_the_panel_reaches_the_cat_and_a_medic_heals_its_owner()
     {
         using var play = new Play();
-        play.Do("key J", "type Mochi", "click Adopt Snowball", "wait 1");
-        Game.Me.refs.afflictions.SetStatus(STATUSTYPE.Injury, 0.5f, true);
-        Game.Me.refs.afflictions.SetStatus(STATUSTYPE.Poison, 0.5f, true);
-        play.Do("click Dress", "click Medic", "key J");
+        play.Do("key J", "type Mochi", "click Adopt Snowball", "wait 1", "click Dress", "click Medic", "key J");
+        play.Do("key H", "take Mushroom", "use primary 1", "walk -6 -6", "walk -6 -1");   // poisoned, then a fall off the rock: 0.1 each, 0.3
+        Assert.Equal(0.3f, Status(STATUSTYPE.Injury), 3);
+        float poison = Status(STATUSTYPE.Poison);
 
         CatBrain cat = Assert.Single(play.Cats);
         Assert.Equal(2, cat.role);
         Assert.Equal(2, CatData.Role(cat.item.data));
-        Game.Wait(8f);   // a heal at once and one 6 s later
-        Assert.Equal(0.45f, Status(STATUSTYPE.Injury), 3);
-        Assert.Equal(0.46f, Status(STATUSTYPE.Poison), 3);
+        Game.Wait(12f);   // a heal every 6 s
+        Assert.Equal(0.25f, Status(STATUSTYPE.Injury), 3);
+        Assert.Equal(poison - 0.04f, Status(STATUSTYPE.Poison), 3);
     }
 
     [Fact]

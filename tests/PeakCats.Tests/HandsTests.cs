@@ -206,17 +206,18 @@ public class HandsTests
     {
         using var play = Start();
         Adopt(play, "Mochi", "Snowball");
-        play.Do("wait 20", "walk 0 40", "wait 20");   // walking keeps it awake
+        play.Do("wait 20", "walk -6 -6", "walk 0 40", "wait 20");   // walking (up the rock: stamina 0.6) keeps it awake
         Assert.False(InHand.sleeping);
+        Assert.Equal(0.6f, Game.Me.data.currentStamina, 3);
         play.Do("wait 15");
         Assert.True(InHand.sleeping);
 
-        Game.Me.data.currentStamina = 0.5f;
+        float stamina = Game.Me.data.currentStamina;
         Game.Wait(10f);
-        Assert.InRange(Game.Me.data.currentStamina, 0.53f, 0.55f);
-        Plugin.SleepyCatCalms.Value = false;
-        Game.Wait(5f);
-        Assert.InRange(Game.Me.data.currentStamina, 0.53f, 0.55f);
+        Assert.InRange(Game.Me.data.currentStamina - stamina, 0.03f, 0.05f);   // 0.004 a second
+        stamina = Game.Me.data.currentStamina;
+        play.Do("set Cats.SleepyCatCalms false", "wait 5");
+        Assert.Equal(stamina, Game.Me.data.currentStamina);
 
         UnityHost.OneShots.Clear();
         play.Do("aim 0 2 6", "throw 0.6", "wait 3");   // thrown asleep: it wakes with a yelp, lands and goes on
