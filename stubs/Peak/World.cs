@@ -219,7 +219,7 @@ public class WindChillZone : MonoBehaviour
     {
         if (!windActive) return;
         foreach (Character c in Character.AllCharacters)
-            if (c != null && c.refs.afflictions != null && windZoneBounds.Contains(c.Center))
+            if (c != null && windZoneBounds.Contains(c.Center))
             {
                 CharacterAfflictions a = c.refs.afflictions;
                 a.SetStatus(statusType, a.GetCurrentStatus(statusType) + statusApplicationPerSecond * Time.deltaTime, true);
