@@ -72,7 +72,8 @@ public static class Game
         spot.AddComponent<Luggage>();
         foreach (float x in new[] { -1f, 1f }) new GameObject("SpawnPoint").AddComponent<SpawnPoint>().transform.position = new Vector3(x, 0f, -3f);
         new GameObject("ScoutStatue").AddComponent<RespawnChest>().transform.position = new Vector3(-6f, 0f, 6f);
-        // The biome's danger, off to the side: the Shore's water, the Alpine's wind, the Mesa's sun, the Caldera's lava.
+        // The biome's danger, off to the side: the Shore's water, the Alpine's wind, the Mesa's sun, the Caldera's lava,
+        // the Peak's fog sphere closing in (the side lies outside it) and the Roots' fog a metre above the ground.
         var at = new Vector3(12f, 0f, -10f);
         var area = new Bounds(at, new Vector3(8f, 4f, 8f));
         var danger = new GameObject("Danger_" + seg.biome);
@@ -97,6 +98,8 @@ public static class Game
                 pool.transform.position = at;
                 pool.bounds = new Bounds(at, new Vector3(2.5f, 4f, 2.5f)); pool.heat = 0.02f; pool.height = 1f;
                 break;
+            case Biome.BiomeType.Peak: var sphere = danger.AddComponent<FogSphere>(); sphere.ENABLE = 1f; sphere.currentSize = 12f; break;
+            case Biome.BiomeType.Roots: danger.AddComponent<Fog>().amount = 0.01f; danger.transform.position = at + Vector3.up; break;
         }
 
         if (SingletonAsset<ItemDatabase>.Instance.itemLookup.Count > 0) return;

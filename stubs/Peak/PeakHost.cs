@@ -358,9 +358,10 @@ public static class PeakHost
         c.data.fullyPassedOut = false;
     }
 
-    /// <summary>Night (isDay 0) or day (isDay 1).</summary>
+    /// <summary>Night (isDay 0, the sun weak) or day (isDay 1, the sun at full strength).</summary>
     public static void SetNight(bool night)
     {
         DayNightManager.instance.isDay = night ? 0f : 1f;
+        DayNightManager.instance.sun.intensity = night ? 0f : 10f;
     }
 }

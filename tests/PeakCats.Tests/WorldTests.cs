@@ -229,7 +229,9 @@ public class WorldTests
 
         play.Do("scene Level_3", "wait 8");
         cat = play.Cats.Single(c => c.catName == "Mochi");
-        play.Do("walk 12 -10", "wait 15");   // under the Mesa's sun
+        play.Do("night", "walk 12 -10", "wait 15");   // under the Mesa's sun: weak at night, burning by day
+        Assert.Equal(0f, cat.vitals.Get(STATUS.Hot));
+        play.Do("day", "wait 15");
         Assert.True(cat.vitals.Get(STATUS.Hot) > 0.1f);
 
         play.Do("scene Level_4", "wait 8");   // the Caldera: its lava rises from far down
@@ -250,6 +252,24 @@ public class WorldTests
         Assert.Contains(play.Log, l => l.Contains("Cat 'Mochi' touched lava - leaps out"));
         Assert.True(cat.vitals.Get(STATUS.Injury) > 0.2f && cat.vitals.Get(STATUS.Hot) > 0.2f);
         Assert.True(Dist(cat, lava) > 2f);
+    }
+
+    [Fact]
+    public void Fog_chills_a_cat_outside_the_Peaks_fog_sphere_and_below_the_Roots_fog_but_not_inside_the_sphere()
+    {
+        using var play = new Play();
+        play.Do("scene Level_5");
+        CatBrain cat = Spawn(play, 0, "Mochi");
+        play.Do("wait 10");   // inside the sphere, by the start
+        Assert.Equal(0f, cat.vitals.Get(STATUS.Cold));
+        play.Do("walk 12 -10", "wait 15");   // outside it
+        Assert.True(cat.vitals.Get(STATUS.Cold) > 0.05f);
+
+        play.Do("scene Level_6", "wait 8");
+        cat = play.Cats.Single(c => c.catName == "Mochi");
+        float cold = cat.vitals.Get(STATUS.Cold);
+        play.Do("wait 10");   // under the Roots' fog
+        Assert.True(cat.vitals.Get(STATUS.Cold) > cold + 0.05f);
     }
 
     // ---- 1.12 HUD bars
