@@ -167,6 +167,7 @@ public static class Game
             case "type": UnityHost.Type(rest); UnityHost.Step(); break;
             case "take": Take(rest); break;
             case "use": PeakHost.HoldUse(Me, w[1] == "primary", true); Wait(F(2)); PeakHost.HoldUse(Me, w[1] == "primary", false); UnityHost.Step(); break;
+            case "reach": Me.data.isReaching = true; Wait(F(1)); Me.data.isReaching = false; UnityHost.Step(); break;
             case "throw": if (!PeakHost.Throw(Me, F(1))) Out.WriteLine("? nothing to throw"); UnityHost.Step(); break;
             case "stash": if (!PeakHost.Stash(Me)) Out.WriteLine("? nothing to stash, or your backpack is full"); UnityHost.Step(); break;
             case "interact": PeakHost.Interact(Me, F(1)); Wait(F(1)); break;

@@ -130,6 +130,31 @@ public class WorldTests
         Assert.True(tiger.transform.position.y < 0.5f, "Tiger did not fall");
     }
 
+    [Fact]
+    public void A_cat_climbing_the_rock_below_you_is_grabbed_and_lifted_up_when_you_reach_for_it_but_not_when_you_look_away()
+    {
+        using var play = new Play();
+        CatBrain cat = Spawn(play, 0, "Mochi");
+        play.Do("set Debug.DebugLogging true", "walk -3 -3", "wait 2", "walk -6 -6");   // up on the rock; the cat climbs its wall after you
+        for (int i = 0; i < 40 && !(cat.climbing && cat.transform.position.y > 1f); i++) Game.Wait(0.25f);
+        Assert.True(cat.climbing, "the cat did not climb");
+        // A step back from the edge above it: your hand holds it 1 m out from you, over the rock.
+        play.Do(FormattableString.Invariant($"walk {cat.transform.position.x} -5.2"));
+        string grabbed = $"Cat {cat.photonView.ViewID} grabbed by Player";
+
+        // Reaching while looking away, out over the rock behind you: it climbs on into your reach, and nobody takes it.
+        play.Do("aim -6 9 -9");
+        for (int i = 0; i < 40 && cat.climbing && Vector3.Distance(Game.Me.Center, cat.transform.position) > 3f; i++) play.Do("reach 0.25");
+        Assert.True(cat.climbing && Vector3.Distance(Game.Me.Center, cat.transform.position) <= 3f, "the cat did not climb into your reach");
+        Assert.DoesNotContain(play.Log, l => l.Contains(grabbed));
+
+        // Looking down at it: it is grabbed and lifted up to you.
+        Vector3 at = cat.transform.position;
+        play.Do(FormattableString.Invariant($"aim {at.x} {at.y} {at.z}"), "reach 3", "wait 3");
+        Assert.Contains(play.Log, l => l.Contains(grabbed));
+        Assert.True(cat.transform.position.y > 7.5f && Dist(cat, Game.Me.transform.position) < 2f, "the cat is not on top beside you");
+    }
+
     // ---- 1.11 needs, vitals, hazards
 
     [Fact]
