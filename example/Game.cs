@@ -50,7 +50,7 @@ public static class Game
         UnityHost.Step();
     }
 
-    /// <summary>A level scene: ground, a rock beside the start, PEAK's systems and HUD, one map segment (of the level's biome) with its campfire and a luggage
+    /// <summary>A level scene: ground, a rock beside the start (a rope down one face, in the Tropics a vine down another), PEAK's systems and HUD, one map segment (of the level's biome) with its campfire and a luggage
     /// spot beside it, two spawn points, the scout statue, and a few of PEAK's items in the item database.</summary>
     static void BuildLevel(string scene)
     {
@@ -65,6 +65,11 @@ public static class Game
         // Level_N's segment is the Nth biome (Level_0 the Shore, Level_1 the Tropics, Level_2 the Alpine...).
         int.TryParse(scene.Substring("Level_".Length), out int n);
         MapHandler.MapSegment seg = PeakHost.AddMapSegment((Biome.BiomeType)(n % 7), new Vector3(8f, 0f, 8f));
+        // A rope down the rock's face toward the start (x = -4), and in the Tropics a jungle vine down its face z = -4. Each is
+        // placed at its foot, facing out of its face (its forward is the face's outward normal).
+        new GameObject("Rope").AddComponent<Rope>().transform.SetPositionAndRotation(new Vector3(-3.7f, 0f, -6f), Quaternion.LookRotation(Vector3.right));
+        if (seg.biome == Biome.BiomeType.Tropics)
+            new GameObject("JungleVine").AddComponent<JungleVine>().transform.SetPositionAndRotation(new Vector3(-6f, 0f, -3.7f), Quaternion.LookRotation(Vector3.forward));
         var spot = new GameObject("Luggage");
         spot.transform.SetParent(seg.segmentCampfire.transform, false);
         spot.transform.localPosition = new Vector3(2f, 0.3f, 0f);
@@ -163,6 +168,7 @@ public static class Game
             case "stick": UnityHost.SetStick(w[1], new Vector2(F(2), F(3))); UnityHost.Step(); break;
             case "aim": PeakHost.Aim(Me, new Vector3(F(1), F(2), F(3))); UnityHost.Step(); break;
             case "walk": Walk(new Vector3(F(1), Me.transform.position.y, F(2))); break;
+            case "climb": Climb(); break;
             case "click": UnityHost.Click(rest); UnityHost.Step(); break;
             case "type": UnityHost.Type(rest); UnityHost.Step(); break;
             case "take": Take(rest); break;
@@ -205,6 +211,44 @@ public static class Game
             Me.transform.position = at;
             UnityHost.Step();
         }
+    }
+
+    // Climbs the rope or vine you stand by (within 1.2 m of its foot) as PEAK's rope and vine climbing does: on it, your data holds it
+    // (and a rope the face's outward normal); you go up 1.5 m/s at walk's cost for rising (0.05 stamina a metre) until the terrain
+    // just inside the face is no longer above your feet, then let go and stand on the top a metre in from the edge.
+    static void Climb()
+    {
+        Vector3 feet = Me.transform.position;
+        Component hold = UnityEngine.Object.FindObjectsByType<Rope>(FindObjectsSortMode.None).Cast<Component>()
+            .Concat(UnityEngine.Object.FindObjectsByType<JungleVine>(FindObjectsSortMode.None))
+            .Select(h => (h, d: new Vector3(h.transform.position.x - feet.x, 0f, h.transform.position.z - feet.z).magnitude))
+            .Where(h => h.d < 1.2f && Mathf.Abs(h.h.transform.position.y - feet.y) < 1f).OrderBy(h => h.d).Select(h => h.h).FirstOrDefault();
+        if (hold == null) { Out.WriteLine("? no rope or vine here"); return; }
+        Vector3 normal = hold.transform.forward;
+        int terrain = LayerMask.GetMask("Terrain");
+        float gap = Physics.Raycast(hold.transform.position + Vector3.up * 0.5f, -normal, out RaycastHit face, 3f, terrain, QueryTriggerInteraction.Ignore) ? face.distance : 0f;
+        float Ground(Vector3 at) => Physics.Raycast(at + Vector3.up * 100f, Vector3.down, out RaycastHit hit, 200f, terrain, QueryTriggerInteraction.Ignore) ? hit.point.y : float.NegativeInfinity;
+
+        Me.transform.position = new Vector3(hold.transform.position.x, feet.y, hold.transform.position.z);
+        Me.data.lookDirection = Me.data.lookDirection_Flat = -normal;   // facing the face
+        Me.data.isRopeClimbing = (Me.data.heldRope = hold as Rope) != null;
+        Me.data.ropeClimbWorldNormal = Me.data.isRopeClimbing ? normal : Vector3.zero;
+        Me.data.isVineClimbing = (Me.data.heldVine = hold as JungleVine) != null;
+        float top;
+        while ((top = Ground(Me.transform.position - normal * (gap + 0.3f))) > Me.transform.position.y)
+        {
+            float up = Mathf.Min(1.5f * UnityHost.FrameTime, top - Me.transform.position.y);
+            Me.AddStamina(-up * 0.05f);
+            Me.transform.position += Vector3.up * up;
+            UnityHost.Step();
+        }
+        Me.data.isRopeClimbing = Me.data.isVineClimbing = false;
+        Me.data.heldRope = null; Me.data.heldVine = null;
+        Me.data.ropeClimbWorldNormal = Vector3.zero;
+        Vector3 on = Me.transform.position - normal * (gap + 1f);
+        if (Ground(on) is float g && g > float.NegativeInfinity) on.y = g;
+        Me.transform.position = on;
+        UnityHost.Step();
     }
 
     static void Take(string name)

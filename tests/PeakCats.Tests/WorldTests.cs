@@ -130,6 +130,33 @@ public class WorldTests
         Assert.True(tiger.transform.position.y < 0.5f, "Tiger did not fall");
     }
 
+    [Fact]
+    public void Cats_at_your_feet_ride_your_trail_up_the_rope_and_on_Level_1_up_the_jungle_vine_onto_the_rock_beside_you()
+    {
+        using var play = new Play();
+        Plugin.DebugLogging.Value = true;
+        play.Do("walk -2.5 -5");
+        Spawn(play, 0, "Mochi"); Spawn(play, 2, "Tiger");
+        CatBrain[] Ours() => play.Cats.Where(c => c.catName is "Mochi" or "Tiger").ToArray();   // not a wild stray of the Tropics
+        foreach (var (level, foot) in new[] { ("Level_0", "-3.7 -6"), ("Level_1", "-6 -3.7") })
+        {
+            if (level == "Level_1")
+            {
+                play.Do("scene Level_1");
+                for (int i = 0; i < 60 && Ours().Length < 2; i++) Game.Wait(0.25f);   // they come along
+            }
+            play.Log.Clear();
+            play.Do("walk " + foot, "wait 4", "climb", "wait 6");
+            Assert.Equal(8f, Game.Me.transform.position.y, 3);   // on top of the rock
+            foreach (CatBrain cat in Ours())
+            {
+                Assert.Contains(play.Log, l => l.Contains($"Cat '{cat.catName}' starts climbing a rope/vine trail ("));
+                Assert.True(cat.transform.position.y > 7.5f && Dist(cat, Game.Me.transform.position) < 2.5f, $"{cat.catName} is not beside you on {level}'s rock");
+            }
+            Assert.Equal(2, Ours().Length);
+        }
+    }
+
     // ---- 1.11 needs, vitals, hazards
 
     [Fact]
