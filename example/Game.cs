@@ -50,7 +50,7 @@ public static class Game
         UnityHost.Step();
     }
 
-    /// <summary>A level scene: ground, a rock beside the start, PEAK's systems and HUD, one map segment (of the level's biome) with its campfire and a luggage
+    /// <summary>A level scene: ground, a rock beside the start (a rope down a face, in the Tropics a vine too), PEAK's systems and HUD, one map segment (of the level's biome) with its campfire and a luggage
     /// spot beside it, two spawn points, the scout statue, and a few of PEAK's items in the item database.</summary>
     static void BuildLevel(string scene)
     {
@@ -65,6 +65,10 @@ public static class Game
         // Level_N's segment is the Nth biome (Level_0 the Shore, Level_1 the Tropics, Level_2 the Alpine...).
         int.TryParse(scene.Substring("Level_".Length), out int n);
         MapHandler.MapSegment seg = PeakHost.AddMapSegment((Biome.BiomeType)(n % 7), new Vector3(8f, 0f, 8f));
+        // A rope down the rock's face toward the start, and in the Tropics a jungle vine down another: each at its foot, facing out.
+        new GameObject("Rope").AddComponent<Rope>().transform.SetPositionAndRotation(new Vector3(-3.7f, 0f, -6f), Quaternion.LookRotation(Vector3.right));
+        if (seg.biome == Biome.BiomeType.Tropics)
+            new GameObject("JungleVine").AddComponent<JungleVine>().transform.SetPositionAndRotation(new Vector3(-6f, 0f, -3.7f), Quaternion.LookRotation(Vector3.forward));
         var spot = new GameObject("Luggage");
         spot.transform.SetParent(seg.segmentCampfire.transform, false);
         spot.transform.localPosition = new Vector3(2f, 0.3f, 0f);
@@ -166,6 +170,7 @@ public static class Game
             case "stick": UnityHost.SetStick(w[1], new Vector2(F(2), F(3))); UnityHost.Step(); break;
             case "aim": PeakHost.Aim(Me, new Vector3(F(1), F(2), F(3))); UnityHost.Step(); break;
             case "walk": Walk(new Vector3(F(1), Me.transform.position.y, F(2))); break;
+            case "climb": Climb(); break;
             case "click": UnityHost.Click(rest); UnityHost.Step(); break;
             case "type": UnityHost.Type(rest); UnityHost.Step(); break;
             case "take": Take(rest); break;
@@ -209,6 +214,34 @@ public static class Game
             Me.transform.position = at;
             UnityHost.Step();
         }
+    }
+
+    // Climbs the rope or vine whose foot you stand by, as PEAK's rope and vine climbing does: while on it your data holds it (and
+    // a rope the way its face looks out); you go up 1.5 m/s at walk's cost for rising (0.05 stamina a metre) until the rock just
+    // behind it is no higher than your feet, then let go and stand on the top a metre in from the edge.
+    static void Climb()
+    {
+        Component hold = null;
+        foreach (Component h in UnityEngine.Object.FindObjectsByType<Rope>(FindObjectsSortMode.None).Concat<Component>(UnityEngine.Object.FindObjectsByType<JungleVine>(FindObjectsSortMode.None)))
+            if (Vector3.Distance(h.transform.position, Me.transform.position) < 1.2f) hold = h;
+        if (hold == null) { Out.WriteLine("? no rope or vine here"); return; }
+        Vector3 normal = hold.transform.forward;   // out of the face
+        Me.transform.position = hold.transform.position;
+        Me.data.lookDirection = Me.data.lookDirection_Flat = -normal;
+        Me.data.heldRope = hold as Rope; Me.data.isRopeClimbing = Me.data.heldRope != null; Me.data.ropeClimbWorldNormal = normal;
+        Me.data.heldVine = hold as JungleVine; Me.data.isVineClimbing = Me.data.heldVine != null;
+        while (Physics.Raycast(Me.transform.position - normal * 0.6f + Vector3.up * 100f, Vector3.down, out RaycastHit rock, 200f, LayerMask.GetMask("Terrain"), QueryTriggerInteraction.Ignore)
+               && rock.point.y > Me.transform.position.y)
+        {
+            float up = Mathf.Min(1.5f * UnityHost.FrameTime, rock.point.y - Me.transform.position.y);
+            Me.AddStamina(-up * 0.05f);
+            Me.transform.position += Vector3.up * up;
+            UnityHost.Step();
+        }
+        Me.data.isRopeClimbing = Me.data.isVineClimbing = false;
+        Me.data.heldRope = null; Me.data.heldVine = null;
+        Me.transform.position -= normal * 1.3f;
+        UnityHost.Step();
     }
 
     static void Take(string name)
