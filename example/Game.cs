@@ -50,7 +50,7 @@ public static class Game
         UnityHost.Step();
     }
 
-    /// <summary>A level scene: ground, a rock beside the start, PEAK's systems and HUD, one map segment (of the level's biome) with its campfire and a luggage
+    /// <summary>A level scene: ground, a rock beside the start, two low blocks with a gap between them, PEAK's systems and HUD, one map segment (of the level's biome) with its campfire and a luggage
     /// spot beside it, two spawn points, the scout statue, and a few of PEAK's items in the item database.</summary>
     static void BuildLevel(string scene)
     {
@@ -61,6 +61,13 @@ public static class Game
         var rock = new GameObject("Rock") { layer = LayerMask.NameToLayer("Terrain") };   // beside the start, 8 m high
         rock.AddComponent<BoxCollider>().size = new Vector3(4f, 8f, 4f);
         rock.transform.position = new Vector3(-6f, 4f, -6f);
+        // Two low blocks off to the -x side, 1.5 m high with a 1.5 m gap between them: a following cat gets onto the first and leaps the gap.
+        foreach ((float x, float width) in new[] { (-12.5f, 1.5f), (-16f, 2.5f) })
+        {
+            var block = new GameObject("Block") { layer = LayerMask.NameToLayer("Terrain") };
+            block.AddComponent<BoxCollider>().size = new Vector3(width, 1.5f, 3f);
+            block.transform.position = new Vector3(x, 0.75f, 1.5f);
+        }
         PeakHost.BuildGameSystems();
         // Level_N's segment is the Nth biome (Level_0 the Shore, Level_1 the Tropics, Level_2 the Alpine...).
         int.TryParse(scene.Substring("Level_".Length), out int n);

@@ -178,6 +178,7 @@ namespace PeakCats
                         float t = (up + Mathf.Sqrt(Mathf.Max(0.01f, up * up - 2f * 9.81f * rise))) / 9.81f;
                         float speed = Mathf.Clamp(d / Mathf.Max(0.2f, t), 2f, 6f);
                         rig.linearVelocity = moveDir * speed + Vector3.up * up;
+                        leapedAt = Time.time;
                         Plugin.D($"Cat {base.photonView.ViewID} leaps a {d:F1} m gap");
                         return true;
                     }
@@ -529,8 +530,10 @@ namespace PeakCats
             if (!grounded && vitals.LowGrav > 0f) rig.AddForce(-Physics.gravity * Mathf.Clamp(0.5f * vitals.LowGrav, 0f, 0.8f), ForceMode.Acceleration);
 
             // Drive along the ground. The demand is clamped and projected onto the
-            // surface, and airborne cats are never driven.
-            if (grounded)
+            // surface, and airborne cats are never driven, nor is a leap just launched
+            // (still "grounded" for the contact's 0.25 s grace, it would be braked to
+            // the walking pace and pulled down, and fall short of the gap).
+            if (grounded && Time.time - leapedAt > 0.3f)
             {
                 Vector3 rlv = rig.linearVelocity;
                 Vector3 horiz = new Vector3(rlv.x, 0f, rlv.z);

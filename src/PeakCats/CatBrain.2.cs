@@ -29,6 +29,7 @@ namespace PeakCats
         Vector3 groundNormal = Vector3.up;
         bool nearCached = true;
         float lastGroundContact = -99f;
+        float leapedAt = -99f;   // the last leap across a gap: it flies as launched, undriven
         Vector3 contactNormal = Vector3.up;
         int dnType = -2, dnWarrior = -1, dnStage = -2;
         float clanRoleAt = -1f;

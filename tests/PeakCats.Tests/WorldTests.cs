@@ -130,6 +130,19 @@ public class WorldTests
         Assert.True(tiger.transform.position.y < 0.5f, "Tiger did not fall");
     }
 
+    [Fact]
+    public void A_cat_following_you_onto_a_low_block_leaps_the_gap_to_the_next()
+    {
+        using var play = new Play();
+        Plugin.DebugLogging.Value = true;
+        CatBrain cat = Spawn(play, 0, "Mochi");
+        play.Do("walk -12.5 1.5", "wait 10", "walk -15.75 1.5", "wait 4");   // onto the first block, then across the 1.5 m gap onto the second
+
+        Assert.Contains(play.Log, l => l.Contains($"Cat {cat.photonView.ViewID} leaps a "));
+        Assert.True(cat.transform.position.x < -14.75f && Mathf.Abs(cat.transform.position.y - 1.5f) < 0.1f
+            && Dist(cat, Game.Me.transform.position) < 2.5f, "Mochi is not with you on the far block");
+    }
+
     // ---- 1.11 needs, vitals, hazards
 
     [Fact]
