@@ -178,6 +178,7 @@ namespace PeakCats
                         float t = (up + Mathf.Sqrt(Mathf.Max(0.01f, up * up - 2f * 9.81f * rise))) / 9.81f;
                         float speed = Mathf.Clamp(d / Mathf.Max(0.2f, t), 2f, 6f);
                         rig.linearVelocity = moveDir * speed + Vector3.up * up;
+                        leapedAt = Time.time;
                         Plugin.D($"Cat {base.photonView.ViewID} leaps a {d:F1} m gap");
                         return true;
                     }
@@ -530,7 +531,7 @@ namespace PeakCats
 
             // Drive along the ground. The demand is clamped and projected onto the
             // surface, and airborne cats are never driven.
-            if (grounded)
+            if (grounded && Time.time - leapedAt > 0.3f)   // a leap just launched is airborne, though the contact's 0.25 s grace still counts it grounded
             {
                 Vector3 rlv = rig.linearVelocity;
                 Vector3 horiz = new Vector3(rlv.x, 0f, rlv.z);
