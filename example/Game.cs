@@ -212,8 +212,7 @@ public static class Game
         while ((d = new Vector3(to.x - Me.transform.position.x, 0f, to.z - Me.transform.position.z)).magnitude > 0.05f)
         {
             Vector3 at = Me.transform.position + d.normalized * Mathf.Min(d.magnitude, 4f * UnityHost.FrameTime);
-            if (Physics.Raycast(at + Vector3.up * 100f, Vector3.down, out RaycastHit ground, 200f, LayerMask.GetMask("Terrain"), QueryTriggerInteraction.Ignore))
-                at.y = ground.point.y;
+            if (Ground(at, out RaycastHit ground)) at.y = ground.point.y;
             float rise = at.y - Me.transform.position.y;
             CharacterAfflictions you = Me.refs.afflictions;
             if (rise > 0.5f) Me.AddStamina(-rise * 0.05f);
@@ -237,8 +236,7 @@ public static class Game
         Me.data.lookDirection = Me.data.lookDirection_Flat = -normal;
         Me.data.heldRope = hold as Rope; Me.data.isRopeClimbing = Me.data.heldRope != null; Me.data.ropeClimbWorldNormal = normal;
         Me.data.heldVine = hold as JungleVine; Me.data.isVineClimbing = Me.data.heldVine != null;
-        while (Physics.Raycast(Me.transform.position - normal * 0.6f + Vector3.up * 100f, Vector3.down, out RaycastHit rock, 200f, LayerMask.GetMask("Terrain"), QueryTriggerInteraction.Ignore)
-               && rock.point.y > Me.transform.position.y)
+        while (Ground(Me.transform.position - normal * 0.6f, out RaycastHit rock) && rock.point.y > Me.transform.position.y)
         {
             float up = Mathf.Min(1.5f * UnityHost.FrameTime, rock.point.y - Me.transform.position.y);
             Me.AddStamina(-up * 0.05f);
@@ -250,6 +248,10 @@ public static class Game
         Me.transform.position -= normal * 1.3f;
         UnityHost.Step();
     }
+
+    // The terrain under a point (the rock's top, a block's or the ground).
+    static bool Ground(Vector3 at, out RaycastHit hit) =>
+        Physics.Raycast(at + Vector3.up * 100f, Vector3.down, out hit, 200f, LayerMask.GetMask("Terrain"), QueryTriggerInteraction.Ignore);
 
     static void Take(string name)
     {

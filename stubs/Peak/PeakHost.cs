@@ -53,7 +53,7 @@ public static class PeakHost
     {
         GameObject sun = new GameObject("Sun");
         Light light = sun.AddComponent<Light>();
-        light.intensity = 10f;
+        light.intensity = DaySun;
         sun.transform.rotation = Quaternion.Euler(50f, 30f, 0f);
         new GameObject("DayNightManager").AddComponent<DayNightManager>().sun = light;
 
@@ -358,10 +358,12 @@ public static class PeakHost
         c.data.fullyPassedOut = false;
     }
 
+    const float DaySun = 10f;   // the sun's intensity by day
+
     /// <summary>Night (isDay 0, the sun weak) or day (isDay 1, the sun at full strength).</summary>
     public static void SetNight(bool night)
     {
         DayNightManager.instance.isDay = night ? 0f : 1f;
-        DayNightManager.instance.sun.intensity = night ? 0f : 10f;
+        DayNightManager.instance.sun.intensity = night ? 0f : DaySun;
     }
 }
