@@ -109,7 +109,7 @@ namespace PeakCats
         public static void RequestSpawn(int type, string name, bool inHand, bool grown = false, int collar = 0)
         {
             if (!CanSpawn(out string why)) { Notice(why); return; }
-            if (!CatJournal.CanAdopt(type)) { Notice("Rescue a wild " + CatTypes.Get(type).Blurb + " on the mountain first!"); return; }
+            if (!CatJournal.CanAdopt(type)) { Notice("Rescue a wild " + CatTypes.BreedName(CatTypes.Get(type)) + " on the mountain first!"); return; }
             if (HostTooOldFor(type)) return;
             Character c = Character.localCharacter;
             Vector3 pos = c.Center + c.data.lookDirection_Flat * 1.2f;
@@ -158,7 +158,7 @@ namespace PeakCats
             if (ClanCatOut(type) != null || ClanCatCarried(type)) { Notice(CatClan.ShownName(CatClan.Get(type)) + " is already here!"); return; }
             if (!PhotonNetwork.IsMasterClient && FeatureOf(PhotonNetwork.MasterClient) < 140)
             { Notice("The host needs PeakCats 1.5.0 or newer for Clan cats."); return; }
-            if (!CatJournal.CanAdopt(type)) { Notice("Rescue a wild " + CatTypes.Get(type).Blurb + " on the mountain first!"); return; }
+            if (!CatJournal.CanAdopt(type)) { Notice("Rescue a wild " + CatTypes.BreedName(CatTypes.Get(type)) + " on the mountain first!"); return; }
             if (HostTooOldFor(type)) return;
             Character c = Character.localCharacter;
 
@@ -382,7 +382,7 @@ namespace PeakCats
             if (!EveryoneHasMod(out string missing))
             { SendNotice(senderActor, "Everyone needs PeakCats to spawn cats. Missing: " + missing); return; }
             if (!restore && !CatJournal.PeerCanAdopt(pv.Owner, type))
-            { SendNotice(senderActor, "Rescue a wild " + CatTypes.Get(type).Blurb + " on the mountain first!"); return; }
+            { SendNotice(senderActor, "Rescue a wild " + CatTypes.BreedName(CatTypes.Get(type)) + " on the mountain first!"); return; }
             // Rate limit
             if (!restore && s_lastSpawn.TryGetValue(senderActor, out float last) && Time.time - last < 2f) return;
             if (!restore) s_lastSpawn[senderActor] = Time.time; // spam guard only - restores can't be refused

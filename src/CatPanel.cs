@@ -104,7 +104,7 @@ internal class CatPanel : MonoBehaviour
             Texture tex = CatPortraits.Tex(t.Id);
             if (tex != null) GUI.DrawTexture(new Rect(card.x + 4f * s, card.y + 4f * s, 80f * s, 80f * s), tex);
             string text = "<b>" + t.Name + "</b>\n" + t.Blurb;
-            if (!CatJournal.CanAdopt(t.Id)) text += "\nRescue a wild " + t.Blurb + " on the mountain first!";
+            if (!CatJournal.CanAdopt(t.Id)) text += "\nRescue a wild " + CatTypes.BreedName(t) + " on the mountain first!";
             GUI.Label(new Rect(card.x + 88f * s, card.y + 4f * s, card.width - 92f * s, card.height - 44f * s), text, label);
             if (GUI.Button(new Rect(card.x + 4f * s, card.yMax - 34f * s, card.width - 8f * s, 30f * s), "Adopt " + t.Name))
                 CatNet.RequestSpawn(t.Id, adoptName, inHand);

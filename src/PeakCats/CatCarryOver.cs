@@ -43,6 +43,7 @@ namespace PeakCats
         }
 
         readonly List<Snap> snaps = new();
+        readonly HashSet<CatBrain> arrived = new();
         string snapRoom;
         int snapActor = -1;
         bool pending;
@@ -60,6 +61,7 @@ namespace PeakCats
                 pending = snaps.Count > 0 && PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom != null
                           && PhotonNetwork.CurrentRoom.Name == snapRoom;
                 attempts = 0;
+                arrived.Clear();
                 sceneAt = Time.unscaledTime;
                 spawnedAs = null;
                 if (pending)
@@ -196,7 +198,7 @@ namespace PeakCats
             }
 
             int me = PhotonNetwork.LocalPlayer.ActorNumber;
-            snaps.RemoveAll(s => Arrived(s, me));
+            snaps.RemoveAll(s => Arrived(s, me, arrived));
             if (snaps.Count == 0 || attempts >= 4)
             {
                 if (snaps.Count > 0)
@@ -236,13 +238,13 @@ namespace PeakCats
             retryAt = Time.unscaledTime + 6f;
         }
 
-        /// <summary>Has a cat matching this snapshot (owner, breed and name) arrived? If so, its
-        /// role is requested back when it differs.</summary>
-        static bool Arrived(Snap s, int actor)
+        /// <summary>Has a cat matching this snapshot (owner, breed and name), and not yet matched to
+        /// another snapshot, arrived? If so, its role is requested back when it differs.</summary>
+        static bool Arrived(Snap s, int actor, HashSet<CatBrain> taken)
         {
             foreach (CatBrain b in CatBrain.All)
             {
-                if (b == null || b.ownerActor != actor || b.typeId != s.type || b.catName != s.name)
+                if (b == null || b.ownerActor != actor || b.typeId != s.type || b.catName != s.name || !taken.Add(b))
                 {
                     continue;
                 }

@@ -545,7 +545,7 @@ namespace PeakCats
                 Character target2 = followTarget;
                 if (trailEndWait > 0.4f && target2 != null && !target2.data.dead)
                 {
-                    if (target2.data.isClimbing)
+                    if (target2.data.isClimbing && Time.time >= climbCooldown && vitals.TotalStamina >= 0.05f && FindClimbSurface(out _))
                     {
                         // At rope end: chance to hop onto the same rope and keep climbing
                         EndTrail(); StopClimbing();

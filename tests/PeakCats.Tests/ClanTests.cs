@@ -121,12 +121,12 @@ public class ClanTests
         using var play = new Play();
         CatClan.Reset(9);
         play.Do("key J", "click Clan", "click Frost", "click Call Frost", "key J");
-        Assert.Equal("Rescue a wild Snow Leopard kitten (wild) on the mountain first!", play.Notices.Last());
+        Assert.Equal("Rescue a wild Snow Leopard kitten on the mountain first!", play.Notices.Last());
         Assert.Equal("Medic", CatBrain.RoleName(2));
 
         WarriorsMode(play);
         play.Do("key J", "click Clan", "click Call Frostkit");
-        Assert.Equal("Rescue a wild Snow Leopard kitten (wild) on the high moors first!", play.Notices.Last());
+        Assert.Equal("Rescue a wild Snow Leopard kitten on the high moors first!", play.Notices.Last());
         Assert.Equal("Medicine cat", CatBrain.RoleName(2));
         Assert.Equal("Twolegs reach Highstones", CatWarrior.Speak(CatWarrior.Speak("people reach the Peak")));
         Assert.Equal("Frostpaw", CatClan.ShownName(new CatClan.Member { type = 9, name = "Frost", age = 0.5f }));

@@ -190,6 +190,15 @@ public class MountainTests
 
         play.Do("join Old nomod", "scene Level_2", "wait 30");
         Assert.Contains(play.Log, l => l.Contains("Carry-over: 3 cat(s) couldn't be brought back"));
+
+        // Two unnamed cats of one breed: the one brought back doesn't count for the other, refused at the cap.
+        play.Do("leave Old");
+        Adopt(0, "", false);
+        Adopt(0, "", false);
+        Plugin.MaxCatsPerPlayer.Value = 1;
+        play.Do("scene Level_3", "wait 35");
+        Assert.Single(play.Cats, c => c.ownerActor == 1);
+        Assert.Contains(play.Log, l => l.Contains("Carry-over: 1 cat(s) couldn't be brought back"));
     }
 
     // ---- 1.22 cat toys

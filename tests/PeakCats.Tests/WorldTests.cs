@@ -58,7 +58,7 @@ public class WorldTests
         Game.Wait(0.5f);
         Assert.Empty(play.Cats);
         Assert.Equal(new[] { "Join a game first.", "Everyone needs PeakCats to spawn cats. Missing: Bob",
-                             "You can't do that while dead.", "Rescue a wild Snow Leopard kitten (wild) on the mountain first!" },
+                             "You can't do that while dead.", "Rescue a wild Snow Leopard kitten on the mountain first!" },
                      play.Notices.ToArray());
         play.Do("key J");   // the locked breed's card says why
         Assert.Contains(UnityHost.Controls, c => c.Kind == "Label" && c.Text.Contains("<b>Yeti</b>") && c.Text.EndsWith(play.Notices.Last()));

@@ -493,7 +493,7 @@ namespace PeakCats
             // the time, and the same bytes again every half second for every cat, to everyone, is
             // pure noise.
             if (!force && to == null && lastSent != null && b.SequenceEqual(lastSent)) return;
-            lastSent = b;
+            if (to == null) lastSent = b;
             if (to != null) photonView.RPC(nameof(RPC_Vitals), to, (object)b);
             else            photonView.RPC(nameof(RPC_Vitals), RpcTarget.Others, (object)b);
         }

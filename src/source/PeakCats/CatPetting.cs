@@ -110,7 +110,7 @@ internal class CatPetting : MonoBehaviour
             handR.localRotation = gripRot;
             return;
         }
-        if (!held) { detached = false; detachedFrom = null; return; }
+        if (!held) { if (detached) SetArmCollisions(null, true); detached = false; detachedFrom = null; return; }
         if (!detached && brain.petting) Detach();
 
         phase += Time.deltaTime * 0.9f;
