@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -7,7 +6,6 @@ using ExitGames.Client.Photon;
 using Steamworks;
 using UnityEngine;
 using Photon.Pun;
-using Photon.Realtime;
 
 namespace PeakCats
 {

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using BepInEx.Configuration;
-using ExitGames.Client.Photon;
 using Photon.Pun;
 using UnityEngine;
 using Zorro.Core;

@@ -1,11 +1,5 @@
-using BepInEx;
-using BepInEx.Logging;
-using HarmonyLib;
-using Photon.Pun;
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Reflection.Emit;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -1,11 +1,7 @@
-using System;
 using System.Collections.Generic;
-using BepInEx;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 using Zorro.Core;
-using ExitGames.Client.Photon;
 
 namespace PeakCats
 {

@@ -1,8 +1,6 @@
 namespace PeakCats;
 
 using System.Collections.Generic;
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

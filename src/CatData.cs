@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text;
-using Photon.Realtime;
 using UnityEngine;
-using Zorro.Core;
 
 namespace PeakCats;
 

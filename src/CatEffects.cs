@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using Photon.Pun;
-using UnityEngine;
-using Zorro.Core;
 
 namespace PeakCats;
 

@@ -1,6 +1,4 @@
 using HarmonyLib;
-using Photon.Pun;
-using UnityEngine;
 
 namespace PeakCats;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Peak.Afflictions;
-using UnityEngine;
 
 namespace PeakCats;
 

@@ -5,7 +5,6 @@ using BepInEx;
 using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -1,7 +1,3 @@
-using HarmonyLib;
-using Photon.Pun;
-using UnityEngine;
-
 namespace PeakCats
 {
     // The picked-up cat is a real Item: it can only be used while held,

@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Text;
-using BepInEx;
 using ExitGames.Client.Photon;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 
 namespace PeakCats

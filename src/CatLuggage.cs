@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using PEAKLib.Core;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

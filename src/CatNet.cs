@@ -4,8 +4,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ExitGames.Client.Photon;
-using BepInEx.Logging;
-using Steamworks;
 using System.Collections;
 
 namespace PeakCats

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using Photon.Realtime;
 using UnityEngine;
 
 namespace PeakCats;

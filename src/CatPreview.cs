@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using HarmonyLib;
-using Photon.Pun;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -1,10 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
-using BepInEx;
-using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 
 namespace PeakCats;

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using HarmonyLib;
-using Photon.Pun;
-using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -1,7 +1,3 @@
-using BepInEx.Logging;
-using HarmonyLib;
-using UnityEngine;
-
 namespace PeakCats;
 
 // An item that is a cat toy of a given kind.

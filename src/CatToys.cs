@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Photon.Pun;
-using Photon.Pun.UtilityScripts;
 using PEAKLib.Core;
 using PEAKLib.Items;
 using UnityEngine;

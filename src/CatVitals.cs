@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 using Zorro.Core;
 

@@ -5,7 +5,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using PEAKLib.Core;
 using PEAKLib.Items;
-using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
