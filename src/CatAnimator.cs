@@ -11,7 +11,7 @@ internal class CatAnimator : MonoBehaviour
     private Item item = null!;
     private Rigidbody? rig;
     private Transform rigRoot = null!;
-    private readonly Transform[] bones = new Transform[25];
+    private readonly Transform[] bones = new Transform[N];
     private static readonly string[] Names =
     {
         "hips", "spine", "chest", "neck", "head",
@@ -28,8 +28,8 @@ internal class CatAnimator : MonoBehaviour
 
     private const int Hips = 0, Spine = 1, Chest = 2, Neck = 3, Head = 4, EarL = 5, EarR = 6, ArmL = 7, ForeL = 8, HandL = 9,
         ThighL = 10, ShinL = 11, FootL = 12, ArmR = 13, ForeR = 14, HandR = 15, ThighR = 16, ShinR = 17, FootR = 18, Tail0 = 19, N = 25;
-    private readonly Vector3[] target = new Vector3[25];
-    private readonly Quaternion[] current = new Quaternion[25];
+    private readonly Vector3[] target = new Vector3[N];
+    private readonly Quaternion[] current = new Quaternion[N];
     private Vector3 hipsOffset, hipsOffsetCur;
     private Vector3 rootPosCur;
     private Quaternion rootRotCur = Quaternion.identity;
@@ -125,17 +125,17 @@ internal class CatAnimator : MonoBehaviour
     // ReSharper disable once UnusedMember.Global
     public void OnIdentity()
     {
-        Transform? rig2 = transform.Find("Visual/CatRig");
-        if (rig2 == null)
+        Transform? catRig = transform.Find("Visual/CatRig");
+        if (catRig == null)
         {
             return;
         }
-        SkinnedMeshRenderer? smr = rig2.GetComponentInChildren<SkinnedMeshRenderer>(true);
+        SkinnedMeshRenderer? smr = catRig.GetComponentInChildren<SkinnedMeshRenderer>(true);
         if (smr == null)
         {
             return;
         }
-        CatMesh.SetCoatOnInstance(rig2, brain.typeId);
+        CatMesh.SetCoatOnInstance(catRig, brain.typeId);
         pupil = brain.Type.PupilSize;
     }
 
@@ -209,8 +209,8 @@ internal class CatAnimator : MonoBehaviour
         Quaternion rootRot = Quaternion.identity;
         Vector3 v = rig != null ? rig.linearVelocity : Vector3.zero;
         Vector3 hv = new(v.x, 0, v.z);
-        float target2 = item.itemState == ItemState.Ground && brain.grounded ? hv.magnitude : 0f;
-        speedSm = Mathf.Lerp(speedSm, target2, 1f - Mathf.Exp(-dt * 8f));
+        float targetSpeed = item.itemState == ItemState.Ground && brain.grounded ? hv.magnitude : 0f;
+        speedSm = Mathf.Lerp(speedSm, targetSpeed, 1f - Mathf.Exp(-dt * 8f));
 
         bool held = item.itemState == ItemState.Held;
         bool asleep = brain.sleeping;
@@ -448,7 +448,7 @@ internal class CatAnimator : MonoBehaviour
             case CatEmote.Backflip:
             {
                 float u = Mathf.Clamp01(et / 0.8f);
-                float e2 = u * u * (3 - 2 * u);
+                float eased = u * u * (3 - 2 * u);
                 PoseAir(t);
                 Legs(ArmR, -80, -60, 0, ThighR, 70, 60, 0);
                 Legs(ArmL, -80, -60, 0, ThighL, 70, 60, 0);
@@ -458,7 +458,7 @@ internal class CatAnimator : MonoBehaviour
                     break;
                 }
                 Vector3 pivot = new Vector3(0, 0.18f, 0) * brain.Size;
-                rootRot = Quaternion.Euler(-360 * e2, 0, 0);
+                rootRot = Quaternion.Euler(-360 * eased, 0, 0);
                 rootSnap = true;
                 rootPos = pivot - rootRot * pivot + Vector3.up * (4 * u * (1 - u) * 0.32f * brain.Size);
                 break;
@@ -705,8 +705,8 @@ internal class CatAnimator : MonoBehaviour
 
     private void PoseGait(float t, float dt)
     {
-        float fast = speedSm > 2.2f ? 0.42f : speedSm > 1f ? 0.3f : 0.2f;
-        gait += dt * speedSm / fast * Mathf.PI;
+        float stride = speedSm > 2.2f ? 0.42f : speedSm > 1f ? 0.3f : 0.2f;
+        gait += dt * speedSm / stride * Mathf.PI;
 
         float amp = speedSm > 2.2f ? 42f : speedSm > 1f ? 32f : 22f;
         float lift = speedSm > 1f ? 55f : 40f;
@@ -820,8 +820,7 @@ internal class CatAnimator : MonoBehaviour
         if (Time.time > nextSaccade)
         {
             nextSaccade = Time.time + Random.Range(1.2f, 4f);
-            Vector3 dir = rigRoot.forward;
-            lookPoint = bones[Head].position + Quaternion.Euler(Random.Range(-25f, 15f), Random.Range(-60f, 60f), 0) * dir * 3f;
+            lookPoint = bones[Head].position + Quaternion.Euler(Random.Range(-25f, 15f), Random.Range(-60f, 60f), 0) * rigRoot.forward * 3f;
             hasLookPoint = true;
         }
     }
@@ -955,9 +954,9 @@ internal class CatAnimator : MonoBehaviour
         if (!eyesShut)
         {
             Vector3 local = e.ball.parent.InverseTransformPoint(eyeLookPoint);
-            Quaternion target = Quaternion.LookRotation(local.sqrMagnitude > 1e-6f ? local : Vector3.forward);
-            target = Quaternion.RotateTowards(Quaternion.identity, target, 28f);
-            e.ball.localRotation = Quaternion.Slerp(e.ball.localRotation, target, 1f - Mathf.Exp(-dt * 18f));
+            Quaternion aim = Quaternion.LookRotation(local.sqrMagnitude > 1e-6f ? local : Vector3.forward);
+            aim = Quaternion.RotateTowards(Quaternion.identity, aim, 28f);
+            e.ball.localRotation = Quaternion.Slerp(e.ball.localRotation, aim, 1f - Mathf.Exp(-dt * 18f));
         }
     }
 }

@@ -105,10 +105,10 @@ internal static class CatCosmetics
     static void BreedParts(Transform rig, int typeId, CatCosmeticFx fx)
     {
         var tail = FindDeep(rig, "tail0");
-        var bob = typeId == 8;
+        var maineCoon = typeId == 8;
         if (tail != null)
         {
-            tail.localScale = bob || typeId == 9 ? new Vector3(1.4f, 1.4f, 1f) : Vector3.one;
+            tail.localScale = maineCoon || typeId == 9 ? new Vector3(1.4f, 1.4f, 1f) : Vector3.one;
         }
         // Breed 10 gets larger ears.
         foreach (var e in new[] { "ear_L", "ear_R" })
@@ -127,11 +127,11 @@ internal static class CatCosmetics
         {
             fx.pelt = CatCosmeticFx.PeltFx.Stars;
         }
-        if (fx != null && typeId == 14)
+        if (fx != null && typeId == CatHalloween.HexType)
         {
             fx.pelt = CatCosmeticFx.PeltFx.Wisps;
         }
-        if (!bob)
+        if (!maineCoon)
         {
             return;
         }
@@ -166,9 +166,9 @@ internal static class CatCosmetics
             var er = head != null ? head.Find("Eye_R") : null;
             g.eyeL = el != null ? el.localPosition : new Vector3(-0.025f, 0.02f, 0.05f);
             g.eyeR = er != null ? er.localPosition : new Vector3(0.025f, 0.02f, 0.05f);
-            var ers = FindDeep(rig, "ear_L");
+            var erL = FindDeep(rig, "ear_L");
             var erR = FindDeep(rig, "ear_R");
-            g.earL = ers != null ? ers.localPosition : g.eyeL + new Vector3(0f, 0.05f, -0.03f);
+            g.earL = erL != null ? erL.localPosition : g.eyeL + new Vector3(0f, 0.05f, -0.03f);
             g.earR = erR != null ? erR.localPosition : g.eyeR + new Vector3(0f, 0.05f, -0.03f);
             g.u = Mathf.Max(0.02f, Mathf.Abs(g.eyeR.x - g.eyeL.x));
             return g;
@@ -284,7 +284,7 @@ internal static class CatCosmetics
                 Part(pk, Mesh(MeshKind.Sphere), Mat(new Color(0.3f, 0.6f, 0.2f)), new Vector3(u * 0.16f, u * 0.44f, 0f), Quaternion.Euler(0f, 0f, -30f), new Vector3(u * 0.25f, u * 0.05f, u * 0.13f)); // leaf
                 foreach (var s in new[] { -1f, 1f })
                 {// eye slits
-                    Part(pk, Mesh(MeshKind.Cone), b, new Vector3(s * u * 0.2f, u * 0.08f, u * 0.5f), Quaternion.Euler(-90f, 0f, 0f) * Quaternion.Euler(0f, 0f, 0f), new Vector3(u * 0.16f, u * 0.03f, u * 0.14f));
+                    Part(pk, Mesh(MeshKind.Cone), b, new Vector3(s * u * 0.2f, u * 0.08f, u * 0.5f), Quaternion.Euler(-90f, 0f, 0f), new Vector3(u * 0.16f, u * 0.03f, u * 0.14f));
                 }
                 Part(pk, Mesh(MeshKind.Sphere), b, new Vector3(0f, -u * 0.14f, u * 0.5f), Quaternion.identity, new Vector3(u * 0.4f, u * 0.09f, u * 0.04f)); // grin
                 Glow(pk, new Vector3(0f, 0f, u * 0.7f), new Color(1f, 0.6f, 0.2f), 0.45f, 0.7f);
@@ -452,12 +452,12 @@ internal static class CatCosmetics
             }
             case 16:
             {
-                var chest = FindDeep(rig, "neck") ?? FindDeep(rig, "chest");
-                if (chest == null)
+                var anchor = FindDeep(rig, "neck") ?? FindDeep(rig, "chest");
+                if (anchor == null)
                 {
                     break;
                 }
-                var cape = Node("Cos_Cape", chest, new Vector3(0f, 0.03f, -0.02f), Quaternion.Euler(70f, 0f, 0f));
+                var cape = Node("Cos_Cape", anchor, new Vector3(0f, 0.03f, -0.02f), Quaternion.Euler(70f, 0f, 0f));
                 Part(cape, Mesh(MeshKind.Cube), Mat(new Color(0.85f, 0.12f, 0.15f)), new Vector3(0f, -0.1f, 0f), Quaternion.identity, new Vector3(0.12f, 0.2f, 0.006f));
                 Part(cape, Mesh(MeshKind.Sphere), Mat(new Color(1f, 0.82f, 0.25f)), Vector3.zero, Quaternion.identity, Vector3.one * 0.016f); // clasp
                 if (fx != null)
@@ -492,12 +492,12 @@ internal static class CatCosmetics
             }
             case 36: // Vampire Cape (Halloween)
             {
-                var chest = FindDeep(rig, "neck") ?? FindDeep(rig, "chest");
-                if (chest == null)
+                var anchor = FindDeep(rig, "neck") ?? FindDeep(rig, "chest");
+                if (anchor == null)
                 {
                     break;
                 }
-                var cape = Node("Cos_VampireCape", chest, new Vector3(0f, 0.03f, -0.02f), Quaternion.Euler(70f, 0f, 0f));
+                var cape = Node("Cos_VampireCape", anchor, new Vector3(0f, 0.03f, -0.02f), Quaternion.Euler(70f, 0f, 0f));
                 Part(cape, Mesh(MeshKind.Cube), Mat(new Color(0.07f, 0.05f, 0.08f)), new Vector3(0f, -0.11f, 0f), Quaternion.identity, new Vector3(0.13f, 0.22f, 0.006f));
                 Part(cape, Mesh(MeshKind.Cube), Mat(new Color(0.6f, 0.05f, 0.1f)), new Vector3(0f, -0.105f, 0.004f), Quaternion.identity, new Vector3(0.115f, 0.2f, 0.004f)); // crimson lining
                 foreach (var s in new[] { -1f, 1f })
