@@ -131,22 +131,22 @@ internal class CatAudio : MonoBehaviour
             purr.outputAudioMixerGroup = SFX_Player.instance.defaultMixerGroup;
         }
 
-        string clip;
+        string kind;
         float vol = 1f, pitch = 1f;
         switch (s)
         {
-            case CatSound.Chirp: clip = "chirp"; break;
-            case CatSound.Trill: clip = "chirp"; pitch = 1.08f; break;
-            case CatSound.SleepyMrrp: clip = "sleepy"; vol = 0.55f; break;
-            case CatSound.Yawn: clip = "yawn"; break;
-            case CatSound.Surprised: clip = "surprised"; vol = 1.1f; break;
+            case CatSound.Chirp: kind = "chirp"; break;
+            case CatSound.Trill: kind = "chirp"; pitch = 1.08f; break;
+            case CatSound.SleepyMrrp: kind = "sleepy"; vol = 0.55f; break;
+            case CatSound.Yawn: kind = "yawn"; break;
+            case CatSound.Surprised: kind = "surprised"; vol = 1.1f; break;
             //left behind: the plain meow, louder and a fraction higher.
-            case CatSound.LeftBehind: clip = "meow"; vol = 1.3f; pitch = 1.05f; break;
+            case CatSound.LeftBehind: kind = "meow"; vol = 1.3f; pitch = 1.05f; break;
             //hungry: the plain meow, a little lower.
-            case CatSound.Hungry: clip = "meow"; pitch = 0.95f; break;
-            default: clip = "meow"; break;
+            case CatSound.Hungry: kind = "meow"; pitch = 0.95f; break;
+            default: kind = "meow"; break;
         }
-        var c = Pick(clip, variant) ?? Pick("meow", variant);
+        var c = Pick(kind, variant) ?? Pick("meow", variant);
         if (c == null) return;
 
         //A kitten is noticeably higher than a cat, and settles down as he grows up.

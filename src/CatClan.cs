@@ -19,7 +19,7 @@ namespace PeakCats
             public string name;
             public float age;
             public int collar = 1;
-            public int[] cos = new int[9];
+            public int[] cos = new int[CatCosmetics.SlotCount];
             public int[] marks = new int[4];
             public bool star;         // a Clan leader
             public bool born;         // born into the clan
@@ -54,7 +54,7 @@ namespace PeakCats
         {
             if (!CatWarrior.On(CatWarrior.Names)) return m.name;
             int stage = CatWarrior.Stage(m.age);
-            int suffix = m.star ? 16 : CatBrain.ChooseSuffixPlain(m.type, m.name);
+            int suffix = m.star ? CatBrain.StarSuffix : CatBrain.ChooseSuffixPlain(m.type, m.name);
             return CatBrain.WarriorForm(m.name, stage, suffix);
         }
 
@@ -188,7 +188,7 @@ namespace PeakCats
                         float.TryParse(f[2], NumberStyles.Float, CultureInfo.InvariantCulture, out m.age);
                         m.age = Mathf.Clamp01(m.age);
                         int.TryParse(f[3], out m.collar);
-                        m.cos = Ints(f[4], 9);
+                        m.cos = Ints(f[4], CatCosmetics.SlotCount);
                         m.marks = Ints(f[5], 4);
                         m.star = f[6] == "1";
                         m.born = f.Length > 7 && f[7] == "1";

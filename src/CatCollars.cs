@@ -107,7 +107,7 @@ namespace PeakCats
                 var px = new Color[128];
                 for (int x = 0; x < 64; x++)
                 {
-                    Color c = Color.HSVToRGB((float)x / 64f, 0.75f, 1f);
+                    Color c = Color.HSVToRGB(x / 64f, 0.75f, 1f);
                     px[x] = c;          // the band faces up
                     px[64 + x] = c;     // and its underside
                 }

@@ -75,7 +75,7 @@ internal class CatCommandWheel : MonoBehaviour
         }
         if (aim.sqrMagnitude > 0.04f)
         {
-            float ang = Mathf.Atan2(aim.x, aim.y) * 57.29578f;
+            float ang = Mathf.Atan2(aim.x, aim.y) * Mathf.Rad2Deg;
             if (ang < 0f) ang += 360f;
             hover = Mathf.RoundToInt(ang / (360f / Items.Length)) % Items.Length;
         }
@@ -116,7 +116,7 @@ internal class CatCommandWheel : MonoBehaviour
         Transform cam = MainCamera.instance != null ? MainCamera.instance.transform : null;
         hasPoint = false;
         if (cam != null && Physics.Raycast(cam.position, cam.forward, out var hit, 60f,
-                (int)HelperFunctions.terrainMapMask) && hit.normal.y > 0.5f)
+                HelperFunctions.terrainMapMask) && hit.normal.y > 0.5f)
         {
             hasPoint = true;
             goPoint = hit.point;

@@ -23,8 +23,8 @@ namespace PeakCats
             Character me = Character.localCharacter;
             Item held = me != null ? me.data.currentItem : null;
             // Not while the game's own interaction is aiming at a character.
-            bool noTarget = Interaction.instance != null && Interaction.instance.hasValidTargetCharacter;
-            CatBrain aimed = held != null && !(held is CatItem) && !noTarget && me.CanDoInput()
+            bool gameTargetsCharacter = Interaction.instance != null && Interaction.instance.hasValidTargetCharacter;
+            CatBrain aimed = held != null && !(held is CatItem) && !gameTargetsCharacter && me.CanDoInput()
                              && !me.data.passedOut && !me.data.dead ? AimedCat(me) : null;
             if (aimed != null && aimed.soul) aimed = null;
 
@@ -42,16 +42,15 @@ namespace PeakCats
                 prompt = aimed.DisplayName + " sniffs the " + held.GetItemName() + " and turns away";
             if (aimed != null && (feed || give))
             {
-                bool care = CatFood.For(held).instant[1] < 0f;
+                bool fillsHunger = CatFood.For(held).instant[(int)CharacterAfflictions.STATUSTYPE.Hunger] < 0f;
                 string key = CatPanel.UsingPad ? "[LT]" : "[Right-click]";
-                prompt = feed ? "Hold  " + key + "  to " + (care ? "feed" : "use the " + held.GetItemName() + " on") + " " + aimed.DisplayName
+                prompt = feed ? "Hold  " + key + "  to " + (fillsHunger ? "feed" : "use the " + held.GetItemName() + " on") + " " + aimed.DisplayName
                     : refusing ? aimed.DisplayName + " won't eat that - hold  " + key + "  to let them carry it"
                     : "Hold  " + key + "  to give " + aimed.DisplayName + " the " + held.GetItemName();
 
                 // Hold to feed/give - the bar shows while you hold, like other interactions.
                 // Secondary (RMB), same as the other "use the item" interactions in the game.
-                bool gave = me.input.useSecondaryIsPressed;
-                if (!gave) { Reset(held); return; }
+                if (!me.input.useSecondaryIsPressed) { Reset(held); return; }
                 if (target != null && target != aimed) { Reset(held); return; }
                 if (!feed && Time.time <= giveLockUntil) { Reset(held); return; }
                 target = aimed;
@@ -134,7 +133,7 @@ namespace PeakCats
             if (viaMaster)
             {
                 // Remember what we offered, so GiveTaken can empty the slot once the master takes it.
-                pendingGive = (slot.Value, (int)itemSlot.prefab.itemID, Time.time);
+                pendingGive = (slot.Value, itemSlot.prefab.itemID, Time.time);
                 giveLockUntil = Time.time + 1.5f;
             }
             cat.photonView.RPC(nameof(CatBrain.RPC_GiveCarry), RpcTarget.MasterClient,
