@@ -42,10 +42,10 @@ internal static class CatData
     private const byte KeyEffectExtra = 214;
     private const byte KeyInfLeft = 215;
     private const byte KeyInfCrash = 216;
-    private const byte KeyStaLeft = 217;
-    private const byte KeyStaA = 218;
-    private const byte KeyStaB = 219;
-    private const byte KeyStaCrash = 239;
+    private const byte KeySpdLeft = 217;
+    private const byte KeySpdA = 218;
+    private const byte KeySpdB = 219;
+    private const byte KeySpdCrash = 239;
     private const byte KeyDrowsy = 240;
 
     private static DataEntryKey K(byte b) => (DataEntryKey)b;
@@ -158,9 +158,9 @@ internal static class CatData
         float spdLeft, float spdA, float spdB, float spdCrash)
     {
         SetF(d, KeyEffectExtra, extra); SetF(d, KeyInfLeft, infLeft);
-        SetF(d, KeyInfCrash, infCrash); SetF(d, KeyStaLeft, spdLeft);
-        SetF(d, KeyStaA, spdA); SetF(d, KeyStaB, spdB);
-        SetF(d, KeyStaCrash, spdCrash);
+        SetF(d, KeyInfCrash, infCrash); SetF(d, KeySpdLeft, spdLeft);
+        SetF(d, KeySpdA, spdA); SetF(d, KeySpdB, spdB);
+        SetF(d, KeySpdCrash, spdCrash);
         SetF(d, KeyDrowsy, drowsy);
     }
     public static void GetEffects(ItemInstanceData d, out float extra, out float drowsy,
@@ -168,9 +168,9 @@ internal static class CatData
         out float spdLeft, out float spdA, out float spdB, out float spdCrash)
     {
         extra = GetF(d, KeyEffectExtra, 0f); infLeft = GetF(d, KeyInfLeft, 0f);
-        infCrash = GetF(d, KeyInfCrash, 0f); spdLeft = GetF(d, KeyStaLeft, 0f);
-        spdA = GetF(d, KeyStaA, 0f); spdB = GetF(d, KeyStaB, 0f);
-        spdCrash = GetF(d, KeyStaCrash, 0f);
+        infCrash = GetF(d, KeyInfCrash, 0f); spdLeft = GetF(d, KeySpdLeft, 0f);
+        spdA = GetF(d, KeySpdA, 0f); spdB = GetF(d, KeySpdB, 0f);
+        spdCrash = GetF(d, KeySpdCrash, 0f);
         drowsy = GetF(d, KeyDrowsy, 0f);
     }
 

@@ -149,7 +149,7 @@ internal class CatLuggage : MonoBehaviourPunCallbacks, IInteractibleConstant
         Object.DontDestroyOnLoad(go);
         go.hideFlags = HideFlags.HideAndDontSave;
 
-        var carboard = Mat(new Color(0.93f, 0.6f, 0.28f));
+        var cardboard = Mat(new Color(0.93f, 0.6f, 0.28f));
         var tape = Mat(new Color(0.99f, 0.9f, 0.76f));
         var handle = Mat(new Color(0.34f, 0.21f, 0.13f));
         var black = Mat(new Color(0.06f, 0.05f, 0.06f));
@@ -158,7 +158,7 @@ internal class CatLuggage : MonoBehaviourPunCallbacks, IInteractibleConstant
         var tin = Mat(new Color(0.62f, 0.36f, 0.18f));
         var root = go.transform;
 
-        Cube(root, carboard, new Vector3(0, 0.1f, 0), new Vector3(0.6f, 0.2f, 0.4f));
+        Cube(root, cardboard, new Vector3(0, 0.1f, 0), new Vector3(0.6f, 0.2f, 0.4f));
         // a thin plate on top, under the tape
         Cube(root, tin, new Vector3(0, 0.2f, 0), new Vector3(0.56f, 0.004f, 0.36f));
         Cube(root, tape, new Vector3(0, 0.2f, 0), new Vector3(0.61f, 0.02f, 0.41f));
@@ -191,7 +191,7 @@ internal class CatLuggage : MonoBehaviourPunCallbacks, IInteractibleConstant
         var lid = new GameObject("LidHinge").transform;
         lid.SetParent(root, false);
         lid.localPosition = new Vector3(0, 0.2f, -0.2f);
-        Cube(lid, carboard, new Vector3(0, 0.05f, 0.2f), new Vector3(0.6f, 0.1f, 0.4f));
+        Cube(lid, cardboard, new Vector3(0, 0.05f, 0.2f), new Vector3(0.6f, 0.1f, 0.4f));
         Cube(lid, tape, new Vector3(0, 0.101f, 0.2f), new Vector3(0.42f, 0.004f, 0.06f));
         Cube(lid, handle, new Vector3(0, 0.115f, 0.2f), new Vector3(0.16f, 0.025f, 0.03f));
         foreach (var s in new float[] { -1, 1 })
@@ -200,7 +200,7 @@ internal class CatLuggage : MonoBehaviourPunCallbacks, IInteractibleConstant
             ear.SetParent(lid, false);
             ear.localPosition = new Vector3(0.2f * s, 0.1f, 0.33f);
             ear.localRotation = Quaternion.Euler(-8, 0, -12f * s);
-            Cone(ear, carboard, Vector3.zero, new Vector3(0.12f, 0.13f, 0.05f));
+            Cone(ear, cardboard, Vector3.zero, new Vector3(0.12f, 0.13f, 0.05f));
             Cone(ear, pink, new Vector3(0, 0.012f, 0.012f), new Vector3(0.075f, 0.09f, 0.03f));
         }
 
@@ -318,11 +318,6 @@ internal class CatLuggage : MonoBehaviourPunCallbacks, IInteractibleConstant
             }
         }
 
-        if (s_placedRoots.Contains(campfireRoot.GetInstanceID()))
-        {
-            return;
-        }
-
         s_placedRoots.Add(campfireRoot.GetInstanceID());
         Plugin.Log.LogInfo($"Feline Luggage: camp '{campfireRoot.name}' is live - finding a spot.");
         if (CatNet.Instance != null)
@@ -397,7 +392,7 @@ internal class CatLuggage : MonoBehaviourPunCallbacks, IInteractibleConstant
     {
         if (s_mask == 0)
         {
-            s_mask = ~0 & ~LayerMask.GetMask("Character", "Ignore Raycast", "UI", "TransparentFX", "Water");
+            s_mask = ~LayerMask.GetMask("Character", "Ignore Raycast", "UI", "TransparentFX", "Water");
         }
 
         foreach (var l in All)
@@ -425,8 +420,7 @@ internal class CatLuggage : MonoBehaviourPunCallbacks, IInteractibleConstant
         foreach (var a in anchors)
         {
             var at = a.at;
-            var near = a.near;
-            for (float r = a.range, rr = near; rr <= r + 0.01f; rr += 0.45f)
+            for (float r = a.range, rr = a.near; rr <= r + 0.01f; rr += 0.45f)
             {
                 var start = Random.Range(0f, 360f);
                 for (var k = 0; k < 16; k++)
@@ -451,7 +445,7 @@ internal class CatLuggage : MonoBehaviourPunCallbacks, IInteractibleConstant
     {
         if (s_mask == 0)
         {
-            s_mask = ~0 & ~LayerMask.GetMask("Character", "Ignore Raycast", "UI", "TransparentFX", "Water");
+            s_mask = ~LayerMask.GetMask("Character", "Ignore Raycast", "UI", "TransparentFX", "Water");
         }
 
         return TrySpot(around, levelY, face, out pos, out rot);

@@ -306,7 +306,7 @@ namespace PeakCats
             s_lid = Sphere(20, 8, 0f, Mathf.PI / 2f, false);
             s_pupil = Disc(20);
             s_disc = Disc(12);
-            s_whisker = Quad();
+            s_whisker = Sliver();
             s_eyeWhite = CatModel.MakeMaterial(Solid(Color.white), "PeakCats_EyeWhite");
             s_pupilMat = CatModel.MakeMaterial(Solid(new Color(0.03f, 0.025f, 0.03f)), "PeakCats_Pupil");
             s_shine = CatModel.MakeMaterial(Solid(Color.white), "PeakCats_Shine");
@@ -383,7 +383,7 @@ namespace PeakCats
         }
 
         /// <summary>Thin whisker: a flat sliver pointing +X with both faces drawn.</summary>
-        static Mesh Quad()
+        static Mesh Sliver()
         {
             var verts = new List<Vector3>
             {

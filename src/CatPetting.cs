@@ -129,8 +129,8 @@ internal class CatPetting : MonoBehaviour
             along = 1f - Mathf.SmoothStep(0f, 1f, up);
             lift = Mathf.Sin(up * Mathf.PI);
         }
-        Vector3 targetLocal = StrokePoint(along, lift);
-        Vector3 want = transform.InverseTransformPoint(targetLocal);
+        Vector3 targetWorld = StrokePoint(along, lift);
+        Vector3 want = transform.InverseTransformPoint(targetWorld);
         handR.localPosition = Vector3.Lerp(gripPos, want,
             Mathf.SmoothStep(0f, 1f, blend));
 
@@ -148,7 +148,7 @@ internal class CatPetting : MonoBehaviour
             nextDebug = Time.time + 1f;
             Rigidbody handBody = detachedFrom.GetBodypartRig(BodypartType.Hand_R);
             if (handBody != null)
-                Plugin.D($"Petting: target {targetLocal:F2}, real hand {handBody.position:F2} (dy {handBody.position.y - targetLocal.y:F2}), cat top {(spine != null ? spine.position.y + 0.11f : 0f):F2}");
+                Plugin.D($"Petting: target {targetWorld:F2}, real hand {handBody.position:F2} (dy {handBody.position.y - targetWorld.y:F2}), cat top {(spine != null ? spine.position.y + 0.11f : 0f):F2}");
         }
     }
 

@@ -193,7 +193,7 @@ namespace PeakCats
             extraStamina = 0f;
             stamina      = 1f;
             status[(int)CharacterAfflictions.STATUSTYPE.Hunger] = 0.2f;
-            if (passedOut) passedOut = false;
+            passedOut = false;
             Sync(null, true);
             brain?.SaveNow();
         }
@@ -264,9 +264,9 @@ namespace PeakCats
 
         private static TimedEffect Extend(TimedEffect a, TimedEffect b)
         {
-            var large   = Clone(a);
-            large.duration += b.duration;
-            return large;
+            var extended = Clone(a);
+            extended.duration += b.duration;
+            return extended;
         }
 
         /// <summary>What the active effects do to speed and climbing, and whether stamina is unlimited now.</summary>
@@ -523,21 +523,21 @@ namespace PeakCats
         {
             for (int i = 0; i < Shown.Length; i++) CatData.SetStatus(d, i, status[(int)Shown[i]]);
             CatData.SetStamina(d, stamina);
-            float stam = 0f, drow = 0f, speedT = 0f, climb = 0f, stamSpec = 0f, drowSpec = 0f;
+            float infLeft = 0f, infCrash = 0f, spdLeft = 0f, spdA = 0f, spdCrash = 0f, spdB = 0f;
             foreach (var e in effects)
             {
                 if (e.delay > 0f) continue;
-                if (e.kind == CatEffect.InfiniteStamina && e.remaining > stam)
+                if (e.kind == CatEffect.InfiniteStamina && e.remaining > infLeft)
                 {
-                    stam     = e.remaining;
-                    drow     = e.drowsyOnEnd + (e.onEnd != null && e.onEnd.kind == CatEffect.StatusOverTime
+                    infLeft  = e.remaining;
+                    infCrash = e.drowsyOnEnd + (e.onEnd != null && e.onEnd.kind == CatEffect.StatusOverTime
                                && (int)e.onEnd.a == (int)CharacterAfflictions.STATUSTYPE.Drowsy ? e.onEnd.b * e.onEnd.duration : 0f);
                 }
-                if (e.kind == CatEffect.Speed && e.remaining > speedT)
-                { speedT = e.remaining; climb = e.a; drowSpec = e.b; stamSpec = e.drowsyOnEnd; }
+                if (e.kind == CatEffect.Speed && e.remaining > spdLeft)
+                { spdLeft = e.remaining; spdA = e.a; spdB = e.b; spdCrash = e.drowsyOnEnd; }
             }
             // Owner only: the effects are only run on the owner's client.
-            if (photonView.IsMine) CatData.SetEffects(d, extraStamina, itemDrowsy, stam, drow, speedT, climb, drowSpec, stamSpec);
+            if (photonView.IsMine) CatData.SetEffects(d, extraStamina, itemDrowsy, infLeft, infCrash, spdLeft, spdA, spdB, spdCrash);
         }
 
         public void LoadFrom(ItemInstanceData d)
@@ -545,10 +545,10 @@ namespace PeakCats
             for (int i = 0; i < Shown.Length; i++) status[(int)Shown[i]] = CatData.GetStatus(d, i);
             stamina = CatData.Stamina(d);
             CatData.GetEffects(d, out extraStamina, out itemDrowsy,
-                               out float stam, out float drow, out float speedT, out float climb, out float drowSpec, out float stamSpec);
+                               out float infLeft, out float infCrash, out float spdLeft, out float spdA, out float spdB, out float spdCrash);
             effects.Clear();
-            if (stam > 0f) effects.Add(new TimedEffect { kind = CatEffect.InfiniteStamina, duration = stam, remaining = stam, drowsyOnEnd = drow });
-            if (speedT > 0f) effects.Add(new TimedEffect { kind = CatEffect.Speed, a = climb, b = drowSpec, duration = speedT, remaining = speedT, drowsyOnEnd = stamSpec });
+            if (infLeft > 0f) effects.Add(new TimedEffect { kind = CatEffect.InfiniteStamina, duration = infLeft, remaining = infLeft, drowsyOnEnd = infCrash });
+            if (spdLeft > 0f) effects.Add(new TimedEffect { kind = CatEffect.Speed, a = spdA, b = spdB, duration = spdLeft, remaining = spdLeft, drowsyOnEnd = spdCrash });
             if (photonView.IsMine) RecalcEffects();
             passedOut          = DisplaySum >= 0.99f && Plugin.CatNeeds.Value;
         }
