@@ -128,7 +128,7 @@ internal static class CatData
     public static void Markings(ItemInstanceData d, int[] into)
     { for (int i = 0; i < into.Length; i++) into[i] = Marking(d, i); }
     public static int[] Cosmetics(ItemInstanceData d)
-    { var a = new int[9]; Cosmetics(d, a); return a; }
+    { var a = new int[CatCosmetics.SlotCount]; Cosmetics(d, a); return a; }
 
     // Stray cats: the value is the biome plus one, 0 = not a stray.
     public static bool Stray(ItemInstanceData d) => d != null && GetInt(d, KeyStray, 0) > 0;

@@ -111,7 +111,6 @@ internal class CatFx : MonoBehaviour
         var r = go.AddComponent<SpriteRenderer>();
         r.sprite = s;
         r.sortingOrder = 50;
-        go.transform.localScale = Vector3.one * 0.01f;       // pops in
         var root = new GameObject("FxRoot").transform;
         root.position = pos;
         go.transform.SetParent(root, worldPositionStays: true);
@@ -218,9 +217,9 @@ internal class CatFx : MonoBehaviour
             bool head = new Vector2(u, v - 0.2f).magnitude < 0.45f;
             bool legs = Mathf.Abs(u) < 0.45f && v < 0.2f && v > -0.7f + 0.12f * Mathf.Sin(u * 13f);
             if (!(head || legs)) return new Color(0, 0, 0, 0);
-            bool face = new Vector2(Mathf.Abs(u) - 0.16f, (v - 0.25f) * 0.75f).magnitude < 0.08f;
-            bool glow = new Vector2(u, (v + 0.02f) * 0.8f).magnitude < 0.07f;
-            if (face || glow) return new Color(0.15f, 0.12f, 0.22f, 0.9f);
+            bool eyes = new Vector2(Mathf.Abs(u) - 0.16f, (v - 0.25f) * 0.75f).magnitude < 0.08f;
+            bool mouth = new Vector2(u, (v + 0.02f) * 0.8f).magnitude < 0.07f;
+            if (eyes || mouth) return new Color(0.15f, 0.12f, 0.22f, 0.9f);
             return new Color(0.92f, 0.95f, 1f, 0.82f);
         });
         return s_wisp;

@@ -40,7 +40,7 @@ internal static class CatHalloween
 
 	public const int HexType = 14;
 
-	private static readonly int[] Order = new int[10] { 33, 31, 35, 32, 38, 34, 39, 37, 36, 40 };
+	private static readonly int[] Order = { 33, 31, 35, 32, 38, 34, 39, 37, 36, 40 };
 
 	private static int s_mask = -1;
 
@@ -56,7 +56,7 @@ internal static class CatHalloween
 	{
 		get
 		{
-			string mode = ((Plugin.Halloween != null) ? Plugin.Halloween.Value : "Auto");
+			string mode = Plugin.Halloween != null ? Plugin.Halloween.Value : "Auto";
 			if (mode == "On")
 			{
 				return true;
@@ -89,11 +89,11 @@ internal static class CatHalloween
 
 	private static int Bit(int id)
 	{
-		if (id < 31 || id >= 41)
+		if (id < FirstId || id >= FirstId + Count)
 		{
 			return 0;
 		}
-		return 1 << id - 31;
+		return 1 << id - FirstId;
 	}
 
 	public static bool Has(int id)
@@ -107,7 +107,7 @@ internal static class CatHalloween
 		{
 			int owned = 0;
 			int mask = Mask;
-			for (int i = 0; i < 10; i++)
+			for (int i = 0; i < Count; i++)
 			{
 				if ((mask & (1 << i)) != 0)
 				{
@@ -128,7 +128,7 @@ internal static class CatHalloween
 		{
 			return Has(id);
 		}
-		if (p.CustomProperties != null && p.CustomProperties.TryGetValue("PeakCatsSpooky", out var value) && value is int bits)
+		if (p.CustomProperties != null && p.CustomProperties.TryGetValue(PropSpooky, out var value) && value is int bits)
 		{
 			return (bits & Bit(id)) != 0;
 		}
@@ -139,35 +139,32 @@ internal static class CatHalloween
 	{
 		if (PhotonNetwork.InRoom && PhotonNetwork.LocalPlayer != null)
 		{
-			Photon.Realtime.Player localPlayer = PhotonNetwork.LocalPlayer;
-			Hashtable hashtable = new Hashtable();
-			hashtable.Add("PeakCatsSpooky", Mask);
-			localPlayer.SetCustomProperties(hashtable, null, null);
+			PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { PropSpooky, Mask } });
 		}
 	}
 
 	private static List<string> Earn(int n)
 	{
 		Load();
-		List<string> list = new List<string>();
+		List<string> earned = new List<string>();
 		foreach (int id in Order)
 		{
-			if (list.Count >= n)
+			if (earned.Count >= n)
 			{
 				break;
 			}
 			if (!Has(id))
 			{
 				s_mask |= Bit(id);
-				list.Add(CatCosmetics.Get(id).Name);
+				earned.Add(CatCosmetics.Get(id).Name);
 			}
 		}
-		if (list.Count > 0)
+		if (earned.Count > 0)
 		{
 			Write();
 			Publish();
 		}
-		return list;
+		return earned;
 	}
 
 	public static void TrickOrTreat(Vector3 at, string where)
@@ -185,7 +182,7 @@ internal static class CatHalloween
 		CatBrain catBrain = null;
 		foreach (CatBrain cat in CatBrain.All)
 		{
-			if (!(cat == null) && cat.ownerActor == actorNumber && !cat.soul && ((cat.perchActor == actorNumber && cat.Perched) || (cat.item.itemState == ItemState.Held && cat.item.holderCharacter == localCharacter) || (cat.item.itemState == ItemState.Ground && Vector3.Distance(cat.transform.position, localCharacter.Center) < 20f)))
+			if (cat != null && cat.ownerActor == actorNumber && !cat.soul && ((cat.perchActor == actorNumber && cat.Perched) || (cat.item.itemState == ItemState.Held && cat.item.holderCharacter == localCharacter) || (cat.item.itemState == ItemState.Ground && Vector3.Distance(cat.transform.position, localCharacter.Center) < 20f)))
 			{
 				catBrain = cat;
 				break;
@@ -211,14 +208,14 @@ internal static class CatHalloween
 		{
 			catBrain.Voice(CatSound.Trill);
 		}
-		List<string> list = Earn(2);
+		List<string> earned = Earn(2);
 		string displayName = catBrain.DisplayName;
-		if (list.Count == 0)
+		if (earned.Count == 0)
 		{
 			CatNet.Notice(CatWarrior.Speak("Trick or treat! " + displayName + " got a treat at " + where + ". (You've got every Halloween item!)"));
 			return;
 		}
-		CatNet.Notice(CatWarrior.Speak($"Trick or treat! {displayName} found {string.Join(" and ", list)} at {where}!  ({Owned} / {10} Halloween items)"));
+		CatNet.Notice(CatWarrior.Speak($"Trick or treat! {displayName} found {string.Join(" and ", earned)} at {where}!  ({Owned} / {Count} Halloween items)"));
 	}
 
 	private static void Load()

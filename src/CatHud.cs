@@ -34,11 +34,11 @@ internal class CatHud : MonoBehaviour
 		public List<Seg> segs = new List<Seg>();
 	}
 
-	private const float BaseW = 118f;
+	internal const float BaseW = 118f;
 
 	private const float BaseH = 12f;
 
-	private const float MinSeg = 12f;
+	internal const float MinSeg = 12f;
 
 	private static readonly Color Fill = new Color(0.35f, 0.78f, 0f, 1f);
 
@@ -58,14 +58,14 @@ internal class CatHud : MonoBehaviour
 
 	private void LateUpdate()
 	{
-		GUIManager instance = GUIManager.instance;
-		Camera camera = ((MainCamera.instance != null) ? MainCamera.instance.cam : null);
-		if (instance == null || instance.hudCanvas == null || instance.bar == null || instance.bar.afflictions == null || camera == null || !Plugin.ShowStatusBars.Value)
+		GUIManager gui = GUIManager.instance;
+		Camera camera = MainCamera.instance != null ? MainCamera.instance.cam : null;
+		if (gui == null || gui.hudCanvas == null || gui.bar == null || gui.bar.afflictions == null || camera == null || !Plugin.ShowStatusBars.Value)
 		{
 			HideAll();
 			return;
 		}
-		if (layer == null || source != instance.bar)
+		if (layer == null || source != gui.bar)
 		{
 			foreach (Bar old in bars.Values)
 			{
@@ -75,24 +75,24 @@ internal class CatHud : MonoBehaviour
 				}
 			}
 			bars.Clear();
-			source = instance.bar;
+			source = gui.bar;
 			if (layer != null)
 			{
 				Object.Destroy(layer.gameObject);
 			}
-			layer = new GameObject("PeakCatsBars", new Type[1] { typeof(RectTransform) }).GetComponent<RectTransform>();
-			layer.SetParent(instance.hudCanvas.transform, false);
-			layer.anchorMin = (layer.anchorMax = Vector2.zero);
+			layer = new GameObject("PeakCatsBars", typeof(RectTransform)).GetComponent<RectTransform>();
+			layer.SetParent(gui.hudCanvas.transform, false);
+			layer.anchorMin = layer.anchorMax = Vector2.zero;
 			layer.pivot = new Vector2(0.5f, 0.5f);
 			layer.sizeDelta = Vector2.zero;
 		}
 		foreach (CatBrain cat in CatBrain.All)
 		{
-			if (!(cat == null) && !(cat.vitals == null))
+			if (cat != null && cat.vitals != null)
 			{
 				if (!bars.TryGetValue(cat, out var catBar))
 				{
-					bars[cat] = (catBar = Build());
+					bars[cat] = catBar = Build();
 				}
 				UpdateBar(catBar, cat, camera);
 			}
@@ -105,13 +105,13 @@ internal class CatHud : MonoBehaviour
 				gone.Add(entry.Key);
 			}
 		}
-		foreach (CatBrain item in gone)
+		foreach (CatBrain cat in gone)
 		{
-			if (bars[item].root != null)
+			if (bars[cat].root != null)
 			{
-				Object.Destroy(bars[item].root.gameObject);
+				Object.Destroy(bars[cat].root.gameObject);
 			}
-			bars.Remove(item);
+			bars.Remove(cat);
 		}
 	}
 
@@ -152,16 +152,16 @@ internal class CatHud : MonoBehaviour
 			img.raycastTarget = false;
 			return rt;
 		}
-		bar.root = new GameObject("CatBar", new Type[1] { typeof(RectTransform) }).GetComponent<RectTransform>();
+		bar.root = new GameObject("CatBar", typeof(RectTransform)).GetComponent<RectTransform>();
 		bar.root.SetParent(layer, false);
-		bar.root.anchorMin = (bar.root.anchorMax = Vector2.zero);
+		bar.root.anchorMin = bar.root.anchorMax = Vector2.zero;
 		bar.root.pivot = new Vector2(0.5f, 0.5f);
 		bar.root.sizeDelta = Vector2.zero;
-		bar.container = new GameObject("Container", new Type[1] { typeof(RectTransform) }).GetComponent<RectTransform>();
+		bar.container = new GameObject("Container", typeof(RectTransform)).GetComponent<RectTransform>();
 		bar.container.SetParent(bar.root, false);
 		Vector2 centre = new Vector2(0.5f, 0.5f);
 		bar.container.pivot = centre;
-		bar.container.anchorMin = (bar.container.anchorMax = centre);
+		bar.container.anchorMin = bar.container.anchorMax = centre;
 		bar.empty = ColourBar("StaminaEmpty", Empty);
 		bar.fill = ColourBar("StaminaFill", Fill);
 		bar.fillImg = bar.fill.GetComponent<Image>();
@@ -182,22 +182,22 @@ internal class CatHud : MonoBehaviour
 					Object.Destroy(child.gameObject);
 				}
 			}
-			BarAffliction component = copy.GetComponent<BarAffliction>();
-			if (component != null)
+			BarAffliction copyBar = copy.GetComponent<BarAffliction>();
+			if (copyBar != null)
 			{
-				component.enabled = false;
+				copyBar.enabled = false;
 			}
 			RectTransform segRt = (RectTransform)copy.transform;
 			LeftCentre(segRt);
-			if (component != null && component.rtf != null && component.rtf != segRt)
+			if (copyBar != null && copyBar.rtf != null && copyBar.rtf != segRt)
 			{
-				component.rtf.anchorMin = Vector2.zero;
-				component.rtf.anchorMax = Vector2.one;
-				component.rtf.pivot = new Vector2(0.5f, 0.5f);
-				component.rtf.anchoredPosition = Vector2.zero;
-				component.rtf.sizeDelta = Vector2.zero;
-				component.rtf.offsetMin = (component.rtf.offsetMax = Vector2.zero);
-				component.rtf.localScale = Vector3.one;
+				copyBar.rtf.anchorMin = Vector2.zero;
+				copyBar.rtf.anchorMax = Vector2.one;
+				copyBar.rtf.pivot = new Vector2(0.5f, 0.5f);
+				copyBar.rtf.anchoredPosition = Vector2.zero;
+				copyBar.rtf.sizeDelta = Vector2.zero;
+				copyBar.rtf.offsetMin = copyBar.rtf.offsetMax = Vector2.zero;
+				copyBar.rtf.localScale = Vector3.one;
 			}
 			Graphic[] graphics = copy.GetComponentsInChildren<Graphic>(true);
 			foreach (Graphic graphic in graphics)
@@ -279,9 +279,9 @@ internal class CatHud : MonoBehaviour
 		screen.y += 28f * scale;
 		bar.root.position = screen;
 		CatVitals vitals = b.vitals;
-		float width = 118f * scale;
-		float height = 12f * scale;
-		float minSeg = Mathf.Clamp(12f * scale, 0f, width);
+		float width = BaseW * scale;
+		float height = BaseH * scale;
+		float minSeg = Mathf.Clamp(MinSeg * scale, 0f, width);
 		float staminaWidth = vitals.MaxStamina * width;
 		float room = Mathf.Max(0f, width - staminaWidth);
 		float used = 0f;
@@ -293,7 +293,7 @@ internal class CatHud : MonoBehaviour
 		for (int i = 0; i < bar.segs.Count; i++)
 		{
 			float amount = vitals.Get(bar.segs[i].type);
-			widths[i] = ((amount > 0.01f) ? Mathf.Min(Mathf.Max(minSeg, width * amount), Mathf.Max(0f, room - used)) : 0f);
+			widths[i] = amount > 0.01f ? Mathf.Min(Mathf.Max(minSeg, width * amount), Mathf.Max(0f, room - used)) : 0f;
 			used += widths[i];
 		}
 		if (used > room)
@@ -301,13 +301,13 @@ internal class CatHud : MonoBehaviour
 			staminaWidth = Mathf.Max(0f, width - used);
 		}
 		bar.container.sizeDelta = new Vector2(width, height);
-		float left = (0f - width) * 0.5f;
+		float left = -width * 0.5f;
 		float filled = Mathf.Clamp(vitals.stamina * width, 0f, staminaWidth);
 		Place(bar.empty, left, staminaWidth, height);
 		SetActive(bar.empty.gameObject, staminaWidth > 0.5f);
 		Place(bar.fill, left, filled, height);
 		SetActive(bar.fill.gameObject, filled > 0.5f);
-		Color fillColour = (vitals.InfiniteStamina ? Color.Lerp(Fill, Extra, 0.5f + 0.5f * Mathf.Sin(Time.time * 6f)) : Fill);
+		Color fillColour = vitals.InfiniteStamina ? Color.Lerp(Fill, Extra, 0.5f + 0.5f * Mathf.Sin(Time.time * 6f)) : Fill;
 		if (bar.fillImg != null && bar.fillImg.color != fillColour)
 		{
 			bar.fillImg.color = fillColour;
@@ -318,7 +318,7 @@ internal class CatHud : MonoBehaviour
 		if (extraWidth > 0.5f)
 		{
 			bar.extra.sizeDelta = new Vector2(extraWidth, extraHeight);
-			bar.extra.anchoredPosition = new Vector2(left, (0f - (height + extraHeight)) * 0.5f - 2f * scale);
+			bar.extra.anchoredPosition = new Vector2(left, -(height + extraHeight) * 0.5f - 2f * scale);
 		}
 		float x = left + staminaWidth;
 		for (int j = 0; j < bar.segs.Count; j++)

@@ -25,7 +25,7 @@ internal static class CatIcons
 		{
 			return Load(coat, closed);
 		}
-		int slot = (closed ? 1 : 0);
+		int slot = closed ? 1 : 0;
 		if (!s_tried[coat, slot])
 		{
 			s_tried[coat, slot] = true;
@@ -42,12 +42,12 @@ internal static class CatIcons
 			return value;
 		}
 		value = null;
-		string path = ((s_dir != null) ? Path.Combine(s_dir, key + ".png") : null);
+		string path = s_dir != null ? Path.Combine(s_dir, key + ".png") : null;
 		if (path != null && File.Exists(path))
 		{
 			value = new Texture2D(2, 2, TextureFormat.RGBA32, true);
 			value.name = "PeakCats_" + key;
-			ImageConversion.LoadImage(value, File.ReadAllBytes(path));
+			value.LoadImage(File.ReadAllBytes(path));
 			value.wrapMode = TextureWrapMode.Clamp;
 		}
 		s_cache[key] = value;
@@ -63,12 +63,12 @@ internal static class CatIcons
 			return value;
 		}
 		value = null;
-		string path = ((s_dir != null) ? Path.Combine(s_dir, name + ".png") : null);
+		string path = s_dir != null ? Path.Combine(s_dir, name + ".png") : null;
 		if (path != null && File.Exists(path))
 		{
 			value = new Texture2D(2, 2, TextureFormat.RGBA32, true);
 			value.name = "PeakCats_" + name;
-			ImageConversion.LoadImage(value, File.ReadAllBytes(path));
+			value.LoadImage(File.ReadAllBytes(path));
 			value.wrapMode = TextureWrapMode.Clamp;
 		}
 		s_named[name] = value;

@@ -41,7 +41,7 @@ namespace PeakCats
         private static void AdvertiseMod()
         {
             if (PhotonNetwork.LocalPlayer == null) return;
-            ExitGames.Client.Photon.Hashtable hashtable = new ExitGames.Client.Photon.Hashtable { { PropKey, 1 }, { PropVer, 190 }, { "PeakCatsWild", CatJournal.WildMask }, { "PeakCatsSpooky", CatHalloween.Mask } };
+            ExitGames.Client.Photon.Hashtable hashtable = new ExitGames.Client.Photon.Hashtable { { PropKey, 1 }, { PropVer, 190 }, { CatJournal.PropWild, CatJournal.WildMask }, { CatHalloween.PropSpooky, CatHalloween.Mask } };
             PhotonNetwork.LocalPlayer.SetCustomProperties(hashtable);
         }
 
@@ -130,7 +130,7 @@ namespace PeakCats
             if (!remembered && CatWarrior.On(CatWarrior.ClanKits))
             {
                 int[] look = CatWarrior.RandomMarkings();
-                int[] none = new int[9];
+                int[] none = new int[CatCosmetics.SlotCount];
                 CatLooks.Remember(type, name, none, look);
                 payload = new object[] { type, CatData.Sanitize(name), inHand, c.photonView.ViewID, pos, grown, collar, null, none, false, look };
             }
@@ -143,7 +143,7 @@ namespace PeakCats
 
         private static bool HostTooOldFor(int type)
         {
-            if (type < 14) return false;
+            if (type < CatHalloween.HexType) return false;
             if (PhotonNetwork.IsMasterClient || FeatureOf(PhotonNetwork.MasterClient) >= 190)
                 return false;
             Notice("The host needs PeakCats 1.9.0 or newer for " + CatTypes.Get(type).Name + ".");
@@ -303,7 +303,7 @@ namespace PeakCats
             CatData.SetOwner(data, -1);
             CatData.SetEnergy(data, 1f);
             CatData.SetSleeping(data, false);
-            CatData.SetAge(data, type == 13 || type == 14 ? 1f : UnityEngine.Random.Range(0.35f, 0.8f));
+            CatData.SetAge(data, type == 13 || type == CatHalloween.HexType ? 1f : UnityEngine.Random.Range(0.35f, 0.8f));
             CatData.SetCollar(data, 0);
             CatData.SetStray(data, (int)biome + 1);
             it.data = data;
@@ -367,7 +367,7 @@ namespace PeakCats
             Vector3 pos = (Vector3)d[4];
             bool grown = d.Length > 5 && d[5] is bool && (bool)d[5];
             int collar = d.Length > 6 && d[6] is int ? Mathf.Clamp((int)d[6], 0, CatCollars.All.Length - 1) : 0;
-            float featureAge = d.Length > 7 && d[7] is float ? Mathf.Clamp01((float)d[7]) : -1f;
+            float exactAge = d.Length > 7 && d[7] is float ? Mathf.Clamp01((float)d[7]) : -1f;
             int[] cosmetics = d.Length > 8 ? d[8] as int[] : null;
             bool restore = d.Length > 9 && d[9] is bool && (bool)d[9];
             int[] markings = d.Length > 10 ? d[10] as int[] : null;
@@ -400,10 +400,10 @@ namespace PeakCats
             CatData.SetOwnerUid(data, CatData.Uid(PhotonNetwork.CurrentRoom?.GetPlayer(senderActor)));
             CatData.SetEnergy(data, 1f);
             CatData.SetSleeping(data, false);
-            CatData.SetAge(data, featureAge >= 0f ? featureAge : (grown ? 1f : 0f));
+            CatData.SetAge(data, exactAge >= 0f ? exactAge : (grown ? 1f : 0f));
             CatData.SetCollar(data, collar);
             if (cosmetics != null)
-                for (int slot = 0; slot < cosmetics.Length && slot < 9; slot++)
+                for (int slot = 0; slot < cosmetics.Length && slot < CatCosmetics.SlotCount; slot++)
                 {
                     Cosmetic cz = CatCosmetics.Get(cosmetics[slot]);
                     if (cz != null && (byte)cz.Slot == slot)

@@ -114,8 +114,8 @@ internal static class CatPreview
     {
         Ensure();
 
-        int sigAge = Mathf.RoundToInt(age * 20f);
-        bool bodySame = catRoot != null && type == sigType && collar == sigCollar && sigAge == CatPreview.sigAge
+        int ageStep = Mathf.RoundToInt(age * 20f);
+        bool bodySame = catRoot != null && type == sigType && collar == sigCollar && ageStep == sigAge
                         && Same(slots, sigSlots);
         bool markSame = Same(markings, sigMarks);
         // Painting only swaps the mark textures on the rig that is already built.
@@ -130,7 +130,7 @@ internal static class CatPreview
         }
         sigType = type;
         sigCollar = collar;
-        CatPreview.sigAge = sigAge;
+        sigAge = ageStep;
         Copy(slots, sigSlots);
         Copy(markings, sigMarks);
 
@@ -175,10 +175,10 @@ internal static class CatPreview
         if (!logged)
         {
             logged = true;
-            int uiHere = 0;
-            foreach (var r in catRoot.GetComponentsInChildren<Renderer>(true)) uiHere++;
+            int rendererCount = 0;
+            foreach (var r in catRoot.GetComponentsInChildren<Renderer>(true)) rendererCount++;
             Plugin.Log.LogInfo(
-                $"Customize preview: layer {layer} ({LayerMask.LayerToName(layer)}), {uiHere} renderers, " +
+                $"Customize preview: layer {layer} ({LayerMask.LayerToName(layer)}), {rendererCount} renderers, " +
                 $"pipeline {(GraphicsSettings.currentRenderPipeline != null ? GraphicsSettings.currentRenderPipeline.GetType().Name : "built-in")}");
         }
     }

@@ -331,11 +331,11 @@ internal class CatToy : MonoBehaviourPun
     {
         if (kind != ToyKind.Laser && kind != ToyKind.Wand) return;
 
-        Character hb = item.itemState == ItemState.Held ? item.holderCharacter : null;
-        if (hb != null && hb.IsLocal)
+        Character holder = item.itemState == ItemState.Held ? item.holderCharacter : null;
+        if (holder != null && holder.IsLocal)
         {
             // Holding down rather than being toggled.
-            bool want = hb.input.usePrimaryIsPressed && hb.CanDoInput() && !hb.data.passedOut && !hb.data.dead;
+            bool want = holder.input.usePrimaryIsPressed && holder.CanDoInput() && !holder.data.passedOut && !holder.data.dead;
 
             Vector3 point = this.point;
             if (want && kind == ToyKind.Laser)
@@ -353,7 +353,7 @@ internal class CatToy : MonoBehaviourPun
                 photonView.RPC(nameof(RPC_Toy), RpcTarget.All, want, point);
             }
         }
-        else if (on && hb == null)
+        else if (on && holder == null)
         {
             // Put down mid-point: otherwise the dot stays where it was.
             on = false;

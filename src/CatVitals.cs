@@ -567,6 +567,6 @@ namespace PeakCats
         private static float     s_fogScan;
 
         // The least a status that is present counts for on the bars.
-        public const float MinSegFrac = 0.10169491f;
+        public const float MinSegFrac = CatHud.MinSeg / CatHud.BaseW;
     }
 }
