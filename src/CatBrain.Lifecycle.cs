@@ -238,9 +238,9 @@ namespace PeakCats
         void Grow(float dt, float bonusSeconds = 0f)
         {
             if (!IsKitten) return;
-            float gm = Mathf.Max(60f, Plugin.GrowMinutes.Value * 60f);
+            float growSeconds = Mathf.Max(60f, Plugin.GrowMinutes.Value * 60f);
             float was = age;
-            SetAgeLocal(age + (dt * (petting ? 2f : 1f) + bonusSeconds) / gm);
+            SetAgeLocal(age + (dt * (petting ? 2f : 1f) + bonusSeconds) / growSeconds);
             if (age >= 0.999f && was < 0.999f)
             {
                 SetAgeLocal(1f);
@@ -396,7 +396,7 @@ namespace PeakCats
         void RPC_SetCosmetic(byte slot, byte id, PhotonMessageInfo info)
         {
             if (!photonView.IsMine || item.data == null || info.Sender == null || soul) return;
-            if (info.Sender.ActorNumber != ownerActor || slot >= 9) return;
+            if (info.Sender.ActorNumber != ownerActor || slot >= CatCosmetics.SlotCount) return;
             if (id != 0)
             {
                 Cosmetic cos = CatCosmetics.Get(id);

@@ -196,7 +196,7 @@ internal partial class CatBrain : ItemComponent
 
         // Otherwise a weighted mood list picks what to do next.
         bool orderedToFollow = Plugin.FollowOwner.Value && OwnerCharacter() != null;
-        var opts = new[]
+        var opts = new (CatMode mode, float weight, float minTime, float maxTime)[]
         {
             (CatMode.Sit,    2.0f, 2f, 5f),
             (CatMode.LookAt, 3.0f, 3f, 7f),
@@ -209,31 +209,31 @@ internal partial class CatBrain : ItemComponent
             (CatMode.Trot,   0.3f + play * 0.8f, 5f, 10f)
         };
         var total = 0f;
-        foreach (var o in opts) total += o.Item2;
+        foreach (var o in opts) total += o.weight;
         var r = Random.value * total;
         if (orderedToFollow)
         {
             // The owner is around: leave walking, trotting and following out of the
             // lottery so the cat stays near them.
             for (int i = 0; i < opts.Length; i++)
-                if (opts[i].Item1 == CatMode.Walk || opts[i].Item1 == CatMode.Trot
-                    || opts[i].Item1 == CatMode.Follow)
-                    opts[i].Item2 = 0f;
+                if (opts[i].mode == CatMode.Walk || opts[i].mode == CatMode.Trot
+                    || opts[i].mode == CatMode.Follow)
+                    opts[i].weight = 0f;
             total = 0f;
-            foreach (var o in opts) total += o.Item2;
+            foreach (var o in opts) total += o.weight;
             r = Random.value * total;
         }
         foreach (var o in opts)
         {
-            r -= o.Item2;
+            r -= o.weight;
             if (r > 0f) continue;
-            if (o.Item1 == CatMode.Follow)
+            if (o.mode == CatMode.Follow)
             {
                 followTarget = NearestPlayer(12f);
-                if (followTarget == null) { PickWanderDir(); SetMode(CatMode.Walk, Random.Range(o.Item3, o.Item4)); return; }
+                if (followTarget == null) { PickWanderDir(); SetMode(CatMode.Walk, Random.Range(o.minTime, o.maxTime)); return; }
             }
-            if (o.Item1 == CatMode.Walk || o.Item1 == CatMode.Trot) PickWanderDir();
-            SetMode(o.Item1, Random.Range(o.Item3, o.Item4));
+            if (o.mode == CatMode.Walk || o.mode == CatMode.Trot) PickWanderDir();
+            SetMode(o.mode, Random.Range(o.minTime, o.maxTime));
             return;
         }
     }
@@ -359,8 +359,8 @@ internal partial class CatBrain : ItemComponent
         if (RaycastIgnoreSelf(origin, dir, dist, out var wall) && wall.normal.y < 0.55f)
         {
             // A low ledge it can stand on is its business, not a wall.
-            var top0 = transform.position + dir * (wall.distance + 0.15f) + Vector3.up * 2f;
-            if (RaycastIgnoreSelf(top0, Vector3.down, 1.95f, out var top)
+            var aboveLedge = transform.position + dir * (wall.distance + 0.15f) + Vector3.up * 2f;
+            if (RaycastIgnoreSelf(aboveLedge, Vector3.down, 1.95f, out var top)
                 && top.normal.y > 0.6f
                 && !RaycastIgnoreSelf(origin + Vector3.up * 1.9f, dir, dist + 0.15f, out _))
             {

@@ -74,10 +74,10 @@ namespace PeakCats
             Character lc = Character.localCharacter;
             if (lc != null && Vector3.Distance(lc.Center, transform.position) < 40f)
             {
-                string move = NameStage == 2 && warriorName - 1 == StarSuffix && !before.EndsWith("paw")
+                string notice = NameStage == 2 && warriorName - 1 == StarSuffix && !before.EndsWith("paw")
                     ? before + " has earned a leader's name: " + shown + "!"
                     : before + " is now " + shown + "!";
-                CatNet.Notice(move);
+                CatNet.Notice(notice);
             }
         }
 
@@ -280,18 +280,18 @@ namespace PeakCats
             HostUnperch(Rider, intoArms);
         }
 
-        void HostUnperch(Character r, bool intoArms)
+        void HostUnperch(Character rider, bool intoArms)
         {
             CatData.SetPerch(item.data, -1);
             SaveState();
             photonView.RPC("SetItemInstanceDataRPC", RpcTarget.All, item.data);
-            if (intoArms && r != null && r.player != null && r.player.tempFullSlot.IsEmpty() && !r.data.isClimbingAnything && !r.data.dead)
+            if (intoArms && rider != null && rider.player != null && rider.player.tempFullSlot.IsEmpty() && !rider.data.isClimbingAnything && !rider.data.dead)
             {
-                item.RequestPickup(r.photonView);
+                item.RequestPickup(rider.photonView);
                 return;
             }
-            Vector3 look = r != null ? r.data.lookDirection_Flat : transform.forward;
-            Vector3 origin = r == null ? transform.position : (r.data.dead ? r.LastLivingPosition : r.Center);
+            Vector3 look = rider != null ? rider.data.lookDirection_Flat : transform.forward;
+            Vector3 origin = rider == null ? transform.position : (rider.data.dead ? rider.LastLivingPosition : rider.Center);
             Vector3 side = Vector3.Cross(Vector3.up, look.sqrMagnitude > 0.01f ? look.normalized : Vector3.forward);
             Vector3[] tries = { side * 0.9f, -side * 0.9f, -look * 1.0f, look * 1.0f, Vector3.zero };
             foreach (Vector3 off in tries)
@@ -317,7 +317,7 @@ namespace PeakCats
             if (frozenForRescue)
             {
                 // keep trying until the world cooperates
-                bool ok = IsStray
+                _ = IsStray
                     ? (GroundAt(lastSafePos, out var gp) && TeleportAndTrue(gp))
                     : TryRescueTo(loose ?? NearestAlivePlayer(), "is safe with you again!");
                 return true;
@@ -486,7 +486,7 @@ namespace PeakCats
 
         /// <summary>The owner came back: the ghost is gone and the cat is
         /// revived fresh next to its owner, or where it died.</summary>
-        void ReviveFromSoul(Character o)
+        void ReviveFromSoul(Character owner)
         {
             if (!soul || item.data == null) return;
             Plugin.D($"Cat '{DisplayName}' comes back to life");
@@ -496,13 +496,13 @@ namespace PeakCats
             SaveState();
             photonView.RPC("SetItemInstanceDataRPC", RpcTarget.All, item.data);   // everyone sees the coat
             bool placed = false;
-            if (o != null)
+            if (owner != null)
             {
-                Vector3 facing = Spread(o.data.lookDirection_Flat.sqrMagnitude > 0.01f ? o.data.lookDirection_Flat.normalized : Vector3.forward);
+                Vector3 facing = Spread(owner.data.lookDirection_Flat.sqrMagnitude > 0.01f ? owner.data.lookDirection_Flat.normalized : Vector3.forward);
                 Vector3 side = Vector3.Cross(Vector3.up, facing);
                 foreach (Vector3 off in new[] { -facing * 1.2f, side * 1.1f, facing * 1.2f })
                 {
-                    if (GroundAt(o.Center + off, out Vector3 g)) { TeleportTo(g, facing); placed = true; break; }
+                    if (GroundAt(owner.Center + off, out Vector3 g)) { TeleportTo(g, facing); placed = true; break; }
                 }
             }
             if (!placed && GroundAt(deathPos, out Vector3 gg)) TeleportTo(gg, transform.forward);   // no scout yet: back where it died

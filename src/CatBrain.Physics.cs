@@ -32,8 +32,8 @@ namespace PeakCats
             string name = plain.Trim();
             if (name.Length == 0) return plain;
             name = char.ToUpperInvariant(name[0]) + name.Substring(1);
-            string who = stage == 0 ? "kit" : stage == 1 ? "paw" : suffix == StarSuffix ? "star" : WarriorSuffixes[Mathf.Clamp(suffix, 0, WarriorSuffixes.Length - 1)];
-            return name + who;
+            string ending = stage == 0 ? "kit" : stage == 1 ? "paw" : suffix == StarSuffix ? "star" : WarriorSuffixes[Mathf.Clamp(suffix, 0, WarriorSuffixes.Length - 1)];
+            return name + ending;
         }
 
         /// <summary>The suffix for a cat: the star suffix for one that has summited,
@@ -391,9 +391,9 @@ namespace PeakCats
             float rollDamp = grounded ? 9f : 14f;
             Vector3 wTilt = w - Vector3.Project(w, Vector3.up);
             bool alignedUp = Vector3.Angle(up, Vector3.up) < 4f && wTilt.magnitude < 0.2f;
-            bool pout = passedOut;
+            bool passedOutNow = passedOut;
             // Moving under its own power: grounded and not passed out.
-            bool drive = moveSpeed > 0.01f && grounded && !pout;
+            bool drive = moveSpeed > 0.01f && grounded && !passedOutNow;
             // Slide while driving or airborne, grip while standing.
             if (box != null)
             {
@@ -403,7 +403,7 @@ namespace PeakCats
             // Standing still, upright and with nothing to face: nothing to do.
             if (!drive && alignedUp && grounded && rig.linearVelocity.sqrMagnitude < 0.01f && faceDir == Vector3.zero) return;
 
-            if (!alignedUp && !pout)
+            if (!alignedUp && !passedOutNow)
             {
                 rig.AddTorque(torque * uprightGain - wTilt * rollDamp, ForceMode.Acceleration);
             }
@@ -413,7 +413,7 @@ namespace PeakCats
             Vector3 cur = transform.forward;
             cur.y = 0;
             cur = cur.sqrMagnitude > 1e-4f ? cur.normalized : Vector3.forward;
-            if (target.sqrMagnitude > 0.01f && grounded && !pout)
+            if (target.sqrMagnitude > 0.01f && grounded && !passedOutNow)
             {
                 float err = Vector3.SignedAngle(cur, new Vector3(target.x, 0f, target.z), Vector3.up) * Mathf.Deg2Rad;
                 float cap = drive ? 8f : 5f;
@@ -439,13 +439,13 @@ namespace PeakCats
                     float pace = Vector3.Dot(cur, moveDir);
                     ideal = cur * moveSpeed * vitals.MoveMul * envSpeedMul * Mathf.Clamp01((pace - 0.2f) / 0.6f);
                 }
-                Vector3 drive6 = Vector3.ClampMagnitude((ideal - horiz) * 14f, drive ? 18f : 7f);
-                drive6 = Vector3.ProjectOnPlane(drive6, groundNormal);
+                Vector3 driveForce = Vector3.ClampMagnitude((ideal - horiz) * 14f, drive ? 18f : 7f);
+                driveForce = Vector3.ProjectOnPlane(driveForce, groundNormal);
                 // Sticky: on ground that isn't too steep, cancel the pull of gravity
                 // along the slope and press into the surface.
                 if (groundNormal.y > 0.34f)
-                    drive6 += -Vector3.ProjectOnPlane(Physics.gravity, groundNormal) - groundNormal * 3f;
-                rig.AddForce(drive6, ForceMode.Acceleration);
+                    driveForce += -Vector3.ProjectOnPlane(Physics.gravity, groundNormal) - groundNormal * 3f;
+                rig.AddForce(driveForce, ForceMode.Acceleration);
                 if (drive) item.ForceSyncForFrames(2);
             }
         }
@@ -514,28 +514,28 @@ namespace PeakCats
             if (s != ItemState.Ground) { climbing = false; EndTrail(); ClearCommand(); socialWith = null; }   // climbing and commands only apply on the ground
             if (rig != null) ApplyPerch(perchActor);
             if (box == null) return;
-            float s1 = Size;
+            float size = Size;
             if (s == ItemState.Held)
             {
                 // While held: a smaller box, lowered and set back a touch.
-                box.center = new Vector3(0f, -0.02f, 0.02f) * s1; box.size = new Vector3(0.4f, 0.18f, 0.2f) * s1;
+                box.center = new Vector3(0f, -0.02f, 0.02f) * size; box.size = new Vector3(0.4f, 0.18f, 0.2f) * size;
             }
-            else { box.center = CatPrefabBuilder.GroundBoxCenter * s1; box.size = CatPrefabBuilder.GroundBoxSize * s1; }
+            else { box.center = CatPrefabBuilder.GroundBoxCenter * size; box.size = CatPrefabBuilder.GroundBoxSize * size; }
         }
 
         // --- loyalty: owner passing out / dying ------------------------------
         private void LoyalTransitions()
         {
             Character owner = OwnerCharacter();
-            bool downNow = owner != null && owner.data.dead;
+            bool ownerDead = owner != null && owner.data.dead;
             if (soul)
             {
                 bool ownerGone = ownerActor < 0 || (PhotonNetwork.CurrentRoom != null
                     && PhotonNetwork.CurrentRoom.GetPlayer(ownerActor) == null);
-                if ((owner != null && !downNow) || ownerGone) { ReviveFromSoul(owner); ownerWasDown = false; }
+                if ((owner != null && !ownerDead) || ownerGone) { ReviveFromSoul(owner); ownerWasDown = false; }
                 return;
             }
-            if (downNow && item.itemState == ItemState.Ground && !Perched)
+            if (ownerDead && item.itemState == ItemState.Ground && !Perched)
             {
                 ownerWasDown = true;
                 BecomeSoul();
@@ -573,7 +573,7 @@ namespace PeakCats
                 return false;
             }
             if (mode != CatMode.Vigil) SetMode(CatMode.Vigil, 9999f);
-            if (!owner.data.dead) lookViewId = ((MonoBehaviourPun)owner).photonView.ViewID;
+            if (!owner.data.dead) lookViewId = owner.photonView.ViewID;
             if (Time.time > nextVoice)
             {
                 Voice(owner.data.dead ? CatSound.LeftBehind : (UnityEngine.Random.value < 0.5f ? CatSound.Meow : CatSound.Chirp));

@@ -36,7 +36,7 @@ namespace PeakCats
             float rise = up.y - from.y;
             float across = Vector3.Distance(up, over);
             float drop = over.y - seat.y;
-            float travelled = (Time.time - soulStart) * 3f;
+            float travelled = (Time.time - soulStart) * SoulSpeed;
             Vector3 pos, look;
             if (travelled < rise)
             {
@@ -536,16 +536,16 @@ namespace PeakCats
                 Vector3 exit = t.points[trailIdx];
                 if (FindLedge(exit, out Vector3 ledge)) { LeaveTrail(ledge, "hops off"); return; }
                 trailEndWait += Time.fixedDeltaTime;
-                Character target2 = followTarget;
-                if (trailEndWait > 0.4f && target2 != null && !target2.data.dead)
+                Character followed = followTarget;
+                if (trailEndWait > 0.4f && followed != null && !followed.data.dead)
                 {
-                    if (target2.data.isClimbing && Time.time >= climbCooldown && vitals.TotalStamina >= 0.05f && FindClimbSurface(out _))
+                    if (followed.data.isClimbing && Time.time >= climbCooldown && vitals.TotalStamina >= 0.05f && FindClimbSurface(out _))
                     {
                         // At rope end: chance to hop onto the same rope and keep climbing
                         EndTrail(); StopClimbing();
                         if (StartClimbing()) return;
                     }
-                    if (TryRescueTo(target2, null)) { EndTrail(); return; }
+                    if (TryRescueTo(followed, null)) { EndTrail(); return; }
                 }
                 // Stranded (owner left, rope unreachable): watch you go for a while, then give
                 // up and drop so we never hang off a wall forever.

@@ -84,14 +84,14 @@ namespace PeakCats
                     {
                         nextScout = now + 45f;
                         Luggage chest = null;
-                        float bestChest = 35f;
+                        float bestDist = 35f;
                         foreach (Luggage l in Luggage.ALL_LUGGAGE)
                         {
                             if (l == null || !l.gameObject.activeInHierarchy || s_scoutedLuggage.Contains(l.GetInstanceID()) || l is LuggageCursed || l is RespawnChest || l.IsOpen) continue;
                             float d = Vector3.Distance(l.transform.position, owner.Center);
-                            if (d < bestChest && Mathf.Abs(l.transform.position.y - owner.Center.y) < 12f) { bestChest = d; chest = l; }
+                            if (d < bestDist && Mathf.Abs(l.transform.position.y - owner.Center.y) < 12f) { bestDist = d; chest = l; }
                         }
-                        if (chest != null && bestChest > 5f)
+                        if (chest != null && bestDist > 5f)
                         {
                             s_scoutedLuggage.Add(chest.GetInstanceID());
                             scoutTarget = chest.transform.position;
@@ -262,8 +262,7 @@ namespace PeakCats
         {
             if (photonView.IsMine || Time.time < hazardScan) return;
             hazardScan = Time.time + 0.5f;
-            Vector3 dir;
-            windGrip = item.itemState == ItemState.Ground && CatHazards.Wind(transform.position + Vector3.up * 0.15f, out dir);
+            windGrip = item.itemState == ItemState.Ground && CatHazards.Wind(transform.position + Vector3.up * 0.15f, out _);
         }
 
         public byte seed;
@@ -505,7 +504,7 @@ namespace PeakCats
         }
 
         public float Size => Mathf.Lerp(1f, 1.3f, age) * Type.Scale;
-        public bool IsKitten => age < (0.999f);
+        public bool IsKitten => age < 0.999f;
         public bool passedOut => vitals != null && vitals.passedOut;
         public CatType Type => CatTypes.Get(typeId < 0 ? 0 : typeId);
 

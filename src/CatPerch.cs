@@ -16,11 +16,11 @@ namespace PeakCats
                 return;
             }
 
-            CatItem s = c.data.currentItem as CatItem;
-            CatBrain b = CatBrain.RidingOn(c);
-            if (s != null && s.GetComponent<CatBrain>() != null)
+            CatItem held = c.data.currentItem as CatItem;
+            CatBrain riding = CatBrain.RidingOn(c);
+            if (held != null && held.GetComponent<CatBrain>() != null)
             {
-                s.UIData.secondaryInteractPrompt = CatData.TryGetCarried(s.data, out _, out _) ? "Take item" : "Ride on shoulders";
+                held.UIData.secondaryInteractPrompt = CatData.TryGetCarried(held.data, out _, out _) ? "Take item" : "Ride on shoulders";
             }
 
             // The perch key perches the cat in hand, or lets a riding one go; holding the unselect
@@ -28,23 +28,23 @@ namespace PeakCats
             Keyboard kb = Keyboard.current;
             if (kb != null && Plugin.PerchKey.Value != Key.None && kb[Plugin.PerchKey.Value].wasPressedThisFrame && c.CanDoInput())
             {
-                if (s != null)
+                if (held != null)
                 {
-                    s.GetComponent<CatBrain>()?.RequestPerch();
+                    held.GetComponent<CatBrain>()?.RequestPerch();
                 }
-                else if (b != null)
+                else if (riding != null)
                 {
-                    b.RequestUnperch();
+                    riding.RequestUnperch();
                 }
             }
 
-            bool unselectHeld = b != null && CharacterInput.action_unselectSlot != null
+            bool unselectHeld = riding != null && CharacterInput.action_unselectSlot != null
                                 && CharacterInput.action_unselectSlot.IsPressed() && c.CanDoInput();
             holdUnselect = unselectHeld ? holdUnselect + Time.deltaTime : 0f;
             if (holdUnselect > 0.6f)
             {
                 holdUnselect = -999f;
-                b.RequestUnperch();
+                riding.RequestUnperch();
             }
         }
     }

@@ -59,7 +59,7 @@ internal class CatTrails : MonoBehaviour
         return t;
     }
 
-    private readonly List<Character> dead = new();
+    private readonly List<Character> gone = new();
     private static readonly Dictionary<Character, ClimbTrail> s_last = new();
 
     private void Update()
@@ -107,9 +107,9 @@ internal class CatTrails : MonoBehaviour
         }
 
         // A player who left must not leave their trail chaseable.
-        dead.Clear();
-        foreach (var kv in s_last) if (kv.Key == null) dead.Add(kv.Key);
-        foreach (var c in dead)
+        gone.Clear();
+        foreach (var kv in s_last) if (kv.Key == null) gone.Add(kv.Key);
+        foreach (var c in gone)
         {
             var t = s_last[c];
             if (t.active) { t.active = false; t.endedAt = Time.time; }

@@ -509,11 +509,11 @@ namespace PeakCats
             extraStamina = b[Shown.Length + 2] / 255f;
             InfiniteStamina    = (b[Shown.Length + 3] & 1) != 0;
             Wired        = (b[Shown.Length + 3] & 2) != 0;
-            bool pout    = b[Shown.Length + 1] != 0;
-            if (pout != passedOut)
+            bool passedOutNow    = b[Shown.Length + 1] != 0;
+            if (passedOutNow != passedOut)
             {
-                passedOut = pout;
-                if (pout) brain.OnPassedOut(); else brain.OnRevived();
+                passedOut = passedOutNow;
+                if (passedOutNow) brain.OnPassedOut(); else brain.OnRevived();
             }
         }
 
