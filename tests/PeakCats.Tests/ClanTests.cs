@@ -8,7 +8,7 @@ using UnityEngine;
 using Xunit;
 using static CharacterAfflictions;
 
-/// <summary>Clan cats and Warriors names, loyalty, cat jobs and the account's [Warrior] tier (issue 10).</summary>
+/// <summary>Clan cats and Warriors names, loyalty, cat jobs and the account's [Warrior] tier.</summary>
 public class ClanTests
 {
     static string Saved(Play p, string file) => File.ReadAllText(Path.Combine(p.Dir, "BepInEx", "config", "com.solrabex.peakcats." + file));

@@ -5,7 +5,7 @@ using Photon.Pun;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Cosmetics, markings, collars, remembered looks, the live preview and the portraits (JOBS.md 1.19),
+/// <summary>Cosmetics, markings, collars, remembered looks, the live preview and the portraits,
 /// driven from the cat panel as a player drives them.</summary>
 public class CosmeticsTests
 {

@@ -9,7 +9,7 @@ using UnityEngine.InputSystem;
 using Xunit;
 using STATUS = CharacterAfflictions.STATUSTYPE;
 
-// Issue 9: a cat in your hands. Each job as a player runs it, then the rules it rests on.
+// A cat in your hands. Each job as a player runs it, then the rules it rests on.
 public class HandsTests
 {
     // A new game with the debug lines on (some results show only there).

@@ -4,7 +4,7 @@ using PeakCats;
 using UnityEngine;
 using Xunit;
 
-// Issue 7: the mends in place (GAPS.md 2), each through the code that uses it (the luggage loot is MountainTests').
+// The mends in place, each through the code that uses it (the luggage loot is MountainTests').
 public class MendTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using UnityEngine;
 using Zorro.Core;
 using Xunit;
 
-// The mountain (issue 11): wild strays and the Cat Journal, Halloween, the summit, scene carry-over, cat toys and
+// The mountain: wild strays and the Cat Journal, Halloween, the summit, scene carry-over, cat toys and
 // the Feline Luggage, played through the example's host.
 public class MountainTests
 {

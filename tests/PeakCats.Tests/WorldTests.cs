@@ -7,7 +7,7 @@ using UnityEngine;
 using Xunit;
 using STATUS = CharacterAfflictions.STATUSTYPE;
 
-// Issue 8: cats in the world, each job as a player runs it, then the rules it rests on.
+// Cats in the world, each job as a player runs it, then the rules it rests on.
 public class WorldTests
 {
     static CatBrain Spawn(Play play, int type, string name, bool inHand = false)
