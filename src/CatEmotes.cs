@@ -46,16 +46,16 @@ internal static class CatEmotes
     public static void OnScoutEmote(Character ch, string emote)
     {
         if (!Plugin.CopyEmotes.Value || ch == null || ch.photonView == null) return;
-        var cat = For(emote, out float seconds);
-        if (cat == CatEmote.None) return;
+        var kind = For(emote, out float seconds);
+        if (kind == CatEmote.None) return;
         int actor = ch.photonView.OwnerActorNr;
-        var owner = ch.Center;
+        var ownerPos = ch.Center;
         foreach (var brain in CatBrain.All)
         {
             // Only the owner's cats within 25 m mirror the emote.
             if (brain != null && brain.ownerActor == actor
-                && (brain.transform.position - owner).sqrMagnitude < 25f * 25f)
-                brain.OnOwnerEmote(cat, seconds);
+                && (brain.transform.position - ownerPos).sqrMagnitude < 25f * 25f)
+                brain.OnOwnerEmote(kind, seconds);
         }
     }
 }

@@ -41,7 +41,6 @@ internal static class CatIcons
 		{
 			return value;
 		}
-		value = null;
 		string path = s_dir != null ? Path.Combine(s_dir, key + ".png") : null;
 		if (path != null && File.Exists(path))
 		{
@@ -62,7 +61,6 @@ internal static class CatIcons
 		{
 			return value;
 		}
-		value = null;
 		string path = s_dir != null ? Path.Combine(s_dir, name + ".png") : null;
 		if (path != null && File.Exists(path))
 		{

@@ -89,9 +89,8 @@ namespace PeakCats
         public static void Publish()
         {
             if (!PhotonNetwork.InRoom || PhotonNetwork.LocalPlayer == null) return;
-            Photon.Realtime.Player p = PhotonNetwork.LocalPlayer;
             Hashtable props = new Hashtable { { PropWild, WildMask } };
-            p.SetCustomProperties(props, null, null);
+            PhotonNetwork.LocalPlayer.SetCustomProperties(props);
         }
 
         // Whether a player in the room may adopt this breed: a wild one only if their

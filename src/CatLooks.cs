@@ -17,7 +17,7 @@ namespace PeakCats
         }
 
         static Dictionary<string, Look> s_looks;
-        static string Path => System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "com.solrabex.peakcats.looks.txt");
+        static string FilePath => Path.Combine(BepInEx.Paths.ConfigPath, "com.solrabex.peakcats.looks.txt");
         static bool s_readFailed;
 
         static string Key(int type, string name)
@@ -32,7 +32,7 @@ namespace PeakCats
             if (s_looks != null) return;
             s_looks = new Dictionary<string, Look>();
             string[] lines;
-            try { if (!File.Exists(Path)) return; lines = File.ReadAllLines(Path); }
+            try { if (!File.Exists(FilePath)) return; lines = File.ReadAllLines(FilePath); }
             catch (Exception e) { s_readFailed = true; Plugin.Log.LogWarning($"Couldn't read saved cat looks (won't overwrite them): {e.Message}"); return; }
             foreach (string line in lines)
             {
@@ -41,7 +41,7 @@ namespace PeakCats
                     string[] f = line.Split('\t');
                     if (f.Length < 4 || !int.TryParse(f[0], out int type)) continue;
                     string name = Encoding.UTF8.GetString(Convert.FromBase64String(f[1]));
-                    s_looks[Key(type, name)] = new Look { cos = Ints(f[2], 9), marks = Ints(f[3], 4), star = f.Length > 4 && f[4] == "1" };
+                    s_looks[Key(type, name)] = new Look { cos = Ints(f[2], CatCosmetics.SlotCount), marks = Ints(f[3], 4), star = f.Length > 4 && f[4] == "1" };
                 }
                 catch (Exception) { /* one garbled line doesn't cost the rest */ }
             }
@@ -68,9 +68,9 @@ namespace PeakCats
                       .Append(string.Join(",", kv.Value.cos)).Append('\t').Append(string.Join(",", kv.Value.marks)).Append('\t')
                       .Append(kv.Value.star ? "1" : "0").Append('\n');
                 }
-                string tmp = Path + ".tmp";   // temp-sibling replace, like the other sidecar files
+                string tmp = FilePath + ".tmp";   // temp-sibling replace, like the other sidecar files
                 File.WriteAllText(tmp, sb.ToString());
-                if (File.Exists(Path)) File.Replace(tmp, Path, null); else File.Move(tmp, Path);
+                if (File.Exists(FilePath)) File.Replace(tmp, FilePath, null); else File.Move(tmp, FilePath);
             }
             catch (Exception e) { Plugin.Log.LogWarning($"Couldn't save cat looks: {e.Message}"); }
         }
@@ -95,7 +95,7 @@ namespace PeakCats
             Load();
             string k = Key(type, name);
             if (s_looks.TryGetValue(k, out Look l)) { if (l.star) return; l.star = true; s_looks[k] = l; }
-            else s_looks[k] = new Look { cos = new int[9], marks = new int[4], star = true };
+            else s_looks[k] = new Look { cos = new int[CatCosmetics.SlotCount], marks = new int[4], star = true };
             Write();
         }
 

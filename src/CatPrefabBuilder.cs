@@ -118,7 +118,7 @@ internal static class CatPrefabBuilder
         foreach (Renderer r in item.GetComponentsInChildren<Renderer>(true))
         {
             if (r == null || (r is not MeshRenderer && r is not SkinnedMeshRenderer)) continue;
-            if (IsDying(r.transform, item.transform)) continue;
+            if (InHiddenCosmetic(r.transform, item.transform)) continue;
             mine.Add(r);
         }
         item.addtlRenderers = mine.ToArray();
@@ -128,7 +128,7 @@ internal static class CatPrefabBuilder
     /// True when a "Cos_" node between the transform and the root is
     /// inactive in the hierarchy.
     /// </summary>
-    private static bool IsDying(Transform t, Transform root)
+    private static bool InHiddenCosmetic(Transform t, Transform root)
     {
         for (; t != null && t != root; t = t.parent)
         {

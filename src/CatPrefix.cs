@@ -38,18 +38,18 @@ internal static class CatPrefix
         return "<color=#" + ColorUtility.ToHtmlStringRGB(c) + ">[Warrior]</color>";
     }
 
-    private static readonly Dictionary<int, (string name, object coat, string decorated)>
+    private static readonly Dictionary<int, (string name, object prefix, string decorated)>
         s_cache = new();
 
     public static string Decorate(Photon.Realtime.Player p, string name)
     {
         if (p == null || CatAccount.TierOf(p) < 3) return name;
-        object coat = CatAccount.PrefixProp(p);
+        object prefix = CatAccount.PrefixProp(p);
         if (s_cache.TryGetValue(p.ActorNumber, out var hit)
-            && hit.name == name && Equals(hit.coat, coat)) return hit.decorated;
-        CatAccount.WarriorOf(p, out Color head);
-        string d = Tag(head) + " " + name;
-        s_cache[p.ActorNumber] = (name, coat, d);
+            && hit.name == name && Equals(hit.prefix, prefix)) return hit.decorated;
+        CatAccount.WarriorOf(p, out Color color);
+        string d = Tag(color) + " " + name;
+        s_cache[p.ActorNumber] = (name, prefix, d);
         return d;
     }
 }

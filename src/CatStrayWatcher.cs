@@ -63,10 +63,10 @@ internal class CatStrayWatcher : MonoBehaviour
             if (seen) continue;
 
             // Every player needs a version that knows wild cats; otherwise say so and skip.
-            bool tailless = true;
-            foreach (var p in Photon.Pun.PhotonNetwork.PlayerList)
-                if (CatNet.FeatureOf(p) < MinWildFeature) tailless = false;
-            if (!tailless)
+            bool allKnowWild = true;
+            foreach (var p in PhotonNetwork.PlayerList)
+                if (CatNet.FeatureOf(p) < MinWildFeature) allKnowWild = false;
+            if (!allKnowWild)
             {
                 Plugin.Log.LogInfo("No wild cats: someone has an older PeakCats.");
                 continue;

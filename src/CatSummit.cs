@@ -38,12 +38,12 @@ internal class CatSummit : MonoBehaviour
         foreach (var b in CatBrain.All)
         {
             if (b == null) continue;
-            bool same = (b.perchActor == actor && b.Perched)
+            bool withWinner = (b.perchActor == actor && b.Perched)
                         || (b.item.itemState == ItemState.Ground &&
                             Vector3.Distance(b.transform.position, c.Center) < 20f);
             if (b.item.itemState == ItemState.Held && b.item.holderCharacter == c)
-                same = true; // carried by the winner
-            if (!same) continue;
+                withWinner = true; // carried by the winner
+            if (!withWinner) continue;
 
             names.Add(b.DisplayName);
             found.Add(b);
