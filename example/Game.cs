@@ -2,16 +2,13 @@
 // [BepInPlugin] class as BepInEx does, runs frames at 60 a second and turns the player's actions into calls
 // on the stand-ins. The tests start the plug-in through this same class.
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
 using ExitGames.Client.Photon;
-using Peak.Afflictions;
 using Photon.Pun;
-using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Zorro.Core;

@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's Collider, BoxCollider, SphereCollider, CapsuleCollider, PhysicsMaterial and
 // PhysicsMaterialCombine: shapes in world space with a ray test (optionally swept by a sphere) and a closest point.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine

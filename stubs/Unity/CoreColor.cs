@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine's Color, Color32 and ColorUtility: real colour values, HSV and html colour strings.
-using System;
 using System.Globalization;
 
 namespace UnityEngine

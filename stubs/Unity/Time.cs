@@ -1,6 +1,4 @@
 // Stand-in for UnityEngine's Time (simulated clock, advanced by UnityHost.Step) and Random (seedable).
-using System;
-
 namespace UnityEngine
 {
     public static class Time

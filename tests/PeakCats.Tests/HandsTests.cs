@@ -1,11 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using PeakCats;
 using Photon.Pun;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 using STATUS = CharacterAfflictions.STATUSTYPE;
 

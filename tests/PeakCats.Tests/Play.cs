@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
 using PeakCats;
-using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using PeakCats;
