@@ -350,15 +350,15 @@ namespace PeakCats
             mesh.RecalculateBounds();
 
             // Make sure every triangle faces outwards (normal points away from centre).
-            var t2 = mesh.triangles;
+            var triangles = mesh.triangles;
             var v = mesh.vertices;
-            for (int i = 0; i < t2.Length; i += 3)
+            for (int i = 0; i < triangles.Length; i += 3)
             {
-                Vector3 faceN = Vector3.Cross(v[t2[i + 1]] - v[t2[i]], v[t2[i + 2]] - v[t2[i]]);
-                Vector3 faceC = (v[t2[i]] + v[t2[i + 1]] + v[t2[i + 2]]) / 3f;
-                if (Vector3.Dot(faceN, faceC) < 0f) { int tmp = t2[i + 1]; t2[i + 1] = t2[i + 2]; t2[i + 2] = tmp; }
+                Vector3 faceN = Vector3.Cross(v[triangles[i + 1]] - v[triangles[i]], v[triangles[i + 2]] - v[triangles[i]]);
+                Vector3 faceC = (v[triangles[i]] + v[triangles[i + 1]] + v[triangles[i + 2]]) / 3f;
+                if (Vector3.Dot(faceN, faceC) < 0f) { int tmp = triangles[i + 1]; triangles[i + 1] = triangles[i + 2]; triangles[i + 2] = tmp; }
             }
-            mesh.triangles = t2;
+            mesh.triangles = triangles;
             mesh.RecalculateNormals();
             return mesh;
         }
